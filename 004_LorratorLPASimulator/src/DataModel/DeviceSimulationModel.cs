@@ -1,0 +1,414 @@
+using Lorrator.Library.DataEntities.Messages.MODBus;
+using Lorrator.Library.Hardware.HardwareLayout;
+using Lorrator.Library.Helpers;
+using Lorrator.StatusLibrary;
+using System;
+using System.Collections.Generic;
+
+namespace Lorrator.LPASimulator.DataModel
+{
+    /// <summary>
+    /// One simulated instrument: a flat register image read over the protocol, plus test-cycle
+    /// timing, counts and alarm flags.
+    /// </summary>
+    internal class DeviceSimulationModel
+    {
+        public static readonly DateTime Epoch1970 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        /// <summary>
+        /// Low five bits hold the test state; the alarm flags lie outside them and survive
+        /// test-state changes.
+        /// </summary>
+        private const StatusFlags TestStateFlagsMask = (StatusFlags)0x1F;
+
+        private int millisecondsIntoTest;
+        private int totalMillisecondsPerTest;
+        private int millisecondsForResultsReady;
+
+        private uint currentTestNumber;
+        private HardwareSimulation counters;
+        private IConnectionListener listener;
+        private StatusFlags statusFlags;
+
+        public bool BatteryFailure { get; set; }
+
+        /// <summary>
+        /// Register image indexed by RegisterOffset; 32-bit values take two slots, high word first.
+        /// </summary>
+        private ushort[] registerValues = new ushort[123];
+        private object statusFlagsMutex = new object();
+        private double currentTemperature = TemperatureOK;
+        private double currentRH = RHOK;
+
+        public DeviceSimulationModel(ushort versionNumber, IConnectionListener listener)
+        {
+            this.listener = listener;
+
+            UpdateUInt16(RegisterOffset.VersionNumber, versionNumber);
+            TestDuration = 15;
+            TestNumber = 1;
+            TestReference = "Hello from Sim!";
+
+            // One Random shared by all devices, created by the first one.
+            if (random == null) random = new Random();
+
+            // Optional start point for a test cycle so that many devices are not all in step.
+            // TestDuration is set above so totalMillisecondsPerTest is already known here.
+            if (CommandLine.Instance.StartPercentage > 0 && CommandLine.Instance.StartPercentage < 90)
+            {
+                int startPercentage = random.Next(CommandLine.Instance.StartPercentage);
+                PercentageCompletex10 = (ushort)(startPercentage * 10);
+                // E.g. 40% of a 15 s test starts 6000 ms in.
+                millisecondsIntoTest = (totalMillisecondsPerTest * startPercentage) / 100;
+                SetTemperature();
+                SetRH();
+            }
+            else PercentageCompletex10 = 0;
+        }
+
+        internal void SetVersion(ushort versionNumber)
+        {
+            UpdateUInt16(RegisterOffset.VersionNumber, versionNumber);
+        }
+
+        internal void Released()
+        {
+            if (listener != null) listener.Released();
+        }
+        internal void Reserved()
+        {
+            if (listener != null) listener.Reserved();
+        }
+
+        public List<ushort> GetRegisterValues()
+        {
+            var list = new List<ushort>();
+            list.AddRange(registerValues);
+            return list;
+        }
+
+        public ushort TestDuration
+        {
+            set
+            {
+                UpdateUInt16(RegisterOffset.TestDuration, value);
+                // Results-ready window is a tenth of the test, capped at 500 ms; 15 s gives 1500,
+                // so 500.
+                totalMillisecondsPerTest = value * 1000;
+                millisecondsForResultsReady = totalMillisecondsPerTest / 10;
+                if (millisecondsForResultsReady > TemperatureRange) millisecondsForResultsReady = TemperatureRange;
+            }
+        }
+
+        public uint SerialNumber
+        {
+            set
+            {
+                UpdateUInt32(RegisterOffset.SerialNumber, value);
+            }
+        }
+
+        public uint TestNumber
+        {
+            get { return currentTestNumber; }
+            set
+            {
+                currentTestNumber = value;
+                UpdateUInt32(RegisterOffset.CountersTestNumber, value);
+            }
+        }
+
+        public string TestReference
+        {
+            set
+            {
+                // Two characters per register, first in the high byte; 16 characters fill 8
+                // registers, and shorter text is padded with zeros.
+                UpdatePackedCharacters(RegisterOffset.TestReferencex8, value, 16);
+            }
+        }
+
+        public ushort PercentageCompletex10
+        {
+            set
+            {
+                UpdateUInt16(RegisterOffset.PercentageCompletex10, value);
+            }
+        }
+
+        private void UpdateUInt16(RegisterOffset offset, ushort val)
+        {
+            registerValues[(int)offset] = val;
+        }
+
+        private void UpdateUInt32(RegisterOffset offset, uint val)
+        {
+            int index = (int)offset;
+            registerValues[index++] = (ushort)(val >> 16);
+            registerValues[index] = (ushort)(val & 0xFFFF);
+        }
+
+        private void UpdatePackedCharacters(RegisterOffset offset, string text, int maxLength)
+        {
+            int index = (int)offset;
+            for (int i = 0; i < maxLength;)
+            {
+                ushort val = 0;
+                // Only the low byte of each char is kept, so non-ASCII text is truncated.
+                if (i < text.Length) val = (ushort)(text[i] << 8);
+                i++;
+                if (i < text.Length) val |= (ushort)(text[i]);
+                i++;
+                registerValues[index++] = val;
+            }
+        }
+
+        private Status Status
+        {
+            set
+            {
+                UpdateUInt16(RegisterOffset.Status, (ushort)value);
+            }
+        }
+
+        private StatusFlags StatusFlags
+        {
+            get => statusFlags;
+            set
+            {
+                statusFlags = value;
+                UpdateUInt16(RegisterOffset.StatusFlags, (ushort)value);
+            }
+        }
+
+
+        /// <summary>
+        /// Called every timer tick: advances the test clock, and on reaching the test duration
+        /// completes a test and publishes new counts.
+        /// </summary>
+        internal void UpdateTestPercentage(int timerPeriodInMilliseconds)
+        {
+            millisecondsIntoTest += timerPeriodInMilliseconds;
+
+            var seconds = SetDateTime(RegisterOffset.TimeNow);
+
+            double val;
+            if (millisecondsIntoTest >= totalMillisecondsPerTest)
+            {
+                int[] countList;
+                // The first completed test takes the counts from construction; later tests step
+                // the hardware simulation.
+                if (counters == null)
+                {
+                    counters = new HardwareSimulation();
+                    countList = counters.Counts;
+                }
+                else countList = counters.Update();
+                if (listener != null) listener.Counts(countList);
+                TestNumber++;
+                // A zero argument makes SetDateTime write the battery-failure marker instead of a
+                // time.
+                if (BatteryFailure) SetDateTime(RegisterOffset.TimeLastTestCompleted, 0);
+                else SetDateTime(RegisterOffset.TimeLastTestCompleted, seconds);
+                SetTemperature();
+                SetRH();
+                var list = counters.Counts;
+                var itemOffset = RegisterOffset.PC2um;
+                foreach (var item in list)
+                {
+                    UpdateUInt32(itemOffset, (uint)item);
+                    // Each count takes two registers, so the offset moves by 2.
+                    itemOffset += 2;
+                }
+                millisecondsIntoTest = 0;
+            }
+
+            val = ((double)millisecondsIntoTest * 100) / totalMillisecondsPerTest;
+            // Capping the percentage also truncates it to whole percent; with no cap the fraction
+            // is kept in tenths.
+            if (CommandLine.Instance.MaxPercentage != 100)
+            {
+                int newValue = (int)val;
+                // Compared against the whole-percent value scaled by ten: with a cap of 50 the cap
+                // becomes 500, so any value up to 100% passes.
+                int max = CommandLine.Instance.MaxPercentage * 10;
+                if (newValue > max) val = max;
+                else val = newValue;
+            }
+            PercentageCompletex10 = (ushort)(val * 10);
+            if (listener != null) listener.Percentage((int)val);
+
+            // Before the first test completes the device reports idle; after that it shows Testing
+            // only in the early window of each cycle.
+            if (counters == null)
+            {
+                Status = Status.Idle;
+                UpdateTestStatusFlags(StatusFlags.NotDuringATest);
+            }
+            else if (millisecondsIntoTest < millisecondsForResultsReady)
+            {
+                Status = Status.Monitoring;
+                UpdateTestStatusFlags(StatusFlags.Testing);
+            }
+            else
+            {
+                Status = Status.Idle;
+                UpdateTestStatusFlags(StatusFlags.TestCompleted);
+            }
+        }
+
+        /// <summary>
+        /// Replaces only the test-state bits; the alarm bits are left as they are.
+        /// </summary>
+        private void UpdateTestStatusFlags(StatusFlags flags)
+        {
+            lock (statusFlagsMutex)
+            {
+                var current = StatusFlags;
+                current = (StatusFlags)(current & ~TestStateFlagsMask);
+                current = (StatusFlags)(current | flags);
+                StatusFlags = current;
+            }
+        }
+
+        public void UpdateCountAlarm(HardwareAlarm.AlarmType alarm)
+        {
+            lock (statusFlagsMutex)
+            {
+                var current = StatusFlags;
+                // Alarm keeps both bits set, Warning only the low bit, and anything else clears
+                // both.
+                current = (StatusFlags)(current & ~StatusFlags.CountsLow & ~StatusFlags.CountsHigh);
+                switch (alarm)
+                {
+                    case HardwareAlarm.AlarmType.Warning:
+                        current = (StatusFlags)(current | StatusFlags.CountsLow);
+                        // Count alarms drive humidity, which shows up at the next SetRH.
+                        currentRH = RHWarning;
+                        break;
+                    case HardwareAlarm.AlarmType.Alarm:
+                        current = (StatusFlags)(current | StatusFlags.CountsHigh | StatusFlags.CountsLow);
+                        currentRH = RHAlarm;
+                        break;
+                    default:
+                        currentRH = RHOK;
+                        break;
+                }
+                StatusFlags = current;
+            }
+        }
+
+        public void UpdateWaterAlarm(HardwareAlarm.AlarmType alarm)
+        {
+            lock (statusFlagsMutex)
+            {
+                var current = StatusFlags;
+                current = (StatusFlags)(current & ~StatusFlags.WaterNotPoweredOn & ~StatusFlags.WaterLow);
+                switch (alarm)
+                {
+                    case HardwareAlarm.AlarmType.Warning:
+                        current = (StatusFlags)(current | StatusFlags.WaterNotPoweredOn);
+                        break;
+                    case HardwareAlarm.AlarmType.Alarm:
+                        current = (StatusFlags)(current | StatusFlags.WaterLow | StatusFlags.WaterNotPoweredOn);
+                        break;
+                }
+                StatusFlags = current;
+            }
+        }
+
+        public void UpdateTemperatureAlarm(HardwareAlarm.AlarmType alarm)
+        {
+            lock (statusFlagsMutex)
+            {
+                var current = StatusFlags;
+                current = (StatusFlags)(current & ~StatusFlags.TemperatureLow & ~StatusFlags.TemperatureHigh);
+                double value;
+                switch (alarm)
+                {
+                    case HardwareAlarm.AlarmType.Warning:
+                        current = (StatusFlags)(current | StatusFlags.TemperatureLow);
+                        value = TemperatureWarning;
+                        break;
+                    case HardwareAlarm.AlarmType.Alarm:
+                        current = (StatusFlags)(current | StatusFlags.TemperatureHigh | StatusFlags.TemperatureLow);
+                        value = TemperatureAlarm;
+                        break;
+                    default:
+                        value = TemperatureOK;
+                        break;
+                }
+                StatusFlags = current;
+                // The temperature takes effect at the next completed test through SetTemperature.
+                currentTemperature = value;
+            }
+        }
+
+        private uint SetDateTime(RegisterOffset offset, uint? seconds = null)
+        {
+            uint time;
+            // Seconds since 1970 UTC; stored as uint, so it wraps in 2106.
+            if (!seconds.HasValue) time = (uint)((DateTime.UtcNow - Epoch1970).Ticks / TimeSpan.TicksPerSecond);
+            else if (seconds.Value == 0) time = TimestampHelper.BatteryFailureValue;
+            else time = seconds.Value;
+            UpdateUInt32(offset, time);
+            return time;
+        }
+
+        const double TemperatureOK = 25.0;
+        const double TemperatureWarning = 45.0;
+        const double TemperatureAlarm = 65.0;
+        const int TemperatureRange = 500;
+        const double RHOK = 7;
+        const double RHWarning = 35;
+        const double RHAlarm = 75;
+        const int RHRange = 600;
+
+        private static Random random;
+
+        private void SetTemperature()
+        {
+            int range = random.Next(TemperatureRange);
+            // Adds up to ±2.5 °C of noise in hundredths, e.g. 25 °C gives 2250 to 2749.
+            double value = (currentTemperature * 100) + (range - (TemperatureRange / 2));
+            UpdateUInt16(RegisterOffset.Temperaturex100, (ushort)value);
+        }
+        private void SetRH()
+        {
+            int range = random.Next(RHRange);
+            // Humidity noise is ±3 %RH, e.g. 7 gives 400 to 999.
+            double value = (currentRH * 100) + (range - (RHRange / 2));
+            UpdateUInt16(RegisterOffset.RelativeHumidityx100, (ushort)value);
+        }
+
+        internal MODBusResponse ProcessWrite(MODBusRequest obj)
+        {
+            MODBusResponse response = null;
+            //only expecting a write to the command register
+            if (obj.Start == (ushort)RegisterOffset.Command && obj.Values.Count == 1)
+            {
+                response = ProcessCommand(obj);
+            }
+            return response;
+        }
+
+        /// <summary>
+        /// Echoes the write back as its acknowledgement; the command is not acted on.
+        /// </summary>
+        private MODBusResponse ProcessCommand(MODBusRequest obj)
+        {
+            var response = new MODBusResponse()
+            {
+                TransactionID = obj.TransactionID,
+                Read = false,
+                Type = obj.Type,
+                Start = obj.Start,
+                Quantity = obj.Quantity,
+                UnitID = obj.UnitID,
+                Values = new List<ushort>(),
+            };
+            response.Values.AddRange(obj.Values);
+            return response;
+        }
+    }
+}

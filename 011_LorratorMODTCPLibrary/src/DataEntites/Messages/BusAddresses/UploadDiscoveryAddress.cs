@@ -1,0 +1,31 @@
+using Lorrator.Library.DataEntities.Messages.BusAddresses;
+using System;
+
+namespace Lorrator.MODTCPLibrary.DataEntites.Messages.BusAddresses
+{
+   /// <summary>
+   /// Adress used with the Message Bus so that the message
+   /// is routed to the correct destination. Address identifier
+   /// is local to the server.
+   /// </summary>
+   public class UploadDiscoveryAddress : Address
+   {
+      /// <summary>
+      /// Fixed value; bus routing matches on it, so it must not change or clash with another
+      /// address.
+      /// </summary>
+      static Guid identifier = new Guid("6EDA6875-948E-43D7-8598-7DC4482ABD22");
+
+      public static Guid Identifier
+      {
+         get { return identifier; }
+      }
+
+      /// <summary>
+      /// The identifier will uniquely identify the address to the system.
+      /// </summary>
+      public UploadDiscoveryAddress()
+         : base(identifier)
+      { }
+   }
+}

@@ -1,0 +1,301 @@
+using Lorrator.Library.DataEntities.Messages.MODBus;
+using Lorrator.Library.Hardware;
+
+using System;
+using System.Collections.Generic;
+
+namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
+{
+    /// <summary>
+    /// Builds Modbus request frames and parses reply frames. TCP frames carry no CRC here, and RTU
+    /// frames end with a two-byte CRC.
+    /// </summary>
+    class MODPDU
+    {
+        /// <summary>
+        /// Returns null for anything that is not a MODBusRequest, for a read of an unmapped type,
+        /// and for writes other than coil or input.
+        /// </summary>
+        internal static byte[] Create(object obj, DeviceProtocol.ProtocolType protocolType)
+        {
+            byte[] fullPDU = null;
+
+            if (obj is MODBusRequest)
+            {
+                MODBusRequest request = (MODBusRequest)obj;
+
+                byte? function = null;
+                if (request.Read)
+                {
+                    switch (request.Type)
+                    {
+                        case HardwareLayout.Function.COIL: function = 1; break;
+                        case HardwareLayout.Function.DISCRETE: function = 2; break;
+                        case HardwareLayout.Function.HOLDING: function = 3; break;
+                        case HardwareLayout.Function.INPUT: function = 4; break;
+                    }
+
+                    if (function != null)
+                    {
+                        // Unit, function, start and quantity take 6 bytes; RTU adds 2 CRC bytes.
+                        // For example, unit 1 reading 10 holding registers from 100 gives 01 03 00
+                        // 64 00 0A followed by the CRC.
+                        if (protocolType == DeviceProtocol.ProtocolType.TCPSlave)
+                        {
+                            fullPDU = new byte[6];
+                        }
+                        else
+                        {
+                            fullPDU = new byte[8];
+                        }
+
+                        fullPDU[0] = request.UnitID;
+                        fullPDU[1] = (byte)function.Value;
+                        fullPDU[2] = (byte)(request.Start >> 8);
+                        fullPDU[3] = (byte)(request.Start & 0xFF);
+                        fullPDU[4] = (byte)(request.Quantity >> 8);
+                        fullPDU[5] = (byte)(request.Quantity & 0xFF);
+                        if (protocolType != DeviceProtocol.ProtocolType.TCPSlave)
+                        {
+                            // The CRC covers everything before its own two bytes and is stored low
+                            // byte first.
+                            ushort crc = RTUCRC.Calculate(fullPDU, 0, fullPDU.Length - 2);
+                            fullPDU[6] = (byte)(crc & 0xFF);
+                            fullPDU[7] = (byte)(crc >> 8);
+                        }
+                    }
+                }
+                else
+                {
+                    byte[] packet = null;
+
+                    switch (request.Type)
+                    {
+                        case HardwareLayout.Function.COIL:
+                            // A single value uses function 5 (write single coil) with the value
+                            // sent as two big-endian bytes. Several values use function 15, one
+                            // byte per value.
+                            if (request.Values != null && request.Values.Count == 1)
+                            {
+                                packet = new byte[5];
+                                packet[0] = 5;
+                                FillInBuffer(packet, 1, request.Start, request.Values[0]);
+                            }
+                            else
+                            {
+                                // A null Values list reaches this branch and would fail on Count.
+                                packet = new byte[6 + request.Values.Count];
+                                packet[0] = 15;
+                                FillInBuffer(packet, 1, request.Start, request.Values, true);
+                            }
+                            break;
+                        // Writes for INPUT use function 16 (write multiple registers); two bytes
+                        // per value plus a 6-byte header of function, start, count and byte count.
+                        case HardwareLayout.Function.INPUT:
+                            if (request.Values != null)
+                            {
+                                packet = new byte[6 + request.Values.Count * 2];
+                                packet[0] = 16;
+                                FillInBuffer(packet, 1, request.Start, request.Values);
+                            }
+                            break;
+                    }
+                    if (packet != null)
+                    {
+                        if (protocolType == DeviceProtocol.ProtocolType.TCPSlave)
+                        {
+                            // The unit ID is put in front of the packet; RTU adds 2 more bytes for
+                            // the CRC.
+                            fullPDU = new byte[1 + packet.Length];
+                        }
+                        else
+                        {
+                            fullPDU = new byte[1 + packet.Length + 2];
+                        }
+                        
+                        fullPDU[0] = request.UnitID;
+                        Array.Copy(packet, 0, fullPDU, 1, packet.Length);
+
+                        if (protocolType != DeviceProtocol.ProtocolType.TCPSlave)
+                        {
+                            ushort crc = RTUCRC.Calculate(fullPDU, 0, fullPDU.Length - 2);
+                            fullPDU[fullPDU.Length - 2] = (byte)(crc & 0xFF);
+                            fullPDU[fullPDU.Length - 1] = (byte)(crc >> 8);
+                        }
+                    }
+                }
+            }
+
+            return fullPDU;
+        }
+
+        private static void FillInBuffer(byte[] bodyBuffer, int index, ushort start, ushort value)
+        {
+            bodyBuffer[index++] = (byte)(start >> 8);
+            bodyBuffer[index++] = (byte)(start & 0xFF);
+            bodyBuffer[index++] = (byte)(value >> 8);
+            bodyBuffer[index++] = (byte)(value & 0xFF);
+        }
+
+        private static void FillInBuffer(byte[] bodyBuffer, int index, ushort start, List<ushort> values, bool bytes = false)
+        {
+            bodyBuffer[index++] = (byte)(start >> 8);
+            bodyBuffer[index++] = (byte)(start & 0xFF);
+            // The count written is the number of values, not the number of bytes.
+            bodyBuffer[index++] = (byte)(values.Count >> 8);
+            bodyBuffer[index++] = (byte)(values.Count & 0xFF);
+            if (!bytes)
+            {
+                // This byte-count field is always 2 whatever the number of values; only the frame
+                // length grows with the count.
+                bodyBuffer[index++] = 2 * 1;
+                foreach (ushort value in values)
+                {
+                    bodyBuffer[index++] = (byte)(value >> 8);
+                    bodyBuffer[index++] = (byte)(value & 0xFF);
+                }
+            }
+            else
+            {
+                // The byte count is fixed at 1 and each coil value keeps only its low byte.
+                bodyBuffer[index++] = 1;
+                foreach (ushort value in values)
+                {
+                    bodyBuffer[index++] = (byte)(value & 0xFF);
+                }
+            }
+
+        }
+
+        /// <summary>
+        /// Parses a reply. For RTU, startIndex points at the unit ID. For TCP it points at the MBAP
+        /// header, where the function code sits at offset 7.
+        /// </summary>
+        public static MODBusResponse Create(byte[] byteArray, int startIndex, DeviceProtocol.ProtocolType protocolType, bool downloading = false)
+        {
+            MODBusResponse response = new MODBusResponse();
+            
+            byte? function;
+            switch (protocolType)
+            {
+                case DeviceProtocol.ProtocolType.RTUSlave:
+                    response.UnitID = byteArray[startIndex++];
+                    function = byteArray[startIndex++];
+                    break;
+                case DeviceProtocol.ProtocolType.TCPSlave:
+                    response.TransactionID = (ushort)((byteArray[startIndex] << 8) | byteArray[startIndex + 1]);
+                    function = byteArray[startIndex + 7];
+                    startIndex += 8;
+                    break;
+                // Any other protocol is reported as a CRC error with an unknown type and nothing
+                // is parsed.
+                default:
+                    function = null;
+                    response.CRCError = true;
+                    response.Type = HardwareLayout.Function.UNKNOWN;
+                    break;
+            }
+
+            if (function != null)
+            {
+                switch (function)
+                {
+                    case 0x01:
+                        response.Read = true;
+                        response.Type = HardwareLayout.Function.COIL;
+                        break;
+                    case 0x02:
+                        response.Read = true;
+                        response.Type = HardwareLayout.Function.DISCRETE;
+                        break;
+                    case 0x03:
+                        response.Read = true;
+                        response.Type = HardwareLayout.Function.HOLDING;
+                        break;
+                    case 0x04:
+                    // A 0x10 (write multiple registers) reply is read as an INPUT read, so its
+                    // address and quantity fields get parsed as values.
+                    case 0x10:
+                        response.Read = true;
+                        response.Type = HardwareLayout.Function.INPUT;
+                        break;
+                    case 0x05:
+                    case 0x0F:
+                        response.Read = false;
+                        response.Type = HardwareLayout.Function.COIL;
+                        break;
+                    case 0x06:
+                        response.Read = false;
+                        response.Type = HardwareLayout.Function.HOLDING;
+                        break;
+                    default:
+                        // An exception reply has the top bit set and carries its code in the next
+                        // byte. Read stays false, so no values are parsed.
+                        if ((function & 0x80) != 0 && startIndex < byteArray.Length)
+                        {
+                            response.Error = byteArray[startIndex];
+                        }
+                        else
+                        {
+                            response.Error = 0;
+                        }
+                        break;
+                }
+
+                if (response.Read)
+                {
+                    int count;
+                    // A download reply has byte count 0, so the count comes from the frame length:
+                    // 3 header bytes and 2 CRC bytes are taken off. The first two data bytes hold
+                    // a size in bytes, stored as a count of words.
+                    if (downloading)
+                    {
+                        count = (byteArray.Length - 3 - 2) / 2;
+                        startIndex++;
+                        if (startIndex + 2 <= byteArray.Length)
+                        {
+                            response.DownloadStructureSize = ((byteArray[startIndex++] << 8) | byteArray[startIndex++]) / 2;
+                        }
+                        else
+                        {
+                            startIndex += 2;
+                        }
+                    }
+                    else
+                    {
+                        // The byte count is halved to get the number of registers, e.g. 20 gives
+                        // 10.
+                        count = startIndex < byteArray.Length ? byteArray[startIndex] >> 1 : 0;
+                        startIndex++;
+                    }
+                    response.Values = new List<ushort>();
+                    int index = startIndex;
+                    // The count is capped at the bytes actually present, so a short or truncated
+                    // frame gives fewer values rather than overrunning the array.
+                    int available = (byteArray.Length - index) / 2;
+                    if (count > available)
+                    {
+                        count = available;
+                    }
+                    while (count-- > 0)
+                    {
+                        response.Values.Add((ushort)((byteArray[index++] << 8) | byteArray[index++]));
+                    }
+                }
+
+                if (protocolType != DeviceProtocol.ProtocolType.TCPSlave)
+                {
+                    // The CRC check spans the whole array, so the array must hold exactly one RTU
+                    // frame starting at index 0.
+                    response.CRCError = !RTUCRC.Check(byteArray, 0, byteArray.Length);
+                }
+                else
+                {
+                    response.CRCError = false;
+                }
+            }
+
+            return response;
+        }
+    }
+}
