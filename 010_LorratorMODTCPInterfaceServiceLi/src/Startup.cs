@@ -12,6 +12,9 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
         {
             StartupParameters startupParameters = new StartupParameters();
 
+            // Database.txt beside the assemblies gives the database and the third-party formats.
+            AppSettings.Instance.ReadTextFile();
+
             startupParameters.ServerAddress = AppSettings.Instance.ServerAddress;
             startupParameters.ServerPort = AppSettings.Instance.ServerPort;
             startupParameters.NetworkDiscoveryPort = AppSettings.Instance.NetworkDiscoveryPort;

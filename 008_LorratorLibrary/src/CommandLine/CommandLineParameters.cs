@@ -9,6 +9,16 @@ namespace Lorrator.Library.CommandLine
 
         public static bool HelpDisplayed { get; set; }
 
+        public static Guid EquipmentID { get; private set; }
+
+        public static string ComPort { get; private set; }
+
+        public static ushort? HardwareInterfacePort { get; private set; }
+
+        public static ushort? DataPort { get; private set; }
+
+        public static bool DisplayResponse { get; private set; }
+
         public static void Parse(string hardwareInterfaceOption, string[] parameters)
         {
             try
@@ -19,6 +29,23 @@ namespace Lorrator.Library.CommandLine
                 {
                     if (command != null)
                     {
+                        // The value of the option before; a bad one throws and ends the parsing.
+                        if (command == hardwareInterfaceOption)
+                        {
+                            HardwareInterfacePort = ushort.Parse(parameter);
+                        }
+                        switch (command)
+                        {
+                            case "EquipmentID":
+                                EquipmentID = new Guid(parameter);
+                                break;
+                            case "ComPort":
+                                ComPort = parameter;
+                                break;
+                            case "DataPort":
+                                DataPort = ushort.Parse(parameter);
+                                break;
+                        }
                         command = null;
                         continue;
                     }
@@ -39,7 +66,12 @@ namespace Lorrator.Library.CommandLine
 
                         case "?":
                         case "help":
-                            GenerateHelp();
+                            GenerateHelp(hardwareInterfaceOption);
+                            command = null;
+                            break;
+
+                        case "DisplayResponse":
+                            DisplayResponse = true;
                             command = null;
                             break;
                     }
@@ -51,7 +83,7 @@ namespace Lorrator.Library.CommandLine
             }
         }
 
-        private static void GenerateHelp()
+        private static void GenerateHelp(string hardwareInterfaceOption)
         {
             List<string> helpLines = new List<string>();
 
@@ -59,7 +91,7 @@ namespace Lorrator.Library.CommandLine
             helpLines.Add(@"-pause                   Pause on exit");
             helpLines.Add(@"-help or -?              Generate this help");
 
-            List<string> helpText = Help();
+            List<string> helpText = Help(hardwareInterfaceOption);
             if (helpText != null)
             {
                 helpLines.AddRange(helpText);
@@ -69,13 +101,24 @@ namespace Lorrator.Library.CommandLine
             HelpDisplayed = true;
         }
 
-        private static List<string> Help()
+        private static List<string> Help(string hardwareInterfaceOption)
         {
-            return null;
+            return new List<string>
+            {
+                @"-EquipmentID <guid>      Equipment identifier",
+                @"-ComPort <port>          Serial port of a Modbus RTU device",
+                ("-" + hardwareInterfaceOption + " <port>").PadRight(25) + "Hardware interface port (502 Modbus TCP, other RTU)",
+                @"-DataPort <port>         Data port",
+                @"-DisplayResponse         Display the Modbus responses",
+            };
         }
       
         private static void ProcessHelpLines(List<string> lines)
         {
+            foreach (string line in lines)
+            {
+                Console.WriteLine(line);
+            }
         }
     }
 }

@@ -43,6 +43,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary.Controller
         #region Events
         public void ProcessDebug(EventDebugMessage payload)
         {
+            DumpDebug(payload);
         }
         public void ProcessInfo(EventInfoMessage payload)
         {

@@ -342,7 +342,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
       /// with # are skipped outside a block. ThirdPartyInsert and ThirdPartyExists open a multi
       /// line block closed by a later line with the same name.
       /// </summary>
-      void ReadTextFile()
+      public void ReadTextFile()
       {
          if (readTextFile)
          {
