@@ -1,6 +1,5 @@
 using System;
 using Lorrator.Library.Serial;
-using TP.Library.Threading.Event;
 
 namespace Lorrator.Library.Threading.Serial
 {

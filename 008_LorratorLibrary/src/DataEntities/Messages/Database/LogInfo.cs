@@ -1,5 +1,4 @@
 using System;
-using TP.Library.Database;
 
 namespace Lorrator.Library.DataEntities.Messages.Database
 {
