@@ -12,7 +12,6 @@ using TP.Library.MultiLingual;
 using Lorrator.Library.MultiLingual;
 using MahApps.Metro;
 using Lorrator.Library.Registry;
-using Lorrator.StatusLibrary.StatusJson;
 
 namespace Lorrator.LPAStatus
 {

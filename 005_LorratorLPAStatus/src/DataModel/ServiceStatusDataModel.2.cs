@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Lorrator.LPAStatus.ViewModel;
 using Lorrator.Library.ViewModel;
-using Lorrator.StatusLibrary.Communications;
 using Lorrator.StatusLibrary.DataEntities;
 
 namespace Lorrator.LPAStatus.DataModel
@@ -26,12 +25,12 @@ namespace Lorrator.LPAStatus.DataModel
         {
             if (allDevices.TryGetValue(status.FullInfo.ID, out DeviceInformation dev))
             {
+                // The latest report is kept, so the Disconnected reset acts on it.
+                allDevices[status.FullInfo.ID] = status;
                 ViewModel()?.UpdateDevice(status);
             } else
             {
                 dev = status;
-                // The first report object is stored, so the Disconnected reset acts on that
-                // instance rather than later reports.
                 allDevices[status.FullInfo.ID] = dev;
                 ViewModel()?.AddDevice(status);
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Lorrator.LPAStatus.ViewModel;
 using Lorrator.Library.ViewModel;
-using Lorrator.StatusLibrary.Communications;
 using Lorrator.StatusLibrary.DataEntities;
 using Lorrator.LPAStatus.StatusCommsProcessor;
 

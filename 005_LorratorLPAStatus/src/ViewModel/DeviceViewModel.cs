@@ -6,7 +6,6 @@ using Lorrator.StatusLibrary.DataEntities;
 using Lorrator.LPAUI.Controls;
 using System.Windows.Threading;
 using TP.Library.MultiLingual;
-using Lorrator.LPAUI.Controls.MsgExpandableItemControl;
 
 namespace Lorrator.LPAStatus.ViewModel
 {

@@ -19,10 +19,8 @@ namespace Lorrator.LPAStatus.ViewModel
 	using Lorrator.LPAStatus.DataModel;
 	using Lorrator.LPAUI;
 	using Lorrator.LPAUI.Controls;
-	using Lorrator.LPAUI.ViewModel;
 	using Lorrator.LPParticles.ParticleInfo;
 	using Lorrator.StatusLibrary.DataEntities;
-	using Lorrator.StatusLibrary.Enumerations;
 	using TP.Library.MultiLingual;
 
 	/// <summary>
@@ -348,7 +346,7 @@ namespace Lorrator.LPAStatus.ViewModel
             if (ShutdownHelper.ShuttingDown == false)
             {
                 //if current thread is not UI thread 
-                if (dispatcher == null || dispatcher.Thread != Thread.CurrentThread)
+                if (dispatcher != null && dispatcher.Thread != Thread.CurrentThread)
                 {
                     dispatcher.BeginInvoke(DispatcherPriority.Normal, new StringArgDelegate(ProcessDiscoveredServerName), name);
                     return;
@@ -373,7 +371,7 @@ namespace Lorrator.LPAStatus.ViewModel
             if (ShutdownHelper.ShuttingDown == false)
             {
                 //if current thread is not UI thread 
-                if (dispatcher == null || dispatcher.Thread != Thread.CurrentThread)
+                if (dispatcher != null && dispatcher.Thread != Thread.CurrentThread)
                 {
                     dispatcher.BeginInvoke(DispatcherPriority.Normal, new BoolArgDelegate(ProcessConnectedToService), connected);
                     return;
@@ -406,7 +404,7 @@ namespace Lorrator.LPAStatus.ViewModel
             if (ShutdownHelper.ShuttingDown == false)
             {
                 //if current thread is not UI thread 
-                if (dispatcher == null || dispatcher.Thread != Thread.CurrentThread)
+                if (dispatcher != null && dispatcher.Thread != Thread.CurrentThread)
                 {
                     dispatcher.BeginInvoke(DispatcherPriority.Normal, new DeviceInformationArgDelegate(ProcessAddDevice), status);
                     return;
@@ -444,7 +442,7 @@ namespace Lorrator.LPAStatus.ViewModel
             if (ShutdownHelper.ShuttingDown == false)
             {
                 //if current thread is not UI thread 
-                if (dispatcher == null || dispatcher.Thread != Thread.CurrentThread)
+                if (dispatcher != null && dispatcher.Thread != Thread.CurrentThread)
                 {
                     dispatcher.BeginInvoke(DispatcherPriority.Normal, new DeviceInformationArgDelegate(ProcessUpdateDevice), status);
 
@@ -470,7 +468,7 @@ namespace Lorrator.LPAStatus.ViewModel
             if (ShutdownHelper.ShuttingDown == false)
             {
                 //if current thread is not UI thread 
-                if (dispatcher == null || dispatcher.Thread != Thread.CurrentThread)
+                if (dispatcher != null && dispatcher.Thread != Thread.CurrentThread)
                 {
                     dispatcher.BeginInvoke(DispatcherPriority.Normal, new StatusCollectionArgDelegate(ProcessUpdateResults), statusCollection);
                     return;
@@ -525,19 +523,19 @@ namespace Lorrator.LPAStatus.ViewModel
             switch (controlName)
             {
                 case "DeviceInfoContainer":
-                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.DeviceContainer, actualWidth);
+                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.Device, actualWidth);
                     break;
 
                 case "ContaminationInfoContainer":
-                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.ContaminationContainer, actualWidth);
+                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.Contamination, actualWidth);
                     break;
 
                 case "WaterInfoContainer":
-                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.WaterContainer, actualWidth);
+                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.Water, actualWidth);
                     break;
 
                 case "TemperatureInfoContainer":
-                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.TemperatureContainer, actualWidth);
+                    ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType.Temperature, actualWidth);
                     break;
             }
         }
@@ -545,7 +543,7 @@ namespace Lorrator.LPAStatus.ViewModel
         private void ProcessContainerSizeChanged(DeviceStatusTextInfo.ContainerType container, double actualWidth)
         {
             //if current thread is not UI thread 
-            if (dispatcher == null || dispatcher.Thread != Thread.CurrentThread)
+            if (dispatcher != null && dispatcher.Thread != Thread.CurrentThread)
             {
                 dispatcher.BeginInvoke(DispatcherPriority.Normal, new MinimumWidthDelegate(ProcessContainerMinWidth), container, actualWidth);
 

@@ -1,7 +1,6 @@
 namespace Lorrator.LPAStatus.StatusCommsProcessor.Messages
 {
 	using System.Net;
-	using Lorrator.LPAServiceDiscoveryLibrary.Messages;
 	using Lorrator.StatusLibrary.DataEntities;
 
 	/// <summary>
