@@ -127,6 +127,51 @@ namespace Lorrator.Library.Database
             return addRowString;
         }
 
+        public override string DeleteRowSQL(IDatabaseInterface db)
+        {
+            // Delete this row of data
+            if (iD == Guid.Empty)
+            {
+                throw new Exception("DeleteRowSQL in LogRow primary key has not been initialised.");
+            }
+            else
+            {
+                return db.Format("DELETE FROM {0} WHERE [LogID]={1};",
+                    new VerbatimString(tableName),
+                    ID);
+            }
+        }
+
+        public override string UpdateRowSQL(IDatabaseInterface db)
+        {
+            // Update data into existing items in the database
+            if (iD == Guid.Empty)
+            {
+                throw new Exception("UpdateRowSQL in LogRow has uninitialised primary key.");
+            }
+            else
+            {
+                return db.FormatDateTime2(
+                    "UPDATE {0} SET " +
+                    "[Machine] = {1} " +
+                    ",[TestNumber] = {2} " +
+                    ",[Type] = {3} " +
+                    ",[DateTime] = {4} " +
+                    ",[TestRef] = {5} " +
+                    ",[NASClass] = {6} " +
+                    ",[Volume] = {7} " +
+                    ",[RH] = {8} " +
+                    ",[Temperature] = {9} " +
+                    ",[Customer] = {10} " +
+                    ",[TestPoint] = {11} " +
+                    ",[CustomerInfo] = {12} " +
+                    "WHERE [LogID] = {13};\n"
+                    , new VerbatimString(tableName),
+                    Machine, TestNumber, Type, TestDateTime, TestRef, NASClass, Volume, RH, Temperature, Customer, TestPoint, CustomerInfo,
+                    ID);
+            }
+        }
+
         /// <summary>
         /// Loads this row's columns by its key. Returns false when no row has that key or the
         /// reader is null; the fields are then left as they were.

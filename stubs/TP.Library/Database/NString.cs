@@ -1,0 +1,21 @@
+// Replacement for the maker's TP.Library (not obtainable): a nullable Unicode string for SQL text,
+// written from its callers (008 LogRow, CountRow; 007 LogRow).
+namespace TP.Library.Database
+{
+    /// <summary>
+    /// Holds a text column's value; Format writes it quoted, or NULL when the text is null.
+    /// </summary>
+    public class NString
+    {
+        public NString()
+        {
+        }
+
+        public NString(string text)
+        {
+            this.TextString = text;
+        }
+
+        public string TextString { get; set; }
+    }
+}
