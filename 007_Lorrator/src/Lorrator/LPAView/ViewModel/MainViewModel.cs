@@ -13,7 +13,7 @@ namespace Lorrator.LPAView.ViewModel
     using TP.Library.MultiLingual;
     using Lorrator.Library.MultiLingual;
     using System.Collections.ObjectModel;
-    using Lorrator.LPAView.Models.ResultModel;
+    using static Lorrator.LPAView.Models.ResultModel;
     using Lorrator.Library.Discovery.Protocols;
 
     [MLClass]
@@ -170,7 +170,7 @@ namespace Lorrator.LPAView.ViewModel
             if (this.currentFormat != f)
             {
                 this.currentFormat = f;
-                foreach (ResultViewModel r in this.devices)
+                foreach (ResultViewModel r in this.Devices)
                     r.ChangeResultFormat();
             }
         }
@@ -222,7 +222,7 @@ namespace Lorrator.LPAView.ViewModel
             // Outcomes not listed change nothing beyond hiding the detecting message.
             switch (r)
             {
-                case OpenDatabaseResult.Okay:
+                case OpenDatabaseResult.OK:
                     // Clearing the field and then raising Devices makes the binding re-read it,
                     // which rebuilds the list from the newly opened database.
                     devices = null;

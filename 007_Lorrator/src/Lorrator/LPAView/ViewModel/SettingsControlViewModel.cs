@@ -53,6 +53,14 @@ namespace Lorrator.LPAView.ViewModel
             }
         }
 
+        public string ApplyText
+        {
+            get
+            {
+                return SettingsControlViewModel_Language.ApplyText.Text;
+            }
+        }
+
         public ThemeSelectionControlViewModel ThemeSelectionControlViewModel
         {
             get

@@ -206,9 +206,10 @@ namespace Lorrator.LPAView.Models.AccessDatabase
                         if (!iDataReader.IsDBNull(index))
                         {
                             int value = iDataReader.GetInt32(index);
-                            statusresult.Count[tableIndex++] = value;
+                            statusresult.Count[tableIndex] = value;
                         }
 
+                        tableIndex++;
                         index++;
                     }
                     results.Add(statusresult);
