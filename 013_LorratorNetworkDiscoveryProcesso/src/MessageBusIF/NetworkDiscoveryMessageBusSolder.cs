@@ -4,9 +4,7 @@ using Lorrator.Library.Interfaces.Bus;
 using Lorrator.Library.DataEntities.Messages.Bus;
 using TP.Library.Threading;
 using TP.Library.Sockets.Connectionless;
-using TP.Library.Control;
 using TP.Library.ProtocolHandlers;
-using Lorrator.Library.Events;
 using Lorrator.Library.Factories;
 using TP.Library.Threading.Sockets;
 using Lorrator.Library.DataEntities.Messages.Test;
@@ -402,8 +400,10 @@ namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
                 Byte[] response = NetworkDiscoveryProtocolHandler.ResponsePacket(message);
 
                 // Each reply uses its own short-lived unbound UdpClient, not the client bound to
-                // Port + 1. Send failures are only traced.
+                // Port + 1; broadcast is enabled as configured, so a subnet broadcast target is
+                // allowed. Send failures are only traced.
                 UdpClient sender = new UdpClient();
+                sender.EnableBroadcast = configuration.Broadcast;
                 sender.Send(response, response.Length, endPoint);
                 sender.Close();
             }

@@ -158,9 +158,9 @@ namespace Lorrator.StatusProcessor.Control
                 {
                     device.FullInfo.State = payload.State;
 
-                    // Closed or Error records when the device dropped and clears its progress.
-                    if ((device.FullInfo.State == DeviceState.ConnectionState.Closed) ||
-                        (device.FullInfo.State == DeviceState.ConnectionState.Error))
+                    // Disconnected or Unusable records when the device dropped and clears its progress.
+                    if ((device.FullInfo.State == DeviceState.ConnectionState.Disconnected) ||
+                        (device.FullInfo.State == DeviceState.ConnectionState.Unusable))
                     {
                         device.DisconnectedTime = DateTime.UtcNow;
                         device.FullInfo.PercentageComplete = 0;
@@ -203,6 +203,8 @@ namespace Lorrator.StatusProcessor.Control
                     device.FullInfo.PercentageComplete = 0;
                 }
 
+                // New counts and alarms are forced out regardless of progress, as a state change is.
+                info.PreviousTransmitPercentageComplete = null;
                 TransmitSingleStatus(info);
             }
         }
