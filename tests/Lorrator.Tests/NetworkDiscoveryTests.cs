@@ -79,6 +79,7 @@ namespace Lorrator.Tests
         public void Dispose() => socket.Close();
     }
 
+    [Collection("Network discovery processor")]
     public class NetworkDiscoveryTests
     {
         private static void WithDiscovery(ushort port, Action test)
