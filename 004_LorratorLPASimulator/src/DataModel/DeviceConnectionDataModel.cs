@@ -1,5 +1,5 @@
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.Library.Helpers;
 using Lorrator.LPASimulator.DeviceConnectionProcessor;
 using Lorrator.LPASimulator.DeviceConnectionProcessor.Controller;

@@ -1,5 +1,5 @@
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.Library.Helpers;
 using Lorrator.StatusLibrary;
 using System;
@@ -44,7 +44,7 @@ namespace Lorrator.LPASimulator.DataModel
         {
             this.listener = listener;
 
-            UpdateUInt16(RegisterOffset.VersionNumber, versionNumber);
+            UpdateUInt16(RegisterOffset.FirmwareVersion, versionNumber);
             TestDuration = 15;
             TestNumber = 1;
             TestReference = "Hello from Sim!";
@@ -68,7 +68,7 @@ namespace Lorrator.LPASimulator.DataModel
 
         internal void SetVersion(ushort versionNumber)
         {
-            UpdateUInt16(RegisterOffset.VersionNumber, versionNumber);
+            UpdateUInt16(RegisterOffset.FirmwareVersion, versionNumber);
         }
 
         internal void Released()
@@ -114,7 +114,7 @@ namespace Lorrator.LPASimulator.DataModel
             set
             {
                 currentTestNumber = value;
-                UpdateUInt32(RegisterOffset.CountersTestNumber, value);
+                UpdateUInt32(RegisterOffset.TestNumber, value);
             }
         }
 
@@ -124,7 +124,7 @@ namespace Lorrator.LPASimulator.DataModel
             {
                 // Two characters per register, first in the high byte; 16 characters fill 8
                 // registers, and shorter text is padded with zeros.
-                UpdatePackedCharacters(RegisterOffset.TestReferencex8, value, 16);
+                UpdatePackedCharacters(RegisterOffset.TestReference, value, 16);
             }
         }
 
@@ -132,7 +132,7 @@ namespace Lorrator.LPASimulator.DataModel
         {
             set
             {
-                UpdateUInt16(RegisterOffset.PercentageCompletex10, value);
+                UpdateUInt16(RegisterOffset.TestCompletionx10, value);
             }
         }
 
@@ -167,7 +167,7 @@ namespace Lorrator.LPASimulator.DataModel
         {
             set
             {
-                UpdateUInt16(RegisterOffset.Status, (ushort)value);
+                UpdateUInt16(RegisterOffset.StatusRegister, (ushort)value);
             }
         }
 
@@ -190,7 +190,7 @@ namespace Lorrator.LPASimulator.DataModel
         {
             millisecondsIntoTest += timerPeriodInMilliseconds;
 
-            var seconds = SetDateTime(RegisterOffset.TimeNow);
+            var seconds = SetDateTime(RegisterOffset.CurrentDateTime);
 
             double val;
             if (millisecondsIntoTest >= totalMillisecondsPerTest)
@@ -208,12 +208,12 @@ namespace Lorrator.LPASimulator.DataModel
                 TestNumber++;
                 // A zero argument makes SetDateTime write the battery-failure marker instead of a
                 // time.
-                if (BatteryFailure) SetDateTime(RegisterOffset.TimeLastTestCompleted, 0);
-                else SetDateTime(RegisterOffset.TimeLastTestCompleted, seconds);
+                if (BatteryFailure) SetDateTime(RegisterOffset.TestDateTime, 0);
+                else SetDateTime(RegisterOffset.TestDateTime, seconds);
                 SetTemperature();
                 SetRH();
                 var list = counters.Counts;
-                var itemOffset = RegisterOffset.PC2um;
+                var itemOffset = RegisterOffset.ParticleCounts;
                 foreach (var item in list)
                 {
                     UpdateUInt32(itemOffset, (uint)item);
@@ -229,31 +229,24 @@ namespace Lorrator.LPASimulator.DataModel
             if (CommandLine.Instance.MaxPercentage != 100)
             {
                 int newValue = (int)val;
-                // Compared against the whole-percent value scaled by ten: with a cap of 50 the cap
-                // becomes 500, so any value up to 100% passes.
-                int max = CommandLine.Instance.MaxPercentage * 10;
+                int max = CommandLine.Instance.MaxPercentage;
                 if (newValue > max) val = max;
                 else val = newValue;
             }
             PercentageCompletex10 = (ushort)(val * 10);
             if (listener != null) listener.Percentage((int)val);
 
-            // Before the first test completes the device reports idle; after that it shows Testing
-            // only in the early window of each cycle.
-            if (counters == null)
+            // The device shows Testing while a test runs; in the early window of each cycle after
+            // the first completed test it shows Ready with the new result.
+            if (counters != null && millisecondsIntoTest < millisecondsForResultsReady)
             {
-                Status = Status.Idle;
-                UpdateTestStatusFlags(StatusFlags.NotDuringATest);
-            }
-            else if (millisecondsIntoTest < millisecondsForResultsReady)
-            {
-                Status = Status.Monitoring;
-                UpdateTestStatusFlags(StatusFlags.Testing);
+                Status = Status.Ready;
+                UpdateTestStatusFlags(StatusFlags.ResultValid | StatusFlags.ResultNew | StatusFlags.Complete);
             }
             else
             {
-                Status = Status.Idle;
-                UpdateTestStatusFlags(StatusFlags.TestCompleted);
+                Status = Status.Testing;
+                UpdateTestStatusFlags(StatusFlags.Testing);
             }
         }
 
@@ -278,16 +271,16 @@ namespace Lorrator.LPASimulator.DataModel
                 var current = StatusFlags;
                 // Alarm keeps both bits set, Warning only the low bit, and anything else clears
                 // both.
-                current = (StatusFlags)(current & ~StatusFlags.CountsLow & ~StatusFlags.CountsHigh);
+                current = (StatusFlags)(current & ~StatusFlags.AlarmLowCount & ~StatusFlags.AlarmHighCount);
                 switch (alarm)
                 {
-                    case HardwareAlarm.AlarmType.Warning:
-                        current = (StatusFlags)(current | StatusFlags.CountsLow);
+                    case HardwareAlarm.AlarmType.Low:
+                        current = (StatusFlags)(current | StatusFlags.AlarmLowCount);
                         // Count alarms drive humidity, which shows up at the next SetRH.
                         currentRH = RHWarning;
                         break;
-                    case HardwareAlarm.AlarmType.Alarm:
-                        current = (StatusFlags)(current | StatusFlags.CountsHigh | StatusFlags.CountsLow);
+                    case HardwareAlarm.AlarmType.High:
+                        current = (StatusFlags)(current | StatusFlags.AlarmHighCount | StatusFlags.AlarmLowCount);
                         currentRH = RHAlarm;
                         break;
                     default:
@@ -303,14 +296,14 @@ namespace Lorrator.LPASimulator.DataModel
             lock (statusFlagsMutex)
             {
                 var current = StatusFlags;
-                current = (StatusFlags)(current & ~StatusFlags.WaterNotPoweredOn & ~StatusFlags.WaterLow);
+                current = (StatusFlags)(current & ~StatusFlags.AlarmLowWater & ~StatusFlags.AlarmHighWater);
                 switch (alarm)
                 {
-                    case HardwareAlarm.AlarmType.Warning:
-                        current = (StatusFlags)(current | StatusFlags.WaterNotPoweredOn);
+                    case HardwareAlarm.AlarmType.Low:
+                        current = (StatusFlags)(current | StatusFlags.AlarmLowWater);
                         break;
-                    case HardwareAlarm.AlarmType.Alarm:
-                        current = (StatusFlags)(current | StatusFlags.WaterLow | StatusFlags.WaterNotPoweredOn);
+                    case HardwareAlarm.AlarmType.High:
+                        current = (StatusFlags)(current | StatusFlags.AlarmHighWater | StatusFlags.AlarmLowWater);
                         break;
                 }
                 StatusFlags = current;
@@ -322,16 +315,16 @@ namespace Lorrator.LPASimulator.DataModel
             lock (statusFlagsMutex)
             {
                 var current = StatusFlags;
-                current = (StatusFlags)(current & ~StatusFlags.TemperatureLow & ~StatusFlags.TemperatureHigh);
+                current = (StatusFlags)(current & ~StatusFlags.AlarmLowTemperature & ~StatusFlags.AlarmHighTemperature);
                 double value;
                 switch (alarm)
                 {
-                    case HardwareAlarm.AlarmType.Warning:
-                        current = (StatusFlags)(current | StatusFlags.TemperatureLow);
+                    case HardwareAlarm.AlarmType.Low:
+                        current = (StatusFlags)(current | StatusFlags.AlarmLowTemperature);
                         value = TemperatureWarning;
                         break;
-                    case HardwareAlarm.AlarmType.Alarm:
-                        current = (StatusFlags)(current | StatusFlags.TemperatureHigh | StatusFlags.TemperatureLow);
+                    case HardwareAlarm.AlarmType.High:
+                        current = (StatusFlags)(current | StatusFlags.AlarmHighTemperature | StatusFlags.AlarmLowTemperature);
                         value = TemperatureAlarm;
                         break;
                     default:
@@ -378,18 +371,14 @@ namespace Lorrator.LPASimulator.DataModel
             int range = random.Next(RHRange);
             // Humidity noise is ±3 %RH, e.g. 7 gives 400 to 999.
             double value = (currentRH * 100) + (range - (RHRange / 2));
-            UpdateUInt16(RegisterOffset.RelativeHumidityx100, (ushort)value);
+            UpdateUInt16(RegisterOffset.RHx100, (ushort)value);
         }
 
         internal MODBusResponse ProcessWrite(MODBusRequest obj)
         {
-            MODBusResponse response = null;
-            //only expecting a write to the command register
-            if (obj.Start == (ushort)RegisterOffset.Command && obj.Values.Count == 1)
-            {
-                response = ProcessCommand(obj);
-            }
-            return response;
+            // Only a write to the command register is expected, but every write (the processor
+            // also sets the clock) is acknowledged the same way, so that none goes unanswered.
+            return ProcessCommand(obj);
         }
 
         /// <summary>

@@ -118,8 +118,7 @@ namespace Lorrator.LPASimulator.DeviceConnectionProcessor
             }
             else
             {
-                // Writes other than a single-value command write make ProcessWrite return null,
-                // and that null is what gets sent.
+                // Every write is acknowledged with its echo.
                 response = device.ProcessWrite(obj);
             }
             Send(response);

@@ -175,6 +175,11 @@ namespace Lorrator.Library.Hardware
             TestDuration = 18,
 
             /// <summary>
+            /// The host writes one Command value here at a time.
+            /// </summary>
+            Command = 21,
+
+            /// <summary>
             /// Firmware has battery backup for the clock. This responds with 'x' number of seconds since 1970.
             /// </summary>
             CurrentDateTime = 24,

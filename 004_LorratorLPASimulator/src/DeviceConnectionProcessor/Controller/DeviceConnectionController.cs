@@ -1,3 +1,4 @@
+using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.MODTCPLibrary.Interfaces.Messages;
 using System;
 using System.Net;
@@ -44,18 +45,34 @@ namespace Lorrator.LPASimulator.DeviceConnectionProcessor.Controller
 
         internal void StartListener()
         {
+            if (EventListener != null)
+            {
+                EventListener.ProcessInfo(new EventInfoMessage() { Text = string.Format("Device simulator listening on port {0}", configuration.Port) });
+            }
         }
 
         internal void StartListener(Exception ex)
         {
+            if (EventListener != null)
+            {
+                EventListener.ProcessError(new EventErrorMessage() { Text = string.Format("Device simulator failed to listen on port {0}. {1}", configuration.Port, ex.Message) });
+            }
         }
 
         internal void AcceptFailed(AcceptFailedMessage message)
         {
+            if (EventListener != null)
+            {
+                EventListener.ProcessError(new EventErrorMessage() { Text = "Failed to accept connection. " + message.Reason });
+            }
         }
 
         internal void ConnectionClosed(EndPoint remoteEndPoint)
         {
+            if (EventListener != null)
+            {
+                EventListener.ProcessInfo(new EventInfoMessage() { Text = string.Format("Connection closed {0}", remoteEndPoint) });
+            }
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Lorrator.Library.Simulator.ProtocolHandlers
 
                 // Type names are written without assembly qualification, so they are
                 // resolved only against this assembly and the core library.
-                Type type = Type.GetType(typeName, assemblyName => null, null);
+                Type type = Type.GetType(typeName);
                 receivedData = XmlHelper.FromString(message, type);
             }
 
