@@ -9,8 +9,8 @@ using System.Runtime.CompilerServices;
 namespace Lorrator.LPASimulator
 {
     /// <summary>
-    /// Console start of the simulator: adds the devices, starts the connection thread, and stops
-    /// it when Enter is pressed.
+    /// Console start of the simulator: adds the devices, starts the connection and discovery
+    /// threads, and stops them when Enter is pressed.
     /// </summary>
     internal class Program
     {
@@ -35,11 +35,13 @@ namespace Lorrator.LPASimulator
 
             connectionModel.DeviceConnectionThread.EventListener = new ConsoleEventListener();
             connectionModel.DeviceConnectionThread.Start();
+            DeviceDiscoveryDataModel.Instance.DeviceDiscoveryThread.Start();
 
             Console.WriteLine("Press Enter to stop.");
             Console.ReadLine();
 
             ShutdownHelper.ShuttingDown = true;
+            DeviceDiscoveryDataModel.Instance.DeviceDiscoveryThread.Stop();
             connectionModel.DeviceConnectionThread.Stop();
             return 0;
         }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using Lorrator.HardwareDiscoveryProcessor.MessageBusIF;
-using Lorrator.Library.DataEntities.Messages.Config;
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 using Lorrator.Library.DataEntities.Messages.Test;
@@ -14,7 +13,6 @@ using Lorrator.Library.Hardware;
 using Lorrator.Library.Helpers;
 using Lorrator.Library.Network;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
-using Lorrator.MODTCPLibrary.DataTypes.ModbusMessages.Configuration;
 using Lorrator.MODTCPLibrary.Interfaces.Messages;
 
 namespace Lorrator.HardwareDiscoveryProcessor.Controller
@@ -159,6 +157,7 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                         var request = new MODBusConnectRequest()
                               {
                                   EquipmentAddress = IPAddress.Parse(ipDevice.Hardware.Address),
+                                  DeviceID = ipDevice.Hardware.DeviceID,
                                   Protocol = ipDevice.Hardware.Protocol,
                                   AutoDetected = false,
                                   SubstituteID = ipDevice.SubstituteID

@@ -39,6 +39,10 @@ namespace Lorrator.Library.Hardware
         /// </summary>
         private readonly IPAddress InvalidIPAddress = IPAddress.Parse("0.0.0.0");
 
+        /// <summary>
+        /// Derived from Address, so it is not read from or written to XML.
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public IPAddress EquipmentAddress { get; private set; }
 
         public uint DeviceID { get; set; }
