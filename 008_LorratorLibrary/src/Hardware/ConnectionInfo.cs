@@ -40,7 +40,7 @@ namespace Lorrator.Library.Hardware
         private readonly IPAddress InvalidIPAddress = IPAddress.Parse("0.0.0.0");
 
         /// <summary>
-        /// Not serialized (IPAddress has no parameterless constructor); the Address setter rebuilds it.
+        /// Derived from Address, so it is not read from or written to XML.
         /// </summary>
         [System.Xml.Serialization.XmlIgnore]
         public IPAddress EquipmentAddress { get; private set; }
