@@ -174,6 +174,13 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                 }
             }
 
+            // The database processor's CSV drop files go to the upload folder when there is one (the
+            // fixed C: path does not exist under Mono).
+            if (ServiceConfiguration.UploadConfiguration != null)
+            {
+                ServiceConfiguration.DatabaseConfiguration.Path = ServiceConfiguration.UploadConfiguration.Path;
+            }
+
             return ServiceConfiguration;
         }
     }
