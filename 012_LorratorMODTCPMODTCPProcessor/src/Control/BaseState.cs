@@ -1,7 +1,7 @@
 using System;
 using Lorrator.Library.Interfaces.Devices;
 using Lorrator.Library.Hardware;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.Control

@@ -1,4 +1,3 @@
-using Lorrator.MODTCP.MODTCPProcessor.Database;
 using Lorrator.Library.Interfaces.Devices;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 

@@ -1,7 +1,5 @@
 using Lorrator.Library.DataEntities.Messages.MODBus;
 using Lorrator.Library.Hardware;
-using Lorrator.Library.Interfaces.Messages.Events;
-using Lorrator.Library.Interfaces.Messages.MODBus;
 using Lorrator.StatusLibrary.DataEntities;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.Control

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.StatusLibrary;
 using TP.Library.Threading;
 using Lorrator.Library.Helpers;
@@ -170,7 +170,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         public int[] Result()
         {
             int[] result = new int[8];
-            int registeroffset = (int)RegisterOffset._RawDataCounts;
+            int registeroffset = (int)RegisterOffset.ParticleCounts;
             for (int index = 0; index < 8; index++)
             {
                 result[index] = (HWRegisters[registeroffset].Local << 16) | HWRegisters[registeroffset + 1].Local;
@@ -257,19 +257,19 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         private object CheckTestStatus()
         {
             object progress = null;
-            Status deviceStatus = (Status)HWRegisters[(int)RegisterOffset._Status].Local;
-            if ((deviceStatus & Status.Running) == Status.Running)
+            Status deviceStatus = (Status)HWRegisters[(int)RegisterOffset.StatusRegister].Local;
+            if ((deviceStatus & Status.Testing) == Status.Testing)
             {
                 this.TestInProgress = true;
 
-                progress = HWRegisters[(int)RegisterOffset._TestCompletion].Local;
+                progress = HWRegisters[(int)RegisterOffset.TestCompletionx10].Local;
             }
             else
             {
                 this.TestInProgress = false;
                 // When the device is not running but a new result is flagged, progress is reported
                 // as 1000, the full value on the x10 scale, which is 100.0 percent.
-                if ((HWRegisters[(int)RegisterOffset._Status_Flags].Local & (ushort)StatusFlags.ResultNew) != 0)
+                if ((HWRegisters[(int)RegisterOffset.StatusFlags].Local & (ushort)StatusFlags.ResultNew) != 0)
                 {
                     progress = (ushort)1000;
                 }
@@ -288,7 +288,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         {
             UpdateValidSoftwareFromDevice();
 
-            UpdateIntFromDevice16(RegisterOffset._TestDuration, x => deviceModel.TestDuration = x);
+            UpdateIntFromDevice16(RegisterOffset.TestDuration, x => deviceModel.TestDuration = x);
 
             UpdateSerialNumberFromDevice();
             UpdateTestNumberFromDevice();
@@ -305,15 +305,15 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         {
             UpdateCountsFromDevice();
 
-            UpdateIntFromDevice16(RegisterOffset._Temperature, x => deviceModel.Temperaturex100 = x);
+            UpdateIntFromDevice16(RegisterOffset.Temperaturex100, x => deviceModel.Temperaturex100 = x);
 
-            UpdateIntFromDevice16(RegisterOffset._RelativeHumidity, x => deviceModel.RHx100 = x);
+            UpdateIntFromDevice16(RegisterOffset.RHx100, x => deviceModel.RHx100 = x);
 
-            UpdateIntFromDeviceU16(RegisterOffset._FlowIndication, x => deviceModel.FlowIndication = x);
+            UpdateIntFromDeviceU16(RegisterOffset.FlowIndication, x => deviceModel.FlowIndication = x);
 
-            UpdateIntFromDeviceU16(RegisterOffset._LEDLevel, x => deviceModel.LEDLevel = x);
+            UpdateIntFromDeviceU16(RegisterOffset.LEDLevel, x => deviceModel.LEDLevel = x);
 
-            UpdateIntFromDeviceU16(RegisterOffset._TestCompletion, x => deviceModel.TestCompletionx10 = x);
+            UpdateIntFromDeviceU16(RegisterOffset.TestCompletionx10, x => deviceModel.TestCompletionx10 = x);
         }
 
         void UpdateIntFromDevice16(RegisterOffset offset, Action<int> setter, int? defaultValue=null)
@@ -392,7 +392,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
         void UpdateValidSoftwareFromDevice()
         {
-            ushort? firmwareVersion = this.HWRegisters[(int)RegisterOffset._FirmwareVersion].ReadRegister();
+            ushort? firmwareVersion = this.HWRegisters[(int)RegisterOffset.FirmwareVersion].ReadRegister();
             if (firmwareVersion != null)
             {
                 // Software counts as valid only from firmware version 3016 upwards; an unread
@@ -413,23 +413,23 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 return;
             }
 
-            var topWord = this.HWRegisters[(int)RegisterOffset._TestTimestamp].ReadRegister();
+            var topWord = this.HWRegisters[(int)RegisterOffset.TestDateTime].ReadRegister();
             if (topWord == null)
             {
                 deviceModel.TestTimeStamp = null;
                 return;
             }
 
-            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset._TestTimestamp + 1].ReadRegister());
+            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.TestDateTime + 1].ReadRegister());
 
 
             deviceModel.TestTimeStamp = upperUint;
 
-            // The timestamp also sets the battery alarm: zero means Failed, a value that
-            // TimestampHelper rejects means Minimum, and otherwise there is no alarm.
+            // The timestamp also sets the battery alarm: zero means High, a value that
+            // TimestampHelper rejects means Low, and otherwise there is no alarm.
             if (upperUint == 0)
             {
-                deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.Failed;
+                deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.High;
             }
             else if (TimestampHelper.IsValidTimestamp(upperUint))
             {
@@ -437,14 +437,14 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             }
             else
             {
-                deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.Minimum;
+                deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.Low;
             }
         }
 
 
         void UpdateTestDurationFromDevice()
         {
-            var res = this.HWRegisters[(int)RegisterOffset._TestDuration].ReadRegister();
+            var res = this.HWRegisters[(int)RegisterOffset.TestDuration].ReadRegister();
             if (res != null)
             {
                 ushort durationReg = (ushort)res;
@@ -460,10 +460,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         private uint? SerialNumberFromDevice()
         {
             uint? topWord = null;
-            ushort? firstHalf = this.HWRegisters[(int)RegisterOffset._SerialNumber].ReadRegister();
+            ushort? firstHalf = this.HWRegisters[(int)RegisterOffset.SerialNumber].ReadRegister();
             if (firstHalf != null)
             {
-                topWord = (uint)(firstHalf << 16) | HWRegisters[(int)RegisterOffset._SerialNumber + 1].ReadRegister();
+                topWord = (uint)(firstHalf << 16) | HWRegisters[(int)RegisterOffset.SerialNumber + 1].ReadRegister();
             }
             return topWord;
         }
@@ -480,18 +480,18 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             string testReference = null;
             // When the first reference register is unread, the model's reference is cleared here
             // and null is returned, so UpdateTestReferenceFromDevice leaves it as it is.
-            ushort? firstHalf = this.HWRegisters[(int)RegisterOffset._TestReference_0].ReadRegister();
+            ushort? firstHalf = this.HWRegisters[(int)RegisterOffset.TestReference].ReadRegister();
             if (firstHalf == null)
             {
                 this.deviceModel.TestReference = String.Empty;
                 return testReference;
             }
 
-            int registerOffset = (int)RegisterOffset._TestReference_0;
+            int registerOffset = (int)RegisterOffset.TestReference;
             StringBuilder sb = new StringBuilder();
             // Each register holds two characters, high byte first, and a NUL byte ends the string.
-            // Reading stops before _TestReference_16, so a full reference fills every register
-            // from _TestReference_0 up to the one before it.
+            // Reading stops after 8 registers, so a full reference fills every register
+            // from TestReference up to the one before TestReference + 8.
             do
             {
                 firstHalf = this.HWRegisters[registerOffset].ReadRegister();
@@ -505,14 +505,14 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 sb.Append(character);
                 ++registerOffset;
             }
-            while (registerOffset < (int)RegisterOffset._TestReference_16);
+            while (registerOffset < (int)RegisterOffset.TestReference + 8);
             testReference = sb.ToString();
             return testReference;
         }
 
         private void UpdateTestDateTimeFromDevice()
         {
-            ushort? topWord = this.HWRegisters[(int)RegisterOffset._TestDateTime].ReadRegister();
+            ushort? topWord = this.HWRegisters[(int)RegisterOffset.CurrentDateTime].ReadRegister();
             if (topWord == null)
             {
                 this.TestDateTimeStamp = 0;
@@ -520,7 +520,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 return;
             }
             
-            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset._TestDateTime + 1].ReadRegister());
+            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.CurrentDateTime + 1].ReadRegister());
 
             if (upperUint != 0)
             {
@@ -545,13 +545,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
         private void UpdateTestNumberFromDevice()
         {
-            ushort? topWord = this.HWRegisters[(int)RegisterOffset._TestNumber].ReadRegister();
+            ushort? topWord = this.HWRegisters[(int)RegisterOffset.TestNumber].ReadRegister();
             if (topWord == null)
             {
                 CurrentTestNumber = null;
                 return;
             }
-            this.CurrentTestNumber = (topWord << 16) | HWRegisters[(int)RegisterOffset._TestNumber + 1].ReadRegister();
+            this.CurrentTestNumber = (topWord << 16) | HWRegisters[(int)RegisterOffset.TestNumber + 1].ReadRegister();
         }
 
         public uint TestDateTimeStamp { get; private set; }
@@ -560,7 +560,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
         private void UpdateCountsFromDevice()
         {
-            if (this.HWRegisters[(int)RegisterOffset._RawDataCounts].ReadRegister() == null)
+            if (this.HWRegisters[(int)RegisterOffset.ParticleCounts].ReadRegister() == null)
             {
                 this.CurrentCounts = null;
                 return;
@@ -577,7 +577,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 // There are eight 32-bit counts, each stored high word first in two consecutive
                 // registers. Only the first register is checked for null; if a later register is
                 // unread, .Value throws.
-                for (int registerOffset = (int)RegisterOffset._RawDataCounts; registerOffset < ((int)RegisterOffset._RawDataCounts + 8 * 2); registerOffset += 2)
+                for (int registerOffset = (int)RegisterOffset.ParticleCounts; registerOffset < ((int)RegisterOffset.ParticleCounts + 8 * 2); registerOffset += 2)
                 {
                     this.CurrentCounts[index++] = (HWRegisters[registerOffset].ReadRegister().Value << 16) | HWRegisters[registerOffset + 1].ReadRegister().Value;
                 }
@@ -586,50 +586,50 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
         private void UpdateStatusFromDevice()
         {
-            var res = this.HWRegisters[(int)RegisterOffset._Status_Flags].ReadRegister();
+            var res = this.HWRegisters[(int)RegisterOffset.StatusFlags].ReadRegister();
             if (res != null)
             {
                 StatusFlags flags = (StatusFlags)res.Value;
 
-                this.deviceModel.ResultVaild = (flags & StatusFlags.ResultVaild) == StatusFlags.ResultVaild;
+                this.deviceModel.ResultVaild = (flags & StatusFlags.ResultValid) == StatusFlags.ResultValid;
                 this.deviceModel.ResultNew = (flags & StatusFlags.ResultNew) == StatusFlags.ResultNew;
                 this.deviceModel.ResultLog = (flags & StatusFlags.ResultLog) == StatusFlags.ResultLog;
 
-                // The Exceeded flag is checked before Maximum, so when both are set the alarm is
-                // Maximum; the same order applies to the water alarm.
-                if ((flags & StatusFlags.CountAlarmExceeded) == StatusFlags.CountAlarmExceeded)
+                // The High flag is checked before Low, so when both are set the alarm is
+                // High; the same order applies to the water alarm.
+                if ((flags & StatusFlags.AlarmHighCount) == StatusFlags.AlarmHighCount)
                 {
-                    this.deviceModel.CountAlarm = HardwareAlarm.AlarmType.Maximum;
+                    this.deviceModel.CountAlarm = HardwareAlarm.AlarmType.High;
                 }
-                else if ((flags & StatusFlags.CountAlarmMaximum) == StatusFlags.CountAlarmMaximum)
+                else if ((flags & StatusFlags.AlarmLowCount) == StatusFlags.AlarmLowCount)
                 {
-                    this.deviceModel.CountAlarm = HardwareAlarm.AlarmType.Minimum;
+                    this.deviceModel.CountAlarm = HardwareAlarm.AlarmType.Low;
                 }
                 else
                 { 
                     this.deviceModel.CountAlarm = HardwareAlarm.AlarmType.None;
                 }
 
-                if ((flags & StatusFlags.WaterAlarmExceeded) == StatusFlags.WaterAlarmExceeded)
+                if ((flags & StatusFlags.AlarmHighWater) == StatusFlags.AlarmHighWater)
                 {
-                    this.deviceModel.WaterAlarm = HardwareAlarm.AlarmType.Maximum;
+                    this.deviceModel.WaterAlarm = HardwareAlarm.AlarmType.High;
                 }
-                else if ((flags & StatusFlags.WaterAlarmMaximum) == StatusFlags.WaterAlarmMaximum)
+                else if ((flags & StatusFlags.AlarmLowWater) == StatusFlags.AlarmLowWater)
                 {
-                    this.deviceModel.WaterAlarm = HardwareAlarm.AlarmType.Minimum;
+                    this.deviceModel.WaterAlarm = HardwareAlarm.AlarmType.Low;
                 }
                 else
                 {
                     this.deviceModel.WaterAlarm = HardwareAlarm.AlarmType.None;
                 }
 
-                if ((flags & StatusFlags.TemperatureAlarmMaximum) == StatusFlags.TemperatureAlarmMaximum)
+                if ((flags & StatusFlags.AlarmHighTemperature) == StatusFlags.AlarmHighTemperature)
                 {
-                    this.deviceModel.TemperatureAlarm = HardwareAlarm.AlarmType.Maximum;
+                    this.deviceModel.TemperatureAlarm = HardwareAlarm.AlarmType.High;
                 }
-                else if ((flags & StatusFlags.TemperatureAlarmMinimum) == StatusFlags.TemperatureAlarmMinimum)
+                else if ((flags & StatusFlags.AlarmLowTemperature) == StatusFlags.AlarmLowTemperature)
                 {
-                    this.deviceModel.TemperatureAlarm = HardwareAlarm.AlarmType.Minimum;
+                    this.deviceModel.TemperatureAlarm = HardwareAlarm.AlarmType.Low;
                 }
                 else
                 {
@@ -727,8 +727,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             uint timestamp = TimestampHelper.Convert(now);
             // Bind's result is ORed in so that NeedToWrite stays set once any register differs; a
             // later call returning false cannot clear it, only ResetWrite does.
-            NeedToWrite |= HWRegisters[(int)RegisterOffset._TestDateTime].Bind((ushort)(timestamp >> 16));
-            NeedToWrite |= HWRegisters[(int)RegisterOffset._TestDateTime + 1].Bind((ushort)(timestamp & 0xFFFF));
+            NeedToWrite |= HWRegisters[(int)RegisterOffset.CurrentDateTime].Bind((ushort)(timestamp >> 16));
+            NeedToWrite |= HWRegisters[(int)RegisterOffset.CurrentDateTime + 1].Bind((ushort)(timestamp & 0xFFFF));
         }
 
         public void ResetWrite()

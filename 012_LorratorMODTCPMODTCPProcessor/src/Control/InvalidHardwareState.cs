@@ -33,7 +33,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				stateParams.StatusListener.Device(new DeviceState
 				{
 					ID = stateParams.Identifier,
-					State = DeviceState.ConnectionState.Invalid,
+					State = DeviceState.ConnectionState.Unusable,
 				});
 			}
 

@@ -215,14 +215,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     // A repeated request for a device that already has a connection is ignored.
                     if (HardwareExists(message) == null)
                     {
-                        int timeout;
-
-                        // Ethernet/IP always uses 10000 ms. Every other protocol uses the
-                        // configured RTUReadTimeout.
-                        if (message.Protocol == Library.DataEntities.Messages.MODBus.DeviceProtocol.ProtocolType.Ethernet_IP)
-                            timeout = 10000; //10 seconds is the max timeout under .net.
-                        else
-                            timeout = configuration.RTUReadTimeout;
+                        // Every protocol uses the configured RTUReadTimeout.
+                        int timeout = configuration.RTUReadTimeout;
 
                         ConnectionParams cp = new ConnectionParams { DatabaseInterface = this, EventListener = EventListener,StatusListener=StatusListener };
                         // The byte cast keeps only the low 8 bits of DeviceID. A Modbus unit ID is

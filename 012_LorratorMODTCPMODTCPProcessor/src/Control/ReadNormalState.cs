@@ -1,6 +1,6 @@
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -22,7 +22,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 			request = new MODBusRequest
 			{
 				Read = true,
-				Type = Function.Holding,
+				Type = Function.HoldingRegisters,
 				UnitID = StateParams.DeviceInfo.DeviceID,
 				Start = 0,
 				Quantity = 123,
@@ -59,7 +59,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				MODBusRequest write = new MODBusRequest
 				{
 					Read = false,
-					Type = Function.Holding,
+					Type = Function.HoldingRegisters,
 					UnitID = StateParams.DeviceInfo.DeviceID,
 					Start = (ushort)first,
 					Quantity = (ushort)quantity,

@@ -169,7 +169,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                             latestCounts = l.LogInfo.Count; // Keep the counts in case full download doesn't find anything to update status.
                             //Only when the database in unavailable then the timestamp should be invalid, this is where we check for it which involves an assumption that
                             //messages are being processed in the correct order.
-                            batteryFailure = !l.TimeStamp.IsValidTimestamp();
+                            batteryFailure = !TimestampHelper.IsValidTimestamp(l.TimeStamp);
                         }
                         l.Identifier = logicalSerialNumber;
 
@@ -179,7 +179,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                         {
                             // There is no "Previous Cache"
                             StateParams.DeviceInfo.CurrentDownloadCache.Add(l.TimeStamp, l.LogInfo.TestNumber);
-                            if (l.TimeStamp.IsValidTimestamp())
+                            if (TimestampHelper.IsValidTimestamp(l.TimeStamp))
                             {
                                 StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(l.TimeStamp, l.LogInfo.TestNumber);
                                 resultList.Add(l);
@@ -197,7 +197,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                             }
                             else
                             {
-                                if (l.TimeStamp.IsValidTimestamp())
+                                if (TimestampHelper.IsValidTimestamp(l.TimeStamp))
                                 {
                                 }
                                 else
@@ -249,7 +249,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     StateParams.DeviceInfo.LastResultDateTimeProcessed = DateTime.UtcNow;
 
                     // Normal state
-                    next = WaitUntilReadState.WaitOrTestRead(StateParams, (StateParams.DeviceInfo.ValidSoftware) ? TestReadState.DownloadType.OnlyResults : TestReadState.DownloadType.TestAndResults);
+                    next = WaitUntilReadState.WaitOrTestRead(StateParams, (StateParams.DeviceInfo.ValidSoftware) ? TestReadState.DownloadType.Partial : TestReadState.DownloadType.FromResult);
 
 
                     // Status is sent only when at least one record was parsed during this
@@ -273,7 +273,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
         public MODBusRequest CreateSeekEnd()
         {
-            return CreateCommand(HardwareLayout.Command.SeekEnd);
+            return CreateCommand(HardwareLayout.Command.SeekEndCmd);
         }
 
         /// <summary>
@@ -285,7 +285,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             var next = new MODBusRequest
             {
                 Read = false,
-                Type = HardwareLayout.Function.ReadHoldingRegisters,
+                Type = HardwareLayout.Function.HoldingRegisters,
                 UnitID = StateParams.DeviceInfo.DeviceID,
                 Start = 21,
                 Quantity = 1,
@@ -306,7 +306,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             var next = new MODBusRequest
             {
                 Read = true,
-                Type = HardwareLayout.Function.ReadHoldingRegisters,
+                Type = HardwareLayout.Function.HoldingRegisters,
                 UnitID = StateParams.DeviceInfo.DeviceID,
                 Start = 125,
                 Quantity = 512

@@ -1,8 +1,6 @@
-using Lorrator.Library.Devices;
 using Lorrator.Library.Hardware;
 using Lorrator.Library.Interfaces.Messages.Status;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
-using Lorrator.MODTCPLibrary.Hardware;
 using Lorrator.MODTCPLibrary.Interfaces.Messages;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.Control

@@ -70,7 +70,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 read= false;
             }
-            else if (StateParams.DeviceInfo.BatteryAlarm == StatusLibrary.HardwareAlarm.AlarmType.OK &&
+            else if (StateParams.DeviceInfo.BatteryAlarm == StatusLibrary.HardwareAlarm.AlarmType.None &&
                 !(StateParams.DeviceInfo.CurrentTestNumber != null && StateParams.DeviceInfo.LastTestNumber != null && StateParams.DeviceInfo.CurrentTestNumber.Value == (StateParams.DeviceInfo.LastTestNumber + 1)))
             {
                 read= false;
@@ -81,7 +81,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     StateParams.EventListener.ProcessInfo(new Library.DataEntities.Messages.Events.EventInfoMessage { Text = eventMessage });
                 }
             }
-            else if (StateParams.DeviceInfo.BatteryAlarm == StatusLibrary.HardwareAlarm.AlarmType.OK && StateParams.DeviceInfo.LastResultDateTimeProcessed==null)
+            else if (StateParams.DeviceInfo.BatteryAlarm == StatusLibrary.HardwareAlarm.AlarmType.None && StateParams.DeviceInfo.LastResultDateTimeProcessed==null)
             {
                 read= false;
                 if (StateParams.EventListener != null)
@@ -213,7 +213,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                                 // moves on to the next state.
                                 if (RegistersAndPartial)
                                 {
-                                    nextState = new ReadResultsState(downloadType == DownloadType.All ? ReadResultsState.DownloadType.All : ReadResultsState.DownloadType.Partial);
+                                    nextState = new ReadResultsState(downloadType == DownloadType.All ? ReadResultsState.DownloadType.All : ReadResultsState.DownloadType.Latest);
                                 }
                                 else
                                 {
@@ -224,7 +224,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     }
                     else
                     {
-                        nextState = new ReadResultsState(downloadType == DownloadType.All ? ReadResultsState.DownloadType.All : ReadResultsState.DownloadType.Partial);
+                        nextState = new ReadResultsState(downloadType == DownloadType.All ? ReadResultsState.DownloadType.All : ReadResultsState.DownloadType.Latest);
                     }
                 }
                 else
@@ -232,7 +232,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     if (StateParams.StatusListener != null)
                     {
                         // TestCompletionx10 holds tenths of a percent, e.g. 455 gives 45.5.
-                        DeviceStatus deviceStatus = new DeviceTesting
+                        DeviceID deviceStatus = new DeviceTesting
                         {
                             ID = StateParams.Identifier,
                             PercentageComplete = ((double)StateParams.DeviceInfo.TestCompletionx10) / 10,

@@ -98,7 +98,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                         }
                         if (stateParams.StatusListener != null)
                         {
-                            DeviceStatus deviceStatus = new DeviceTesting
+                            DeviceID deviceStatus = new DeviceTesting
                             {
                                 ID = stateParams.Identifier,
                                 PercentageComplete = percentageComplete,
@@ -179,7 +179,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 if (StateParams.StatusListener != null)
                 {
-                    DeviceStatus deviceStatus = new DeviceTesting
+                    DeviceID deviceStatus = new DeviceTesting
                     {
                         ID = StateParams.Identifier,
                         PercentageComplete = PercentageComplete(),
@@ -192,7 +192,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 if (StateParams.StatusListener != null)
                 {
-                    DeviceStatus deviceStatus = new DeviceTesting
+                    DeviceID deviceStatus = new DeviceTesting
                     {
                         ID = StateParams.Identifier,
                         PercentageComplete = PercentageComplete(),

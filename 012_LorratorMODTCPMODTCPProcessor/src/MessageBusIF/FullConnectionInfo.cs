@@ -34,13 +34,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             // framed correctly; any unrecognised protocol falls back to RTU framing.
             switch (DeviceInfo.Connection.Protocol)
             {
-                case DeviceProtocol.ProtocolType.TCPSlave:
+                case DeviceProtocol.ProtocolType.MODBus:
                     Client.DataProtocolHandler = new MODBusDataProtocolHandler();
                     break;
                 case DeviceProtocol.ProtocolType.Simulator:
                     Client.DataProtocolHandler = new SimulatorProtocolHandler();
                     break;
-                case DeviceProtocol.ProtocolType.RTUSlave:
+                case DeviceProtocol.ProtocolType.RTU:
                 default:
                     Client.DataProtocolHandler = new MODRTUDataProtocolHandler();
                     break;

@@ -5,8 +5,7 @@ using TP.Library.ProtocolHandlers;
 using TP.Library.Sockets.Connection;
 using TP.Library.Sockets;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.DataEntities.Factories;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 {
@@ -58,7 +57,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                    rawData.AddRange(HeaderBytes);
                    rawData.AddRange(base.ReceivedData as byte[]);
                    byte[] received = rawData.ToArray();
-                   MODBusResponse response = MODPDU.Create(received, 0, DeviceProtocol.ProtocolType.ModTCP, false);
+                   MODBusResponse response = MODPDU.Create(received, 0, DeviceProtocol.ProtocolType.MODBus, false);
 
                    // Extract the IP payload - Note could be smaller than the header specfied body length
                    receivedData = response;
@@ -92,26 +91,26 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 byte? code = null;
                 if (request.Read)
                 {
-                    if (request.Type == Function.Holding)
+                    if (request.Type == Function.HoldingRegisters)
                     {
                         code = 0x03;
                     }
-                    else if (request.Type == Function.Input)
+                    else if (request.Type == Function.Registers)
                     {
                         code = 0x04;
                     }
-                    else if (request.Type == Function.InputDiscrete)
+                    else if (request.Type == Function.DiscreteInputs)
                     {
                         code = 0x02;
                     }
-                    else if (request.Type == Function.CoilDiscrete)
+                    else if (request.Type == Function.Coils)
                     {
                         code = 0x01;
                     }
                 }
                 if (code != null)
                 {
-                    byte[] body = MODPDU.Create(obj, DeviceProtocol.ProtocolType.ModTCP);
+                    byte[] body = MODPDU.Create(obj, DeviceProtocol.ProtocolType.MODBus);
 
                     // Length
                     UInt16 bodyLength = (UInt16)body.Length;

@@ -14,7 +14,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
     {
         /// <summary>
         /// Returns null for anything that is not a MODBusRequest, for a read of an unmapped type,
-        /// and for writes other than coil or input.
+        /// and for writes other than Coils or Registers.
         /// </summary>
         internal static byte[] Create(object obj, DeviceProtocol.ProtocolType protocolType)
         {
@@ -29,10 +29,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 {
                     switch (request.Type)
                     {
-                        case HardwareLayout.Function.COIL: function = 1; break;
-                        case HardwareLayout.Function.DISCRETE: function = 2; break;
-                        case HardwareLayout.Function.HOLDING: function = 3; break;
-                        case HardwareLayout.Function.INPUT: function = 4; break;
+                        case HardwareLayout.Function.Coils: function = 1; break;
+                        case HardwareLayout.Function.DiscreteInputs: function = 2; break;
+                        case HardwareLayout.Function.HoldingRegisters: function = 3; break;
+                        case HardwareLayout.Function.Registers: function = 4; break;
                     }
 
                     if (function != null)
@@ -40,7 +40,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         // Unit, function, start and quantity take 6 bytes; RTU adds 2 CRC bytes.
                         // For example, unit 1 reading 10 holding registers from 100 gives 01 03 00
                         // 64 00 0A followed by the CRC.
-                        if (protocolType == DeviceProtocol.ProtocolType.TCPSlave)
+                        if (protocolType == DeviceProtocol.ProtocolType.MODBus)
                         {
                             fullPDU = new byte[6];
                         }
@@ -55,7 +55,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         fullPDU[3] = (byte)(request.Start & 0xFF);
                         fullPDU[4] = (byte)(request.Quantity >> 8);
                         fullPDU[5] = (byte)(request.Quantity & 0xFF);
-                        if (protocolType != DeviceProtocol.ProtocolType.TCPSlave)
+                        if (protocolType != DeviceProtocol.ProtocolType.MODBus)
                         {
                             // The CRC covers everything before its own two bytes and is stored low
                             // byte first.
@@ -71,7 +71,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
                     switch (request.Type)
                     {
-                        case HardwareLayout.Function.COIL:
+                        case HardwareLayout.Function.Coils:
                             // A single value uses function 5 (write single coil) with the value
                             // sent as two big-endian bytes. Several values use function 15, one
                             // byte per value.
@@ -89,9 +89,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                                 FillInBuffer(packet, 1, request.Start, request.Values, true);
                             }
                             break;
-                        // Writes for INPUT use function 16 (write multiple registers); two bytes
+                        // Writes for Registers use function 16 (write multiple registers); two bytes
                         // per value plus a 6-byte header of function, start, count and byte count.
-                        case HardwareLayout.Function.INPUT:
+                        case HardwareLayout.Function.Registers:
                             if (request.Values != null)
                             {
                                 packet = new byte[6 + request.Values.Count * 2];
@@ -102,7 +102,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     }
                     if (packet != null)
                     {
-                        if (protocolType == DeviceProtocol.ProtocolType.TCPSlave)
+                        if (protocolType == DeviceProtocol.ProtocolType.MODBus)
                         {
                             // The unit ID is put in front of the packet; RTU adds 2 more bytes for
                             // the CRC.
@@ -116,7 +116,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         fullPDU[0] = request.UnitID;
                         Array.Copy(packet, 0, fullPDU, 1, packet.Length);
 
-                        if (protocolType != DeviceProtocol.ProtocolType.TCPSlave)
+                        if (protocolType != DeviceProtocol.ProtocolType.MODBus)
                         {
                             ushort crc = RTUCRC.Calculate(fullPDU, 0, fullPDU.Length - 2);
                             fullPDU[fullPDU.Length - 2] = (byte)(crc & 0xFF);
@@ -178,11 +178,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             byte? function;
             switch (protocolType)
             {
-                case DeviceProtocol.ProtocolType.RTUSlave:
+                case DeviceProtocol.ProtocolType.RTU:
                     response.UnitID = byteArray[startIndex++];
                     function = byteArray[startIndex++];
                     break;
-                case DeviceProtocol.ProtocolType.TCPSlave:
+                case DeviceProtocol.ProtocolType.MODBus:
                     response.TransactionID = (ushort)((byteArray[startIndex] << 8) | byteArray[startIndex + 1]);
                     function = byteArray[startIndex + 7];
                     startIndex += 8;
@@ -192,7 +192,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 default:
                     function = null;
                     response.CRCError = true;
-                    response.Type = HardwareLayout.Function.UNKNOWN;
+                    response.Type = HardwareLayout.Function.Unknown;
                     break;
             }
 
@@ -202,31 +202,31 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 {
                     case 0x01:
                         response.Read = true;
-                        response.Type = HardwareLayout.Function.COIL;
+                        response.Type = HardwareLayout.Function.Coils;
                         break;
                     case 0x02:
                         response.Read = true;
-                        response.Type = HardwareLayout.Function.DISCRETE;
+                        response.Type = HardwareLayout.Function.DiscreteInputs;
                         break;
                     case 0x03:
                         response.Read = true;
-                        response.Type = HardwareLayout.Function.HOLDING;
+                        response.Type = HardwareLayout.Function.HoldingRegisters;
                         break;
                     case 0x04:
-                    // A 0x10 (write multiple registers) reply is read as an INPUT read, so its
+                    // A 0x10 (write multiple registers) reply is read as a Registers read, so its
                     // address and quantity fields get parsed as values.
                     case 0x10:
                         response.Read = true;
-                        response.Type = HardwareLayout.Function.INPUT;
+                        response.Type = HardwareLayout.Function.Registers;
                         break;
                     case 0x05:
                     case 0x0F:
                         response.Read = false;
-                        response.Type = HardwareLayout.Function.COIL;
+                        response.Type = HardwareLayout.Function.Coils;
                         break;
                     case 0x06:
                         response.Read = false;
-                        response.Type = HardwareLayout.Function.HOLDING;
+                        response.Type = HardwareLayout.Function.HoldingRegisters;
                         break;
                     default:
                         // An exception reply has the top bit set and carries its code in the next
@@ -283,7 +283,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     }
                 }
 
-                if (protocolType != DeviceProtocol.ProtocolType.TCPSlave)
+                if (protocolType != DeviceProtocol.ProtocolType.MODBus)
                 {
                     // The CRC check spans the whole array, so the array must hold exactly one RTU
                     // frame starting at index 0.

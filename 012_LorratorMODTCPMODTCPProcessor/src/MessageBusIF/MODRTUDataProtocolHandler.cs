@@ -159,7 +159,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 case ReadState.CRC:
                     // The download flag from the last Send decides how the frame is parsed, so one
                     // request must complete before the next is sent.
-                    receivedData = MODPDU.Create(fullPacket.ToArray(), 0, DeviceProtocol.ProtocolType.RTUSlave, downloadRequest);
+                    receivedData = MODPDU.Create(fullPacket.ToArray(), 0, DeviceProtocol.ProtocolType.RTU, downloadRequest);
                     if (receivedData is MODBusResponse)
                     {
                         ((MODBusResponse)receivedData).Read = reading;
@@ -187,7 +187,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             }
             else
             {
-                fullPDU = MODPDU.Create(obj, DeviceProtocol.ProtocolType.RTUSlave);
+                fullPDU = MODPDU.Create(obj, DeviceProtocol.ProtocolType.RTU);
                 if (obj is MODBusRequest)
                 {
                     transactionID = ((MODBusRequest)obj).TransactionID;
@@ -196,7 +196,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     {
                         // A 512-register input read is the download case; its reply carries a zero
                         // byte count.
-                        if (request.Type == Library.Hardware.HardwareLayout.Function.INPUT && request.Quantity == 512)
+                        if (request.Type == Library.Hardware.HardwareLayout.Function.Registers && request.Quantity == 512)
                         {
                             downloadRequest = true;
                         }

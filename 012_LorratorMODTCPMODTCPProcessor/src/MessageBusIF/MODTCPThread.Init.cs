@@ -16,7 +16,6 @@ using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.MODBus;
 using Lorrator.Library.DataEntities.Configuration;
 using Lorrator.Library.Serial;
-using TP.Library.Setup;
 
 namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 {
@@ -164,32 +163,20 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     ProcessTimer(0);
                 }
             }
-            else
-            {
-                // Create a Client Socket for each device configured
-                foreach (Lorrator.Library.DataEntities.Configuration.NetworkDeviceInfo device in this.configuration.DeviceList)
-                {
-                    // One socket per configured device; the device is stored in UserData so
-                    // replies and reconnects can find it again.
-                    TcpClientSocket socketIF = new TcpClientSocket();
-                    // Data  protocol handler
-                    socketIF.DataProtocolHandler = new MODBusDataProtocolHandler();
-                    // Callers callback implementation
-                    socketIF.CallerIF = new ClientSocketAdapter(socketQueue);
-                    // Data we wish remember - parent device
-                    socketIF.UserData = device;
-                    // Finally add the connection to the list
-                    clientSocketList.Add(socketIF);
-                }
-
-                // Trigger immediate connection attempt
-                ProcessTimer(0);
-            }
-
             // Setup the database listener
             Control.MODTCPController.Instance.DatabaseListener = MODTCPLibrary.Factories.DatabaseFactory.Listener(this.messageContextSwitch);
             // Initialise/start our controller
             Control.MODTCPController.Instance.Initialise(configuration);
+
+            // Each configured device is connected and polled exactly as a connect request is
+            // (queued until the database is available).
+            if (this.configuration.DeviceList != null)
+            {
+                foreach (NetworkDeviceInfo device in this.configuration.DeviceList)
+                {
+                    Control.MODTCPController.Instance.ProcessConnectRequest(new MODBusConnectRequest { EquipmentAddress = device.Connection.EquipmentAddress, DeviceID = device.Connection.DeviceID, Protocol = device.Connection.Protocol });
+                }
+            }
         }
 
         /// <summary>
@@ -411,7 +398,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     string console = null;
                     switch (serialStatus.Type)
                     {
-                        case StatusSerialMessage.SerialStatusType.Connected:
+                        case StatusSerialMessage.SerialStatusType.ConnectComplete:
                             console = "Connected";
                             Control.MODTCPController.Instance.ProcessConnectionInfo(console, null);
                             break;
@@ -419,13 +406,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                             console = "Connect failed : " + serialStatus.Reason;
                             Control.MODTCPController.Instance.ProcessConnected(null, false, serialStatus.Reason);
                             break;
-                        case StatusSerialMessage.SerialStatusType.ExceptionReceive:
+                        case StatusSerialMessage.SerialStatusType.ReadFailed:
                             console = "Receive failed : " + serialStatus.Reason;
                             Control.MODTCPController.Instance.ProcessConnectionFailure(console);
                             serialComms.Close();
                             Control.MODTCPController.Instance.ProcessConnectionClosed(null, serialStatus.Reason);
                             break;
-                        case StatusSerialMessage.SerialStatusType.ExceptionSend:
+                        case StatusSerialMessage.SerialStatusType.WriteFailed:
                             console = "Send failed : " + serialStatus.Reason;
                             Control.MODTCPController.Instance.ProcessConnectionFailure(console);
                             serialComms.Close();
@@ -477,7 +464,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 {
                     // A routing failure is logged and skipped so one bad message does not stop the
                     // rest of the queue.
-                    router.Visit(message.Payload);
+                    router.Visit((dynamic)message.Payload);
                 }
                 catch (Exception ex)
                 {

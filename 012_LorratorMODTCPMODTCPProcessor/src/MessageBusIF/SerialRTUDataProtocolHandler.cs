@@ -127,7 +127,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     break;
 
                 case ReadState.CRC:
-                    receivedData = MODPDU.Create(fullPacket.ToArray(), 0, DeviceProtocol.ProtocolType.RTUSlave);
+                    receivedData = MODPDU.Create(fullPacket.ToArray(), 0, DeviceProtocol.ProtocolType.RTU);
                     if(receivedData is MODBusResponse)
                     {
                         ((MODBusResponse)receivedData).TransactionID = transactionID;
@@ -164,7 +164,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             }
             else
             {
-                fullPDU = MODPDU.Create(obj, DeviceProtocol.ProtocolType.RTUSlave);
+                fullPDU = MODPDU.Create(obj, DeviceProtocol.ProtocolType.RTU);
                 if (obj is MODBusRequest)
                 {
                     transactionID = ((MODBusRequest)obj).TransactionID;
