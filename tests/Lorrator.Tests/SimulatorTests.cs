@@ -24,6 +24,19 @@ namespace Lorrator.Tests
         public SimulatorFixture()
         {
             DeviceConnectionDataModel.Instance.DeviceConnectionThread.Start();
+            // The listener opens on the simulator's own thread: wait until it takes connections.
+            Assert.True(Wait.Until(() =>
+            {
+                try
+                {
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", 10001)) { }
+                    return true;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    return false;
+                }
+            }, 5000), "the simulator does not listen on 10001");
         }
 
         public void Dispose()
@@ -86,6 +99,7 @@ namespace Lorrator.Tests
         }
     }
 
+    [Collection("Simulator on TCP 10001")]
     public class SimulatorTests : IClassFixture<SimulatorFixture>
     {
         private static uint Value32(List<ushort> image, RegisterOffset offset)
