@@ -306,7 +306,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             var next = new MODBusRequest
             {
                 Read = true,
-                Type = HardwareLayout.Function.HoldingRegisters,
+                Type = HardwareLayout.Function.Registers,
                 UnitID = StateParams.DeviceInfo.DeviceID,
                 Start = 125,
                 Quantity = 512

@@ -23,6 +23,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         private object receivedData;
 
         private Int32 receivedDataLength;
+
+        /// <summary>
+        /// Set when the last request sent was a log page read (512 registers), whose reply is
+        /// parsed as a download.
+        /// </summary>
+        private bool downloadRequest;
         #endregion
 
         public override object ReceivedData
@@ -57,7 +63,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                    rawData.AddRange(HeaderBytes);
                    rawData.AddRange(base.ReceivedData as byte[]);
                    byte[] received = rawData.ToArray();
-                   MODBusResponse response = MODPDU.Create(received, 0, DeviceProtocol.ProtocolType.MODBus, false);
+                   MODBusResponse response = MODPDU.Create(received, 0, DeviceProtocol.ProtocolType.MODBus, downloadRequest);
 
                    // Extract the IP payload - Note could be smaller than the header specfied body length
                    receivedData = response;
@@ -82,8 +88,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         protected override byte[] CreateHeader(Int32 dataLength, object obj)
         {
             byte[] result = null;
-            // Only read requests with a known function type produce a frame; anything else returns
-            // null.
+            // Only read requests with a known function type and writes that MODPDU can encode
+            // produce a frame; anything else returns null.
             if (obj is MODBusRequest)
             {
                 // Convert to MOD TCP PDU and get length
@@ -108,9 +114,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         code = 0x01;
                     }
                 }
-                if (code != null)
+                byte[] body = MODPDU.Create(obj, DeviceProtocol.ProtocolType.MODBus);
+                if (((code != null) || (!request.Read)) && (body != null))
                 {
-                    byte[] body = MODPDU.Create(obj, DeviceProtocol.ProtocolType.MODBus);
+                    downloadRequest = request.Read && request.Type == Function.Registers && request.Quantity == 512;
 
                     // Length
                     UInt16 bodyLength = (UInt16)body.Length;

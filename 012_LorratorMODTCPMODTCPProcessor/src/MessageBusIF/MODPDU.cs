@@ -14,7 +14,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
     {
         /// <summary>
         /// Returns null for anything that is not a MODBusRequest, for a read of an unmapped type,
-        /// and for writes other than Coils or Registers.
+        /// and for writes other than Coils, HoldingRegisters or Registers.
         /// </summary>
         internal static byte[] Create(object obj, DeviceProtocol.ProtocolType protocolType)
         {
@@ -89,6 +89,17 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                                 FillInBuffer(packet, 1, request.Start, request.Values, true);
                             }
                             break;
+                        // A single holding register is written with function 6 (write single
+                        // register); several as Registers below.
+                        case HardwareLayout.Function.HoldingRegisters:
+                            if (request.Values != null && request.Values.Count == 1)
+                            {
+                                packet = new byte[5];
+                                packet[0] = 6;
+                                FillInBuffer(packet, 1, request.Start, request.Values[0]);
+                                break;
+                            }
+                            goto case HardwareLayout.Function.Registers;
                         // Writes for Registers use function 16 (write multiple registers); two bytes
                         // per value plus a 6-byte header of function, start, count and byte count.
                         case HardwareLayout.Function.Registers:
@@ -146,9 +157,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             bodyBuffer[index++] = (byte)(values.Count & 0xFF);
             if (!bytes)
             {
-                // This byte-count field is always 2 whatever the number of values; only the frame
-                // length grows with the count.
-                bodyBuffer[index++] = 2 * 1;
+                // The byte count is two bytes per value.
+                bodyBuffer[index++] = (byte)(2 * values.Count);
                 foreach (ushort value in values)
                 {
                     bodyBuffer[index++] = (byte)(value >> 8);
@@ -213,9 +223,6 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         response.Type = HardwareLayout.Function.HoldingRegisters;
                         break;
                     case 0x04:
-                    // A 0x10 (write multiple registers) reply is read as a Registers read, so its
-                    // address and quantity fields get parsed as values.
-                    case 0x10:
                         response.Read = true;
                         response.Type = HardwareLayout.Function.Registers;
                         break;
@@ -225,6 +232,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         response.Type = HardwareLayout.Function.Coils;
                         break;
                     case 0x06:
+                    case 0x10:
                         response.Read = false;
                         response.Type = HardwareLayout.Function.HoldingRegisters;
                         break;

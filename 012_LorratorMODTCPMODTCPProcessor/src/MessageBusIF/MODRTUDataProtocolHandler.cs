@@ -122,6 +122,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                             // Write echoes have 4 bytes after the function. One of them has
                             // already been read as the header's third byte, so 3 remain.
                             case 0x05:
+                            case 0x06:
                             case 0x0F:
                             case 0x10:
                                 reading = false;
@@ -129,7 +130,6 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                                 readState = ReadState.LastBlock;
                                 break;
 
-                            case 0x06:
                             case 0x0B:
                                 amountRequired = 3;
                                 readState = ReadState.LastBlock;
