@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Diagnostics;
 using TP.Library.Lang;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Net.Sockets;
 using TP.Library.Threading;
@@ -330,7 +331,7 @@ namespace Lorrator.Library.Serial
             try
             {
                 // End Write
-                serialPort.BaseStream.EndWrite(ar);
+                SerialWrapper.End(ar);
 
                 // Lock sends while checking the queue
                 sendMutex.WaitOne();
@@ -391,7 +392,7 @@ namespace Lorrator.Library.Serial
             try
             {
                 // End Read
-                int bytesRead = serialPort.BaseStream.EndRead(ar);
+                int bytesRead = SerialWrapper.End(ar);
 
                 // Validate read and see if call back is needed
                 if (this.ProtocolHandler.ReadComplete(bytesRead, this.streamWrapper, this.readCallback, this.streamState))
@@ -416,18 +417,39 @@ namespace Lorrator.Library.Serial
         }
     }
 
+    /// <summary>
+    /// Reads and writes run as tasks of their own: a stream's default BeginRead/BeginWrite (Mono's
+    /// serial stream has no others) run one operation at a time, so a pending read would hold back
+    /// every write.
+    /// </summary>
     internal class SerialWrapper : IProtocolHandlerRead, IProtocolHandlerWrite
     {
         internal Stream ActualStream { get; set; }
 
         public IAsyncResult BeginWrite(byte[] buffer, int offset, int size, AsyncCallback callback, object state)
         {
-            return ActualStream.BeginWrite(buffer, offset, size, callback, state);
+            Stream stream = ActualStream;
+            return Begin(Task.Factory.StartNew(s => { stream.Write(buffer, offset, size); return size; }, state), callback);
         }
 
         public IAsyncResult BeginRead(byte[] buffer, int offset, int size, AsyncCallback callback, object state)
         {
-            return ActualStream.BeginRead(buffer, offset, size, callback, state);
+            Stream stream = ActualStream;
+            return Begin(Task.Factory.StartNew(s => stream.Read(buffer, offset, size), state, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default), callback);
+        }
+
+        private static IAsyncResult Begin(Task<int> operation, AsyncCallback callback)
+        {
+            operation.ContinueWith(done => callback(done));
+            return operation;
+        }
+
+        /// <summary>
+        /// The bytes read or written; throws what the operation threw.
+        /// </summary>
+        internal static int End(IAsyncResult asyncResult)
+        {
+            return ((Task<int>)asyncResult).GetAwaiter().GetResult();
         }
     }
 }

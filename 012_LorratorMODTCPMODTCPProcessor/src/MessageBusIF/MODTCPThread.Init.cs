@@ -68,6 +68,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         /// </summary>
         private Dictionary<ConnectionInfo, FullConnectionInfo> allConnections = new Dictionary<ConnectionInfo, FullConnectionInfo>();
 
+        /// <summary>
+        /// The connection control of the serial instrument, which gets the serial port's events.
+        /// </summary>
+        private object serialUserData;
+
         #endregion
 
         #region constructor
@@ -167,6 +172,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             Control.MODTCPController.Instance.DatabaseListener = MODTCPLibrary.Factories.DatabaseFactory.Listener(this.messageContextSwitch);
             // Initialise/start our controller
             Control.MODTCPController.Instance.Initialise(configuration);
+
+            // The serial instrument (no network address, Modbus unit 1: 0 would be a broadcast,
+            // which no instrument answers) is polled in the same way.
+            if (serialComms != null)
+            {
+                Control.MODTCPController.Instance.ProcessConnectRequest(new MODBusConnectRequest { EquipmentAddress = System.Net.IPAddress.Any, DeviceID = 1, Protocol = DeviceProtocol.ProtocolType.RTU });
+            }
 
             // Each configured device is connected and polled exactly as a connect request is
             // (queued until the database is available).
@@ -401,22 +413,23 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         case StatusSerialMessage.SerialStatusType.ConnectComplete:
                             console = "Connected";
                             Control.MODTCPController.Instance.ProcessConnectionInfo(console, null);
+                            Control.MODTCPController.Instance.ProcessConnected(serialUserData, true, console);
                             break;
                         case StatusSerialMessage.SerialStatusType.ConnectFailed:
                             console = "Connect failed : " + serialStatus.Reason;
-                            Control.MODTCPController.Instance.ProcessConnected(null, false, serialStatus.Reason);
+                            Control.MODTCPController.Instance.ProcessConnected(serialUserData, false, serialStatus.Reason);
                             break;
                         case StatusSerialMessage.SerialStatusType.ReadFailed:
                             console = "Receive failed : " + serialStatus.Reason;
                             Control.MODTCPController.Instance.ProcessConnectionFailure(console);
                             serialComms.Close();
-                            Control.MODTCPController.Instance.ProcessConnectionClosed(null, serialStatus.Reason);
+                            Control.MODTCPController.Instance.ProcessConnectionClosed(serialUserData, serialStatus.Reason);
                             break;
                         case StatusSerialMessage.SerialStatusType.WriteFailed:
                             console = "Send failed : " + serialStatus.Reason;
                             Control.MODTCPController.Instance.ProcessConnectionFailure(console);
                             serialComms.Close();
-                            Control.MODTCPController.Instance.ProcessConnectionClosed(null, serialStatus.Reason);
+                            Control.MODTCPController.Instance.ProcessConnectionClosed(serialUserData, serialStatus.Reason);
                             break;
                         default:
                             break;
@@ -445,7 +458,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     DataReadSerialMessage serialData = message as DataReadSerialMessage;
                     
                     // Send data to active state
-                    Control.MODTCPController.Instance.ProcessReceived(null, serialData.ReceivedData);
+                    Control.MODTCPController.Instance.ProcessReceived(serialUserData, serialData.ReceivedData);
                 }
                 message = serialQueue.Dequeue();
             }
@@ -545,6 +558,18 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             bool result = false;
             try
             {
+                if (IsSerial(connectionInfo))
+                {
+                    serialUserData = userData;
+                    if (serialComms.State == SerialComms.ConnectionState.Disconnected)
+                    {
+                        // Serial link is fixed at 115200 baud, even parity.
+                        serialComms.Connect(this.configuration.ComPort, 115200, Parity.Even);
+                        result = true;
+                    }
+                    return result;
+                }
+
                 // When nothing matches, the default pair has a null Key, which is how callers
                 // detect absence.
                 KeyValuePair<ConnectionInfo, FullConnectionInfo> hardware = HardwareExists(connectionInfo);
@@ -582,6 +607,14 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
 
         /// <summary>
+        /// The serial instrument is the connection with no network address (0.0.0.0).
+        /// </summary>
+        private bool IsSerial(ConnectionInfo connectionInfo)
+        {
+            return (serialComms != null) && System.Net.IPAddress.Any.Equals(connectionInfo.EquipmentAddress);
+        }
+
+        /// <summary>
         /// Linear scan using DeviceHelper.Equal; returns default(KeyValuePair) with null Key and
         /// Value when no match.
         /// </summary>
@@ -607,6 +640,17 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             bool result = false;
             try
             {
+                if (IsSerial(connectionInfo))
+                {
+                    // As for a socket, nothing is sent unless the port is open.
+                    result = (serialComms.State == SerialComms.ConnectionState.Connected);
+                    if (result)
+                    {
+                        serialComms.Send(data);
+                    }
+                    return result;
+                }
+
                 KeyValuePair<ConnectionInfo, FullConnectionInfo> hardware = HardwareExists(connectionInfo);
 
                 if (hardware.Key != null)
@@ -630,6 +674,14 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             bool result = false;
             try
             {
+                if (IsSerial(connectionInfo))
+                {
+                    // Closed ready for a reopen, as a socket is.
+                    serialComms.Close();
+                    serialComms.Disconnect();
+                    return true;
+                }
+
                 KeyValuePair<ConnectionInfo, FullConnectionInfo> hardware = HardwareExists(connectionInfo);
                 if (hardware.Key != null)
                 {
@@ -650,6 +702,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             bool result = false;
             try
             {
+                if (IsSerial(connectionInfo))
+                {
+                    serialComms.Close();
+                    return true;
+                }
+
                 KeyValuePair<ConnectionInfo, FullConnectionInfo> hardware = HardwareExists(connectionInfo);
                 if (hardware.Key != null)
                 {

@@ -6,8 +6,8 @@ using Lorrator.Library.DataEntities.Messages.MODBus;
 namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 {
     /// <summary>
-    /// Serial-port version of the RTU block reader. Unlike the socket handler, it starts the next
-    /// frame's read itself after each completed frame.
+    /// Serial-port version of the RTU block reader. As with the socket handler, SerialComms starts
+    /// the next frame's read after each completed frame.
     /// </summary>
     class SerialRTUDataProtocolHandler : ReadWriteProtocolHandler
     {
@@ -39,6 +39,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
 
         private byte[] outstandingWrite;
         private ushort transactionID;
+        private bool downloadRequest;
 
         private ReadState readState;
         private int amountRequired;
@@ -91,11 +92,18 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                             case 0x01:
                             case 0x02:
                             case 0x03:
-                            // Here 0x04 always uses the byte count, with no zero-means-1024
-                            // download rule.
-                            case 0x04:
                             case 0x17:
                                 amountRequired = (int)receiveBuffer[2];
+                                readState = ReadState.LastBlock;
+                                break;
+
+                            case 0x04:
+                                amountRequired = (int)receiveBuffer[2];
+                                // As over TCP, a download reply's zero byte count stands for 1024.
+                                if (downloadRequest && amountRequired == 0)
+                                {
+                                    amountRequired = 1024;
+                                }
                                 readState = ReadState.LastBlock;
                                 break;
 
@@ -127,7 +135,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     break;
 
                 case ReadState.CRC:
-                    receivedData = MODPDU.Create(fullPacket.ToArray(), 0, DeviceProtocol.ProtocolType.RTU);
+                    receivedData = MODPDU.Create(fullPacket.ToArray(), 0, DeviceProtocol.ProtocolType.RTU, downloadRequest);
                     if(receivedData is MODBusResponse)
                     {
                         ((MODBusResponse)receivedData).TransactionID = transactionID;
@@ -157,6 +165,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         public override void Write(object obj, IProtocolHandlerWrite port, System.AsyncCallback callback, object state)
         {
             byte[] fullPDU;
+            downloadRequest = false;
             if (obj is byte[])
             {
                 fullPDU = obj as byte[];
@@ -168,6 +177,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 if (obj is MODBusRequest)
                 {
                     transactionID = ((MODBusRequest)obj).TransactionID;
+                    MODBusRequest request = obj as MODBusRequest;
+                    // A 512-register input read is the download case, as over TCP.
+                    downloadRequest = request.Read && request.Type == Library.Hardware.HardwareLayout.Function.Registers && request.Quantity == 512;
                 }
                 else
                 {
@@ -231,20 +243,22 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     blockLengthToRead = NextBlockSize();
                     currentLengthRead = 0;
 
-                    // When a frame ends, the state resets to Header and a new 3-byte header read
-                    // begins, so reading never stops between frames.
+                    // When a frame ends, the state resets to Header and no read is started here:
+                    // SerialComms starts the next frame's read with StartRead.
                     if (blockLengthToRead == 0)
                     {
                         result = true;
                         receivedDataLength = totalLengthReceived;
-                        blockLengthToRead = NextBlockSize();
                         outstandingWrite = null;
                     }
-                    if (receiveBuffer == null || receiveBuffer.Length < blockLengthToRead)
+                    else
                     {
-                        receiveBuffer = new byte[blockLengthToRead];
+                        if (receiveBuffer == null || receiveBuffer.Length < blockLengthToRead)
+                        {
+                            receiveBuffer = new byte[blockLengthToRead];
+                        }
+                        port.BeginRead(receiveBuffer, 0, blockLengthToRead, callback, state);
                     }
-                    port.BeginRead(receiveBuffer, 0, blockLengthToRead, callback, state);
                 }
                 else
                 {
