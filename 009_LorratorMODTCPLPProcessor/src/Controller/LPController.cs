@@ -8,7 +8,7 @@ using Lorrator.Library.DataEntities.Messages.Test;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.MODTCP.LPProcessor.MessageBusIF;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware.HardwareLayout;
+using static Lorrator.Library.Hardware.HardwareLayout;
 using Lorrator.MODTCPLibrary.DataEntites.Messages.LP;
 
 namespace Lorrator.MODTCP.LPProcessor.Controller
@@ -86,7 +86,7 @@ namespace Lorrator.MODTCP.LPProcessor.Controller
 					sendTest = 10;
 					MODBusRequest request = new MODBusRequest();
 					request.Read = true;
-					request.Type = Function.File;
+					request.Type = Function.Registers;
 					request.Start = UInt16.MinValue;
 					request.Quantity = 1;
 					MODTCPListener.ProcessRequest(request);

@@ -339,7 +339,17 @@ namespace Lorrator.MODTCP.LPProcessor.MessageBusIF
 				{
 					DataReceivedSocketMessage data = message as DataReceivedSocketMessage;
 
-					LPController.Instance.ProcessReceived(data.ReceivedData);
+					// The handler delivers the XML text; it is read as the request the controller
+					// acts on, and text that is no MODBusRequest goes on as it is (and is ignored).
+					object received = data.ReceivedData;
+					try
+					{
+						received = XmlHelper.FromString(received as string, typeof(MODBusRequest));
+					}
+					catch
+					{
+					}
+					LPController.Instance.ProcessReceived(received);
 				}
 				message = socketQueue.Dequeue();
 			}
