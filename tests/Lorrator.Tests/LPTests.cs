@@ -32,6 +32,20 @@ namespace Lorrator.Tests
             return list.Count;
         }
 
+        /// <summary>
+        /// Connects once the service listens (it starts listening on its own thread).
+        /// </summary>
+        private static TcpClient Connect(int port)
+        {
+            TcpClient client = null;
+            Assert.True(Wait.Until(() =>
+            {
+                try { client = new TcpClient("127.0.0.1", port); } catch (SocketException) { }
+                return client != null;
+            }, 5000));
+            return client;
+        }
+
         [Fact]
         public void KeepsTwoClientsAndDropsAFailedOneOnItsTimer()
         {
@@ -41,8 +55,8 @@ namespace Lorrator.Tests
             bus.Start();
             try
             {
-                using (var first = new TcpClient("127.0.0.1", 41640))
-                using (var second = new TcpClient("127.0.0.1", 41640))
+                using (var first = Connect(41640))
+                using (var second = Connect(41640))
                 {
                     Assert.True(Wait.Until(() => KeptConnections(service) == 2, 5000));
 
