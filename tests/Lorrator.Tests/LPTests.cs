@@ -1,25 +1,30 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.MODBus;
-using Lorrator.Library.Hardware;
 using Lorrator.Library.MessageBus;
+using Lorrator.LPASimulator.DataModel;
 using Lorrator.MODTCP.LPProcessor.MessageBusIF;
 using Lorrator.MODTCP.LPService.MessageBusIF;
 using Lorrator.MODTCPLibrary.DataEntites.Configuration;
 using Lorrator.MODTCPLibrary.DataEntites.Messages.BusAddresses;
 using Lorrator.MODTCPLibrary.MessageBus;
+using Lorrator.StatusLibrary.DataEntities;
 using TP.Library.Helpers;
 using Xunit;
+using static Lorrator.Library.Hardware.HardwareLayout;
 
 namespace Lorrator.Tests
 {
+    /// <summary>
+    /// The LP service (001) keeping the LP units that connect to it on TCP.
+    /// </summary>
     public class LPServiceTests
     {
         /// <summary>
@@ -65,6 +70,128 @@ namespace Lorrator.Tests
                     // The one left is still open: the service has not closed it.
                     Assert.False(second.Client.Poll(200000, SelectMode.SelectRead));
                 }
+            }
+            finally
+            {
+                bus.Stop();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The LP processor (009) on a bus with the MODTCP processor (012) polling a device of the
+    /// simulator (004): requests from an LP service over TCP or from files in the scanned folder.
+    /// </summary>
+    [Collection("Simulator on TCP 10001")]
+    public class LPProcessorTests : IClassFixture<SimulatorFixture>
+    {
+        private const int LPServicePort = 41641;
+
+        /// <summary>
+        /// Adds a simulated device and has the processor connect to it and read it once.
+        /// </summary>
+        private static uint PolledDevice(MODTCPProcessorOnBus processor)
+        {
+            uint serialNumber = DeviceConnectionDataModel.Instance.AddDevice(MinimumVersion, null);
+            processor.MODTCP.ProcessDatabaseAvailable(new MODBusDatabaseAvailable());
+            processor.MODTCP.ProcessConnectRequest(new MODBusConnectRequest { EquipmentAddress = IPAddress.Loopback, DeviceID = serialNumber, Protocol = DeviceProtocol.ProtocolType.Simulator });
+            Assert.NotNull(processor.Status.WaitFor<DeviceAddress>(a => a.ID == serialNumber.ToString(), 5000));
+            return serialNumber;
+        }
+
+        private static MODBusRequest ReadRequest(uint serialNumber, ushort transactionID)
+        {
+            return new MODBusRequest { Address = "127.0.0.1", TransactionID = transactionID, Read = true, Type = Function.HoldingRegisters, Start = 0, Quantity = 6, UnitID = (byte)serialNumber };
+        }
+
+        /// <summary>
+        /// The response the LP processor shows as XML in a debug event (DisplayResponse on).
+        /// </summary>
+        private static MODBusResponse ShownResponse(RecordingPackage events, ushort transactionID)
+        {
+            Func<EventDebugMessage, MODBusResponse> response = e => e.Text.Contains("<MODBusResponse") ? (MODBusResponse)XmlHelper.FromString(e.Text, typeof(MODBusResponse)) : null;
+            EventDebugMessage shown = events.WaitFor<EventDebugMessage>(e => response(e) != null && response(e).TransactionID == transactionID, 5000);
+            Assert.NotNull(shown);
+            return response(shown);
+        }
+
+        private static void AssertSimulatorValues(MODBusResponse response, uint serialNumber)
+        {
+            Assert.True(response.Read);
+            Assert.Equal(MinimumVersion, response.Values[(int)RegisterOffset.FirmwareVersion]);
+            Assert.Equal(serialNumber, ((uint)response.Values[(int)RegisterOffset.SerialNumber] << 16) | response.Values[(int)RegisterOffset.SerialNumber + 1]);
+        }
+
+        private static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "lpscan" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        [Fact]
+        public void RequestFromTheLPServiceComesBackAsTheInstrumentsResponse()
+        {
+            var lpService = new TcpListener(IPAddress.Loopback, LPServicePort);
+            lpService.Start();
+            var lp = new LPMessageBusSolder(new DataServiceConfiguration { IPAddress = "127.0.0.1", Port = LPServicePort, DisplayResponse = true });
+            try
+            {
+                using (var processor = new MODTCPProcessorOnBus(lpProcessor: lp))
+                {
+                    uint serialNumber = PolledDevice(processor);
+                    Assert.True(Wait.Until(lpService.Pending, 5000), "the LP processor did not connect");
+                    using (TcpClient unit = lpService.AcceptTcpClient())
+                    {
+                        // The LP service's framing on this link: 4 ASCII length digits, then the XML.
+                        byte[] body = Encoding.UTF8.GetBytes(XmlHelper.ToString(ReadRequest(serialNumber, 901)));
+                        byte[] frame = Encoding.ASCII.GetBytes(body.Length.ToString("D4"));
+                        unit.GetStream().Write(frame, 0, frame.Length);
+                        unit.GetStream().Write(body, 0, body.Length);
+
+                        AssertSimulatorValues(ShownResponse(processor.Events, 901), serialNumber);
+                    }
+                }
+            }
+            finally
+            {
+                lpService.Stop();
+            }
+        }
+
+        [Fact]
+        public void RequestFilePairIsPerformedAndBothFilesRemoved()
+        {
+            string folder = NewFolder();
+            var lp = new LPMessageBusSolder(new DataServiceConfiguration { IPAddress = "127.0.0.1", Port = LPServicePort, FolderScan = folder, DisplayResponse = true });
+            using (var processor = new MODTCPProcessorOnBus(lpProcessor: lp))
+            {
+                uint serialNumber = PolledDevice(processor);
+                File.WriteAllText(Path.Combine(folder, "read.xml"), XmlHelper.ToString(ReadRequest(serialNumber, 902)));
+                File.WriteAllText(Path.Combine(folder, "read.txt"), string.Empty);
+
+                AssertSimulatorValues(ShownResponse(processor.Events, 902), serialNumber);
+                Assert.True(Wait.Until(() => Directory.GetFiles(folder).Length == 0, 5000));
+            }
+        }
+
+        [Fact]
+        public void RequestFileThatIsNoRequestIsRemovedWithItsMarkerAndNothingIsSent()
+        {
+            string folder = NewFolder();
+            var bus = new MessageContextSwitch(new MessageBusRouter());
+            var modtcp = new RecordingPackage();
+            bus.Add(MODTCPAddress.Identifier, modtcp);
+            bus.Add(LPAddress.Identifier, new LPMessageBusSolder(new DataServiceConfiguration { IPAddress = "127.0.0.1", Port = LPServicePort, FolderScan = folder }));
+            bus.Start();
+            try
+            {
+                File.WriteAllText(Path.Combine(folder, "bad.xml"), "<MODBusRequest><Start>x</Start>");
+                File.WriteAllText(Path.Combine(folder, "bad.txt"), string.Empty);
+
+                // The request is forwarded before the files are deleted, so none can follow.
+                Assert.True(Wait.Until(() => Directory.GetFiles(folder).Length == 0, 5000));
+                Assert.Empty(modtcp.All<object>());
             }
             finally
             {

@@ -1,9 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using Lorrator.Library.DataEntities.Configuration;
 using Lorrator.Library.DataEntities.Messages.Bus;
+using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.Interfaces.Bus;
+using Lorrator.Library.MessageBus;
+using Lorrator.MODTCP.MODTCPProcessor.Control;
+using Lorrator.MODTCP.MODTCPProcessor.MessageBusIF;
+using Lorrator.MODTCPLibrary.DataEntites.Configuration;
+using Lorrator.MODTCPLibrary.DataEntites.Messages.BusAddresses;
+using Lorrator.MODTCPLibrary.Factories;
+using Lorrator.MODTCPLibrary.Interfaces.Messages;
+using Lorrator.MODTCPLibrary.MessageBus;
 
 namespace Lorrator.Tests
 {
@@ -79,6 +90,41 @@ namespace Lorrator.Tests
                 Thread.Sleep(50);
             }
             return true;
+        }
+    }
+
+    /// <summary>
+    /// The MODTCP processor on a bus as the service joins it, with recording packages at the event,
+    /// status and database addresses, and the LP processor when one is given.
+    /// </summary>
+    internal class MODTCPProcessorOnBus : IDisposable
+    {
+        public readonly RecordingPackage Events = new RecordingPackage();
+        public readonly RecordingPackage Status = new RecordingPackage();
+        public readonly RecordingPackage Database = new RecordingPackage();
+        private readonly MessageContextSwitch bus = new MessageContextSwitch(new MessageBusRouter(), "MODTCPBus");
+
+        public MODTCPProcessorOnBus(List<NetworkDeviceInfo> deviceList = null, IMessagePackage lpProcessor = null)
+        {
+            // The controller is a process-wide singleton: each processor here starts with a new one.
+            typeof(MODTCPController).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+            bus.Add(EvtAddress.Identifier, Events);
+            bus.Add(StatusAddress.Identifier, Status);
+            bus.Add(MODTCPAddress.Identifier, new MODTCPMessageBusSolder(new MODTCPConfiguration { DeviceList = deviceList, RTUReadTimeout = 1000, FromConsole = true }));
+            bus.Add(DatabaseAddress.Identifier, Database);
+            if (lpProcessor != null)
+            {
+                bus.Add(LPAddress.Identifier, lpProcessor);
+            }
+            bus.Start();
+        }
+
+        public IMODTCPListener MODTCP { get { return MODTCPFactory.Listener(bus); } }
+
+        public void Dispose()
+        {
+            bus.Stop();
         }
     }
 }

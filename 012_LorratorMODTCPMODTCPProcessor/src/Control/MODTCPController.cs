@@ -42,6 +42,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
         List<MODBusConnectRequest> allPendingConnectionRequests = new List<MODBusConnectRequest>();
 
+        /// <summary>
+        /// Requests sent for the LP processor, by connection and transaction ID, until their reply.
+        /// </summary>
+        List<KeyValuePair<ConnectionControl, ushort>> lpRequests = new List<KeyValuePair<ConnectionControl, ushort>>();
+
         #region IMODTCPController
 
         public IDatabaseListener DatabaseListener { get; set; }
@@ -138,13 +143,19 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
         #region IMessageProcessor
         /// <summary>
-        /// Replies are handed to the ConnectionControl passed as userData. Other userData is
+        /// Replies are handed to the ConnectionControl passed as userData, except the reply to a
+        /// request sent for the LP processor, which goes to the LP listener. Other userData is
         /// ignored.
         /// </summary>
         public void ProcessReceived(object userData, object message)
         {
             ConnectionControl cc = userData as ConnectionControl;
-            if (cc != null)
+            MODBusResponse response = message as MODBusResponse;
+            if (response != null && lpRequests.Remove(new KeyValuePair<ConnectionControl, ushort>(cc, response.TransactionID)))
+            {
+                Visit(response);
+            }
+            else if (cc != null)
             {
                 cc.Received(message);
             }
@@ -198,6 +209,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             if (CommandListener != null)
             {
                 ConnectionControl cc = (from x in allConnections where x.StateParams.ConnectionInfo.Address == message.Address select x).FirstOrDefault();
+                // Sent to that instrument; its reply to this transaction goes to the LP listener.
+                if (cc != null && CommandListener.Send(cc.StateParams.ConnectionInfo, message))
+                {
+                    lpRequests.Add(new KeyValuePair<ConnectionControl, ushort>(cc, message.TransactionID));
+                }
             }
         }
 
