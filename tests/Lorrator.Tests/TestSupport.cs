@@ -104,14 +104,14 @@ namespace Lorrator.Tests
         public readonly RecordingPackage Database = new RecordingPackage();
         private readonly MessageContextSwitch bus = new MessageContextSwitch(new MessageBusRouter(), "MODTCPBus");
 
-        public MODTCPProcessorOnBus(List<NetworkDeviceInfo> deviceList = null, IMessagePackage lpProcessor = null)
+        public MODTCPProcessorOnBus(List<NetworkDeviceInfo> deviceList = null, string comPort = null, IMessagePackage lpProcessor = null)
         {
             // The controller is a process-wide singleton: each processor here starts with a new one.
             typeof(MODTCPController).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
             bus.Add(EvtAddress.Identifier, Events);
             bus.Add(StatusAddress.Identifier, Status);
-            bus.Add(MODTCPAddress.Identifier, new MODTCPMessageBusSolder(new MODTCPConfiguration { DeviceList = deviceList, RTUReadTimeout = 1000, FromConsole = true }));
+            bus.Add(MODTCPAddress.Identifier, new MODTCPMessageBusSolder(new MODTCPConfiguration { DeviceList = deviceList, ComPort = comPort, RTUReadTimeout = 1000, FromConsole = true }));
             bus.Add(DatabaseAddress.Identifier, Database);
             if (lpProcessor != null)
             {
