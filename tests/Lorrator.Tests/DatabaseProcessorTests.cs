@@ -157,24 +157,27 @@ namespace Lorrator.Tests
         [Fact]
         public void ThirdPartyTableGetsOnlyResultsItDoesNotHold()
         {
-            Start(true, "SELECT [TestTime], [TestNo] FROM [ThirdParty]",
+            Start(true, "SELECT [TestTime], [TestNo] FROM [ThirdParty] WHERE [Serial] = @Machine",
                 "INSERT INTO [ThirdParty] ([Serial], [TestNo], [TestTime], [Ref]) VALUES (@Machine, @TestNumber, @DateTime, @TestRef)");
             IDatabaseInterface db = Database();
             db.ExecuteCommand("CREATE TABLE [ThirdParty] ([Serial] nvarchar(50), [TestNo] int, [TestTime] datetime2(7), [Ref] nvarchar(255))");
             db.ExecuteCommand("INSERT INTO [ThirdParty] ([Serial], [TestNo], [TestTime], [Ref]) VALUES ('other', 7, @Time, 'kept')",
                 new Dictionary<string, object> { { "@Time", new DateTime(2023, 11, 14, 22, 13, 20) } });
+            db.ExecuteCommand("INSERT INTO [ThirdParty] ([Serial], [TestNo], [TestTime], [Ref]) VALUES (@Serial, 8, @Time, 'kept')",
+                new Dictionary<string, object> { { "@Serial", SerialNumber.ToString() }, { "@Time", new DateTime(2023, 11, 14, 22, 23, 20) } });
 
             Send(TwoResults());
 
             var rows = new List<string>();
-            using (IDataReader reader = db.ExecuteReader("SELECT [Serial], [TestNo], [Ref] FROM [ThirdParty] ORDER BY [TestNo]"))
+            using (IDataReader reader = db.ExecuteReader("SELECT [Serial], [TestNo], [Ref] FROM [ThirdParty] ORDER BY [TestNo], [Serial]"))
             {
                 while (reader.Read())
                 {
                     rows.Add(reader.GetString(0) + "/" + reader.GetInt32(1) + "/" + reader.GetString(2));
                 }
             }
-            Assert.Equal(new[] { "other/7/kept", SerialNumber + "/8/Ref 8" }, rows);
+            // Another machine's row with the same test number and time does not hold back this machine's result.
+            Assert.Equal(new[] { SerialNumber + "/7/Ref 7", "other/7/kept", SerialNumber + "/8/kept" }, rows);
         }
     }
 }

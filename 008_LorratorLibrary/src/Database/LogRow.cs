@@ -262,14 +262,14 @@ namespace Lorrator.Library.Database
         }
 
         /// <summary>
-        /// Read only the timestamps and TestNumber columns for the specified command
+        /// Read only the timestamps and TestNumber columns for the specified command and its parameters
         /// </summary>
-        public static List<LogRow> ReadThirdPartyCache(IDatabaseInterface db, string commandText)
+        public static List<LogRow> ReadThirdPartyCache(IDatabaseInterface db, string commandText, IDictionary<string, object> parameters = null)
         {
             List<LogRow> results = null;
             try
             {
-                IDataReader reader = db.ExecuteReader(commandText);
+                IDataReader reader = db.ExecuteReader(commandText, parameters);
                 if (reader != null)
                 {
                     results = new List<LogRow>();

@@ -142,7 +142,7 @@ namespace Lorrator.DatabaseProcessor.Control
 
                     if (!string.IsNullOrEmpty(this.configuration.ThirdPartySelect) && !string.IsNullOrEmpty(this.configuration.ThirdPartyInsert))
                     {
-                        thirdParty = LogRow.ReadThirdPartyCache(this.database, this.configuration.ThirdPartySelect);
+                        thirdParty = LogRow.ReadThirdPartyCache(this.database, this.configuration.ThirdPartySelect, new Dictionary<string, object>() { { "@Machine", machine } });
                     }
 
                     foreach (LogInfoUpload result in message.Results)
