@@ -101,8 +101,9 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                     DeviceProtocol.ProtocolType protocolType = DeviceProtocol.PortToProtocol(port);
                     NetworkDeviceInfo deviceInfo = new NetworkDeviceInfo();
                     // The protocol, not the port, is stored; the port is later recovered from the
-                    // protocol for display.
-                    deviceInfo.Connection = new ConnectionInfo { Address = startupParameters.IPAddress, Protocol = protocolType};
+                    // protocol for display. The instrument is Modbus unit 1, as the serial one is
+                    // (0 would be a broadcast, which no instrument answers).
+                    deviceInfo.Connection = new ConnectionInfo { Address = startupParameters.IPAddress, Protocol = protocolType, DeviceID = 1 };
                     ServiceConfiguration.MODTCPConfiguration.DeviceList.Add(deviceInfo);
                 }
             }

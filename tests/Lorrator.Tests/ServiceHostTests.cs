@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using Lorrator.Library.DataEntities.Configuration;
 using Lorrator.Library.DataEntities.Messages.Events;
+using Lorrator.Library.DataEntities.Messages.MODBus;
 using Lorrator.Library.Hardware;
 using Lorrator.LPASimulator.DataModel;
 using Lorrator.MODTCP.MODTCPProcessor.Control;
@@ -39,6 +40,15 @@ namespace Lorrator.Tests
             Assert.True(Directory.Exists(startup.UploadPath));
             Assert.Equal(startup.UploadPath + "\\", config.UploadConfiguration.Path);
             Assert.Equal(config.UploadConfiguration.Path, config.DatabaseConfiguration.Path);
+
+            // A device given by address is added to the file's devices and polled as Modbus unit 1.
+            startup.IPAddress = "127.0.0.2";
+            startup.HardwareInterfacePort = 10001;
+            config = Configuration.Create(startup, devices);
+            Assert.Equal(2, config.MODTCPConfiguration.DeviceList.Count);
+            Assert.Equal("127.0.0.2", config.MODTCPConfiguration.DeviceList[1].Connection.Address);
+            Assert.Equal(DeviceProtocol.ProtocolType.RTU, config.MODTCPConfiguration.DeviceList[1].Connection.Protocol);
+            Assert.Equal(1u, config.MODTCPConfiguration.DeviceList[1].Connection.DeviceID);
             Directory.Delete(startup.UploadPath);
         }
 

@@ -110,7 +110,10 @@ namespace Lorrator.Tests
         [Fact]
         public void ReadOfTheImageShowsVersionSerialNumberAndTestNumberWhereTheLayoutPutsThem()
         {
+            // A device begun part-way into its first test (-start) shows that test from the first read.
+            Assert.True(Lorrator.LPASimulator.CommandLine.Instance.Parse(new[] { "-start", "80" }));
             uint serialNumber = DeviceConnectionDataModel.Instance.AddDevice(3017, null);
+            Assert.True(Lorrator.LPASimulator.CommandLine.Instance.Parse(new[] { "-start", "0" }));
             using (var client = new SimulatorClient())
             {
                 var response = client.Send(new MODBusRequest { TransactionID = 7, Read = true, Type = Function.HoldingRegisters, Start = 0, Quantity = 123, UnitID = (byte)serialNumber });
@@ -121,6 +124,7 @@ namespace Lorrator.Tests
                 Assert.Equal(3017, response.Values[(int)RegisterOffset.FirmwareVersion]);
                 Assert.Equal(serialNumber, Value32(response.Values, RegisterOffset.SerialNumber));
                 Assert.Equal(1u, Value32(response.Values, RegisterOffset.TestNumber));
+                Assert.Equal((ushort)Status.Testing, response.Values[(int)RegisterOffset.StatusRegister]);
             }
         }
 

@@ -64,6 +64,10 @@ namespace Lorrator.LPASimulator.DataModel
                 SetRH();
             }
             else PercentageCompletex10 = 0;
+
+            // The test cycle is under way from the start, so the first read already shows it.
+            Status = Status.Testing;
+            UpdateTestStatusFlags(StatusFlags.Testing);
         }
 
         internal void SetVersion(ushort versionNumber)
