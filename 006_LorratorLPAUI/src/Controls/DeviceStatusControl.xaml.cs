@@ -66,8 +66,7 @@ namespace Lorrator.LPAUI.Controls
 
         public static string Identifier(string id) 
         { 
-            // The text already ends with ": ", so the result repeats the separator before the id.
-            return $"{deviceNameText}: {id}"; 
+            return $"{deviceNameText}{id}"; 
         }
 
         public static double GetMinWidth(ContainerType container)
