@@ -51,44 +51,52 @@ namespace Lorrator.LPAUI.Helpers
         };
 
         /// <summary>
-        /// ISO 4406 takes the counts themselves; the other formats take class codes, worked out
-        /// here from the cumulative counts (> 4, 6, 14, 21, 25, 38, 50, 68 um(c), the last taken
-        /// for > 70): values[0] the overall (highest) class, from values[2] on the class of each size.
+        /// ISO 4406 takes the counts themselves; the other formats take the class codes of ClassCodes.
         /// </summary>
         public static string Format(ResultFormat format, CountInfo countInfo)
         {
-            int[] counts = countInfo.Counts;
-            uint[] values = new uint[counts.Length];
-            for (int c = 0; c < values.Length; c++)
-            {
-                values[c] = (uint)counts[c];
-            }
             if (format != ResultFormat.ISO4406_1999)
             {
-                bool table2 = (format == ResultFormat.AS4059ETable2) || (format == ResultFormat.AS4059FTable2);
-                long[] sizes = table2
-                    ? new long[] { counts[0], counts[1], counts[2], counts[3], counts[5], counts[7] }
-                    : new long[] { counts[1] - counts[2], counts[2] - counts[3], counts[3] - counts[5], counts[5] - counts[7], counts[7] };
-                long[][] limits = table2 ? as4059Table2Limits : nasLimits;
-                // Table 2 starts at class 000 (code -2), the NAS table at class 00 (code -1).
-                int lowest = table2 ? -2 : -1;
-                int overall = int.MinValue;
-                values = new uint[2 + sizes.Length];
-                for (int s = 0; s < sizes.Length; s++)
-                {
-                    // The lowest class whose limit the count does not exceed; above class 12 gives 13.
-                    int index = 0;
-                    while ((index < limits[s].Length) && (sizes[s] > limits[s][index]))
-                    {
-                        index++;
-                    }
-                    int code = index + lowest;
-                    values[2 + s] = (uint)code;
-                    overall = System.Math.Max(overall, code);
-                }
-                values[0] = (uint)overall;
+                return HardwareResult.Format((HardwareResult.ResultFormat)format, ClassCodes(format, countInfo.Counts));
+            }
+            uint[] values = new uint[countInfo.Counts.Length];
+            for (int c = 0; c < values.Length; c++)
+            {
+                values[c] = (uint)countInfo.Counts[c];
             }
             return HardwareResult.Format((HardwareResult.ResultFormat)format, values);
+        }
+
+        /// <summary>
+        /// The class codes that HardwareResult's NAS and AS4059 layouts read, from the cumulative
+        /// counts (> 4, 6, 14, 21, 25, 38, 50, 68 um(c), the last taken for > 70): values[0] the
+        /// overall (highest) class, from values[2] on the class of each size.
+        /// </summary>
+        private static uint[] ClassCodes(ResultFormat format, int[] counts)
+        {
+            bool table2 = (format == ResultFormat.AS4059ETable2) || (format == ResultFormat.AS4059FTable2);
+            long[] sizes = table2
+                ? new long[] { counts[0], counts[1], counts[2], counts[3], counts[5], counts[7] }
+                : new long[] { counts[1] - counts[2], counts[2] - counts[3], counts[3] - counts[5], counts[5] - counts[7], counts[7] };
+            long[][] limits = table2 ? as4059Table2Limits : nasLimits;
+            // Table 2 starts at class 000 (code -2), the NAS table at class 00 (code -1).
+            int lowest = table2 ? -2 : -1;
+            int overall = int.MinValue;
+            uint[] values = new uint[2 + sizes.Length];
+            for (int s = 0; s < sizes.Length; s++)
+            {
+                // The lowest class whose limit the count does not exceed; above class 12 gives 13.
+                int index = 0;
+                while ((index < limits[s].Length) && (sizes[s] > limits[s][index]))
+                {
+                    index++;
+                }
+                int code = index + lowest;
+                values[2 + s] = (uint)code;
+                overall = System.Math.Max(overall, code);
+            }
+            values[0] = (uint)overall;
+            return values;
         }
 
         public static string Format(LPParticles.ParticleInfo.Format format, int[] counts)
