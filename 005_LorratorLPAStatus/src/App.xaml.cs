@@ -102,8 +102,12 @@ namespace Lorrator.LPAStatus
                 DataModelLocator.ServiceDiscoveryDataModel.ServiceDiscoveryThread.DiscoveryStartingListener = this;
                 DataModelLocator.ServiceDiscoveryDataModel.ServiceDiscoveryThread.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Without its data models and threads the app cannot work, so the failure is shown
+                // and the app ends.
+                MessageBox.Show(ex.Message, "LPA Status");
+                Shutdown(1);
             }
         }
 
@@ -115,9 +119,10 @@ namespace Lorrator.LPAStatus
         {
             ShutdownHelper.ShuttingDown = true;
 
-            DataModelLocator.ServiceDiscoveryDataModel.ServiceDiscoveryThread.Stop();
+            // The models are missing when the start failed before creating them.
+            DataModelLocator.ServiceDiscoveryDataModel?.ServiceDiscoveryThread.Stop();
 
-            DataModelLocator.ServiceStatusDataModel.StatusCommsThread.Stop();
+            DataModelLocator.ServiceStatusDataModel?.StatusCommsThread.Stop();
         }
 
         /// <summary>

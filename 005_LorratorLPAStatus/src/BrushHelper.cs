@@ -27,6 +27,9 @@ namespace Lorrator.LPAStatus
                 case SolidType.Red:
                     brush = new SolidColorBrush(Color.FromRgb(0xff, 0, 0));
                     break;
+                case SolidType.Amber:
+                    brush = new SolidColorBrush(Color.FromRgb(0xff, 0xbf, 0));
+                    break;
                 case SolidType.Blue:
                     brush = new SolidColorBrush(Color.FromRgb(0, 0, 0xff));
                     break;

@@ -33,7 +33,7 @@ namespace Lorrator.LPAUI.Converters
                                 }
 
                             // "Full" clears the running value, so the next arithmetic token
-                            // restarts from the label's FontSize instead of applying to it.
+                            // applies to the label's FontSize instead of the running value.
                             case "Full":
                                 {
                                     result = null;
@@ -48,13 +48,11 @@ namespace Lorrator.LPAUI.Converters
 
                             default:
                                 {
-                                    // With no base value yet, the first unknown token only sets
-                                    // the base to FontSize and is itself ignored, not applied;
-                                    // "x2" alone returns the plain font size.
+                                    // With no base value yet, the token applies to FontSize;
+                                    // "x2" alone returns twice the font size.
                                     if( result == null )
                                     {
                                         result = lbl.FontSize;
-                                        continue;
                                     }
 
                                     // Parsing uses the current thread culture, so on a

@@ -23,8 +23,7 @@ namespace Lorrator.LPAView
 
         /// <summary>
         /// The two try blocks are separate, so a failure reading the registry or theme still lets
-        /// language setup and discovery run. Failures in the second block are swallowed, in which
-        /// case discovery may not start.
+        /// language setup and discovery run. A failure in the second block is shown and ends the app.
         /// </summary>
         private void ApplicationStartup(object sender, StartupEventArgs e)
         {
@@ -99,8 +98,10 @@ namespace Lorrator.LPAView
                 DataModelLocator.ServiceDiscoveryDataModel.ServiceDiscoveryThread.DiscoveryStartingListener = this;
                 DataModelLocator.ServiceDiscoveryDataModel.ServiceDiscoveryThread.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "LPA View");
+                Shutdown(1);
             }
         }
 
@@ -115,7 +116,8 @@ namespace Lorrator.LPAView
             // Raised before the discovery thread is stopped.
             ShutdownHelper.ShuttingDown = true;
 
-            DataModelLocator.ServiceDiscoveryDataModel.ServiceDiscoveryThread.Stop();
+            // The model is missing when the start failed before creating it.
+            DataModelLocator.ServiceDiscoveryDataModel?.ServiceDiscoveryThread.Stop();
         }
 
         [Conditional("DEBUG")]

@@ -227,6 +227,8 @@ namespace Lorrator.LPAView.ViewModel
                     // which rebuilds the list from the newly opened database.
                     devices = null;
                     NotifyPropertyChanged("Devices");
+                    // A message left by an earlier inaccessible answer no longer holds.
+                    DatabaseInaccessibleVisibility = Visibility.Collapsed;
                     break;
 
                 case OpenDatabaseResult.AccessDBInaccessible:

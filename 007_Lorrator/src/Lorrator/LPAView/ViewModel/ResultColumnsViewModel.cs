@@ -39,7 +39,8 @@ namespace Lorrator.LPAView.ViewModel
         public void Initialise()
         {
             // Headers follow language changes only after this is called.
-            MultiLingualController.Instance.PropertyChanged += new PropertyChangedEventHandler(LanguageChanged);
+            // Held weakly, so the columns of a rebuilt device list are not kept alive by the controller.
+            PropertyChangedEventManager.AddHandler(MultiLingualController.Instance, LanguageChanged, string.Empty);
         }
 
 

@@ -362,7 +362,8 @@ namespace Lorrator.LPAView.Models.SQLDatabase
 
         public static string FullColumnName(ColumnIndex column)
         {
-            return String.Format("[{0}].[{1}]", LogRow.tableName, column.ToString());
+            // tableName already holds its brackets.
+            return String.Format("{0}.[{1}]", LogRow.tableName, column.ToString());
         }
 
         #endregion SQL Executers
