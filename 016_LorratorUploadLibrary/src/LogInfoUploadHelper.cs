@@ -5,10 +5,10 @@ namespace Lorrator.UploadLibrary {
     public class LogInfoUploadHelper {
         /// <summary>
         /// Reads one record starting at startOffset and advances it past the fields consumed.
-        /// Returns null when startOffset + structureSize reaches or passes the buffer end.
+        /// Returns null when startOffset + structureSize passes the buffer end.
         /// </summary>
         public static LogInfoUpload Convert(UInt16[] buffer, ref int startOffset, int structureSize) {
-            if (startOffset + structureSize >= buffer.Length)
+            if (startOffset + structureSize > buffer.Length)
                 return null;
 
             LogInfoUpload logInfoUpload = new LogInfoUpload();

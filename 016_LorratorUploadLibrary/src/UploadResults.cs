@@ -3,6 +3,7 @@ using Lorrator.MODTCPLibrary.Interfaces.Messages;
 using Lorrator.Library.DataEntities.Messages.Database;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -94,8 +95,9 @@ namespace Lorrator.UploadLibrary {
             if (info.RH == Int32.MinValue) {
                 line.Append(",\"\",\"\"");
             } else {
-                // Values are in hundredths. For example, 4550 prints as 45.50.
-                line.AppendFormat(",{0:0.00},{1:0.00}", info.RH / 100.0, info.Temperature / 100.0);
+                // Values are in hundredths, with a decimal point whatever the culture. For example,
+                // 4550 prints as 45.50.
+                line.AppendFormat(CultureInfo.InvariantCulture, ",{0:0.00},{1:0.00}", info.RH / 100.0, info.Temperature / 100.0);
             }
 
             return line.ToString();

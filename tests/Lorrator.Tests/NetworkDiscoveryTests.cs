@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.Discovery.Protocols;
@@ -118,6 +119,26 @@ namespace Lorrator.Tests
                     Assert.Equal("LPA", reply.Database);
                     Assert.Equal(Environment.MachineName, reply.Server);
                     Assert.NotNull(NICHelper.IsAddressOnSubNet(new List<IPv4NIC> { requester.Nic }, IPAddress.Parse(reply.ServerAddress)));
+                });
+            }
+        }
+
+        [Fact]
+        public void ServerOpensOnceItsPortIsFree()
+        {
+            using (var requester = new DiscoveryRequester(41537))
+            {
+                // Held without address reuse, which the server's socket would otherwise share.
+                var holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                holder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                holder.Bind(new IPEndPoint(IPAddress.Any, 41533));
+                WithDiscovery(41533, () =>
+                {
+                    // The first open fails while the port is held; a later try, after its 10 s wait, opens it.
+                    System.Threading.Thread.Sleep(1000);
+                    holder.Close();
+
+                    Assert.NotNull(requester.Discover(41533, 15000));
                 });
             }
         }

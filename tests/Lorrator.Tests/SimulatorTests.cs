@@ -165,6 +165,24 @@ namespace Lorrator.Tests
         }
 
         [Fact]
+        public void ProgressStopsAtTheMaximumPercentage()
+        {
+            Assert.True(Lorrator.LPASimulator.CommandLine.Instance.Parse(new[] { "-max", "50" }));
+            try
+            {
+                var device = DeviceConnectionDataModel.Instance.GetDevice(DeviceConnectionDataModel.Instance.AddDevice(MinimumVersion, null));
+                // 12 s into the 15 s test is 80 %.
+                device.UpdateTestPercentage(12000);
+
+                Assert.Equal(500, device.GetRegisterValues()[(int)RegisterOffset.TestCompletionx10]);
+            }
+            finally
+            {
+                Assert.True(Lorrator.LPASimulator.CommandLine.Instance.Parse(new[] { "-max", "100" }));
+            }
+        }
+
+        [Fact]
         public void EveryWriteTheProcessorSendsIsAnswered()
         {
             uint serialNumber = DeviceConnectionDataModel.Instance.AddDevice(MinimumVersion, null);

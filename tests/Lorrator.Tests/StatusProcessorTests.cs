@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.Factories;
@@ -72,22 +74,32 @@ namespace Lorrator.Tests
         /// <summary>
         /// Runs a bus with the status processor on the port and an event recorder, as the service registers it.
         /// </summary>
-        private static void WithStatusProcessor(int port, Action<IMessageContextSwitch> test)
+        private static void WithStatusProcessor(int port, Action<IMessageContextSwitch, StatusMessageBusSolder> test)
         {
             var bus = new MessageContextSwitch(new MessageBusRouter());
             var events = new RecordingPackage();
+            var solder = new StatusMessageBusSolder(new StatusConfiguration { Port = (ushort)port });
             bus.Add(EvtAddress.Identifier, events);
-            bus.Add(StatusAddress.Identifier, new StatusMessageBusSolder(new StatusConfiguration { Port = (ushort)port }));
+            bus.Add(StatusAddress.Identifier, solder);
             bus.Start();
             try
             {
                 Assert.NotNull(events.WaitFor<EventInfoMessage>(e => e.Text == "Status listening on port " + port, 5000));
-                test(bus);
+                test(bus, solder);
             }
             finally
             {
                 bus.Stop();
             }
+        }
+
+        /// <summary>
+        /// The connections the status server keeps (its thread's private list).
+        /// </summary>
+        private static int KeptConnections(StatusMessageBusSolder solder)
+        {
+            object thread = typeof(StatusMessageBusSolder).GetField("thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(solder);
+            return ((ICollection)thread.GetType().GetField("clientConnections", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(thread)).Count;
         }
 
         private static DeviceInformation Device(TestTcpClient client, string id, Func<FullDeviceInfo, bool> match)
@@ -98,7 +110,7 @@ namespace Lorrator.Tests
         [Fact]
         public void DeviceMessagesReachAClientAsFrames()
         {
-            WithStatusProcessor(41520, bus =>
+            WithStatusProcessor(41520, (bus, solder) =>
             {
                 using (var client = new TestTcpClient(41520, new StatusProtocolHandler()))
                 {
@@ -148,7 +160,7 @@ namespace Lorrator.Tests
         [Fact]
         public void LaterClientGetsTheKnownDevices()
         {
-            WithStatusProcessor(41521, bus =>
+            WithStatusProcessor(41521, (bus, solder) =>
             {
                 var status = StatusFactory.Listener(bus);
                 using (var first = new TestTcpClient(41521, new StatusProtocolHandler()))
@@ -171,7 +183,7 @@ namespace Lorrator.Tests
         [Fact]
         public void ClosedClientDoesNotStopTheOthers()
         {
-            WithStatusProcessor(41522, bus =>
+            WithStatusProcessor(41522, (bus, solder) =>
             {
                 var status = StatusFactory.Listener(bus);
                 using (var staying = new TestTcpClient(41522, new StatusProtocolHandler()))
@@ -181,6 +193,8 @@ namespace Lorrator.Tests
                     Assert.NotNull(Device(leaving, "ST-3", f => true));
                     Assert.NotNull(Device(staying, "ST-3", f => true));
                     leaving.Dispose();
+                    // The closed connection is dropped.
+                    Assert.True(Wait.Until(() => KeptConnections(solder) == 1, 5000), "the closed connection is still kept");
 
                     for (int step = 1; step <= 3; step++)
                     {

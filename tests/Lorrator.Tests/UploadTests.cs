@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.DataEntities.Messages.Database;
 using Lorrator.Library.DataEntities.Messages.Events;
@@ -101,6 +103,38 @@ namespace Lorrator.Tests
                     Assert.NotNull(events.WaitFor<EventInfoMessage>(e => e.Text.StartsWith("Upload of 3 results"), 5000));
                 }
             });
+        }
+
+        [Fact]
+        public void DropFileKeepsTheDecimalPointUnderACommaCulture()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "lorrator-upload-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(folder);
+            var identifier = Guid.NewGuid();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                new UploadResults(folder).GenerateCSV(identifier, new List<LogInfoUpload> { Processor.Result(1) });
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.EndsWith(",0,0,0,0,0,45.50,21.12", File.ReadAllLines(folder + identifier + ".csv")[1]);
+        }
+
+        [Fact]
+        public void ARecordEndingAtTheEndOfThePageIsRead()
+        {
+            var page = UploadLibraryTests.Record(TimestampHelper.Convert(new DateTime(2024, 3, 4, 5, 6, 7, DateTimeKind.Utc)), 42, "REF-1", new int[8], 4550, 2112);
+            int offset = 0;
+
+            LogInfoUpload upload = LogInfoUploadHelper.Convert(page, ref offset, page.Length);
+
+            Assert.NotNull(upload);
+            Assert.Equal(42, upload.LogInfo.TestNumber);
         }
     }
 

@@ -140,9 +140,15 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                     ipList = IPAddresses.ReadDevices(filePath);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                if (EventListener != null)
+                {
+                    EventListener.ProcessError(new EventErrorMessage
+                    {
+                        Text = String.Format("Can not read NetworkDevices.xml: {0}", ex.Message)
+                    });
+                }
             }
 
 
@@ -198,9 +204,15 @@ namespace Lorrator.HardwareDiscoveryProcessor.Controller
                             discoveredDeviceList.Add(request);
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        if (EventListener != null)
+                        {
+                            EventListener.ProcessError(new EventErrorMessage
+                            {
+                                Text = String.Format("Can not use device {0}: {1}", ipDevice.Hardware?.Address, ex.Message)
+                            });
+                        }
                     }
                 }
             }

@@ -50,10 +50,10 @@ namespace Lorrator.LPASimulator.DataModel
 
         internal uint AddDevice(ushort versionNumber, IConnectionListener listener)
         {
-            // Incremented outside the lock, so concurrent AddDevice calls may race on the counter.
-            uint serialNumber = nextSerialNumber++;
+            uint serialNumber;
             lock (lookupMutex)
             {
+                serialNumber = nextSerialNumber++;
                 var device = new DeviceSimulationModel(versionNumber, listener);
                 device.SerialNumber = serialNumber;
                 // Serial number padded to three digits, e.g. 7 gives "REF 007".
@@ -70,10 +70,13 @@ namespace Lorrator.LPASimulator.DataModel
         {
             bool found = false;
             DeviceSimulationModel device;
-            if (simulatedDevices.TryGetValue(serialNumber, out device))
+            lock (lookupMutex)
             {
-                device.SetVersion(version);
-                found = true;
+                if (simulatedDevices.TryGetValue(serialNumber, out device))
+                {
+                    device.SetVersion(version);
+                    found = true;
+                }
             }
             return found;
         }
@@ -84,18 +87,24 @@ namespace Lorrator.LPASimulator.DataModel
             DeviceSimulationModel device;
             uint serialNumber;
             // Runs only while the id is still reserved; after release the device stops advancing.
-            if (connectionToSimulationLookup.TryGetValue(associatedSimulation, out serialNumber) && simulatedDevices.TryGetValue(serialNumber, out device))
+            lock (lookupMutex)
             {
-                device.UpdateTestPercentage(timerPeriodInMilliseconds);
+                if (connectionToSimulationLookup.TryGetValue(associatedSimulation, out serialNumber) && simulatedDevices.TryGetValue(serialNumber, out device))
+                {
+                    device.UpdateTestPercentage(timerPeriodInMilliseconds);
+                }
             }
         }
 
         internal DeviceSimulationModel GetDevice(uint unitID)
         {
             DeviceSimulationModel device;
-            if (!simulatedDevices.TryGetValue(unitID, out device))
+            lock (lookupMutex)
             {
-                device = null;
+                if (!simulatedDevices.TryGetValue(unitID, out device))
+                {
+                    device = null;
+                }
             }
 
             return device;
@@ -108,8 +117,8 @@ namespace Lorrator.LPASimulator.DataModel
         internal Guid ReserveDevice(uint deviceID)
         {
             var id = Guid.Empty;
-            DeviceSimulationModel device;
-            if (simulatedDevices.TryGetValue(deviceID, out device))
+            DeviceSimulationModel device = GetDevice(deviceID);
+            if (device != null)
             {
                 lock (lookupMutex)
                 {

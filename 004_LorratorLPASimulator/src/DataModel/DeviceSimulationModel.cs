@@ -161,7 +161,7 @@ namespace Lorrator.LPASimulator.DataModel
                 // Only the low byte of each char is kept, so non-ASCII text is truncated.
                 if (i < text.Length) val = (ushort)(text[i] << 8);
                 i++;
-                if (i < text.Length) val |= (ushort)(text[i]);
+                if (i < text.Length) val |= (ushort)(text[i] & 0xFF);
                 i++;
                 registerValues[index++] = val;
             }

@@ -125,6 +125,9 @@ namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
             this.socketQueue = new ThreadQueue<SocketMessage>("MOD TCP hardware Interface");
             this.thread.AddEventCallback(this.socketQueue.DataAvailableEvent, SocketQueueID, new MessageThread.MessageThreadDelegate(ThreadSocketMessage), 100);
 
+            // Each tick retries opening a server that failed to open or was closed.
+            this.thread.AddTimer(1000, TimerID, new MessageThread.MessageThreadDelegate(ProcessTimer), 100);
+
             this.thread.Start();
         }
 
@@ -402,10 +405,11 @@ namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
                 // Each reply uses its own short-lived unbound UdpClient, not the client bound to
                 // Port + 1; broadcast is enabled as configured, so a subnet broadcast target is
                 // allowed. Send failures are only traced.
-                UdpClient sender = new UdpClient();
-                sender.EnableBroadcast = configuration.Broadcast;
-                sender.Send(response, response.Length, endPoint);
-                sender.Close();
+                using (UdpClient sender = new UdpClient())
+                {
+                    sender.EnableBroadcast = configuration.Broadcast;
+                    sender.Send(response, response.Length, endPoint);
+                }
             }
             catch (System.Exception ex)
             {

@@ -219,6 +219,9 @@ namespace Lorrator.StatusProcessor.MessageBusIF
 
                 message = this.serverQueue.Dequeue();
             }
+
+            // Connections closed by the messages above are dropped, so no broadcast reaches them.
+            this.clientConnections.RemoveAll(x => x.HasFailed);
         }
 
         public void ProcessServerMessage(SocketMessage message)
