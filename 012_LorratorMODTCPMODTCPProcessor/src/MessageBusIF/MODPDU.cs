@@ -73,8 +73,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                     {
                         case HardwareLayout.Function.Coils:
                             // A single value uses function 5 (write single coil) with the value
-                            // sent as two big-endian bytes. Several values use function 15, one
-                            // byte per value.
+                            // sent as two big-endian bytes. Several values use function 15, eight
+                            // coils to a byte.
                             if (request.Values != null && request.Values.Count == 1)
                             {
                                 packet = new byte[5];
@@ -84,7 +84,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                             else
                             {
                                 // A null Values list reaches this branch and would fail on Count.
-                                packet = new byte[6 + request.Values.Count];
+                                packet = new byte[6 + (request.Values.Count + 7) / 8];
                                 packet[0] = 15;
                                 FillInBuffer(packet, 1, request.Start, request.Values, true);
                             }
@@ -167,11 +167,15 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             }
             else
             {
-                // The byte count is fixed at 1 and each coil value keeps only its low byte.
-                bodyBuffer[index++] = 1;
-                foreach (ushort value in values)
+                // One byte per eight coils, the first coil in the lowest bit; a non-zero value sets
+                // its coil.
+                bodyBuffer[index++] = (byte)((values.Count + 7) / 8);
+                for (int i = 0; i < values.Count; i++)
                 {
-                    bodyBuffer[index++] = (byte)(value & 0xFF);
+                    if (values[i] != 0)
+                    {
+                        bodyBuffer[index + i / 8] |= (byte)(1 << (i % 8));
+                    }
                 }
             }
 
@@ -254,11 +258,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 {
                     int count;
                     // A download reply has byte count 0, so the count comes from the frame length:
-                    // 3 header bytes and 2 CRC bytes are taken off. The first two data bytes hold
-                    // a size in bytes, stored as a count of words.
+                    // 3 header bytes, the 2 size bytes and 2 CRC bytes are taken off (an MBAP
+                    // frame, with no CRC, is held to its bytes by the cap below). The first two
+                    // data bytes hold a size in bytes, stored as a count of words.
                     if (downloading)
                     {
-                        count = (byteArray.Length - 3 - 2) / 2;
+                        count = (byteArray.Length - 3 - 2 - 2) / 2;
                         startIndex++;
                         if (startIndex + 2 <= byteArray.Length)
                         {

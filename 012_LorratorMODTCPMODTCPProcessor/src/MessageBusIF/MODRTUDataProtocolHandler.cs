@@ -87,13 +87,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             {
                 case ReadState.Header:
                     reading = true;
-                    // An exception reply has only one more byte, the code. Moving straight to
-                    // LastBlock with nothing to read lets that byte be read as the first of the
-                    // two CRC bytes, so the frame is 5 bytes long.
+                    // An exception reply has only one more byte, the code, already read as the
+                    // header's third byte. Only the two CRC bytes remain, so the frame is 5 bytes
+                    // long.
                     if ((receiveBuffer[1] & 0x80) != 0)
                     {
-                        readState = ReadState.LastBlock;
-                        amountRequired = 0;
+                        readState = ReadState.CRC;
+                        amountRequired = 2;
                     }
                     else
                     {
@@ -136,15 +136,16 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                                 break;
 
                             // This reply has only the status byte, which was already read in the
-                            // header.
+                            // header, so the CRC follows.
                             case 0x07:
-                                amountRequired = 0;
-                                readState = ReadState.LastBlock;
+                                amountRequired = 2;
+                                readState = ReadState.CRC;
                                 break;
 
                             case 0x0C:
-                                // Six bytes of the announced length are taken off before reading.
-                                amountRequired = receiveBuffer[2] > 6 ? (int)receiveBuffer[2] - 6 : 0;
+                                // The byte count covers the six bytes of status, event count and
+                                // message count as well as the events.
+                                amountRequired = (int)receiveBuffer[2];
                                 readState = ReadState.LastBlock;
                                 break;
                         }

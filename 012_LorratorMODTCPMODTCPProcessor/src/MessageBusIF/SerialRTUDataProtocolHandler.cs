@@ -81,8 +81,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                 case ReadState.Header:
                     if ((receiveBuffer[1] & 0x80) != 0)
                     {
-                        readState = ReadState.LastBlock;
-                        amountRequired = 0;
+                        readState = ReadState.CRC;
+                        amountRequired = 2;
                     }
                     else
                     {
@@ -117,12 +117,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                                 break;
 
                             case 0x07:
-                                amountRequired = 0;
-                                readState = ReadState.LastBlock;
+                                amountRequired = 2;
+                                readState = ReadState.CRC;
                                 break;
 
                             case 0x0C:
-                                amountRequired = receiveBuffer[2] > 6 ? (int)receiveBuffer[2] - 6 : 0;
+                                amountRequired = (int)receiveBuffer[2];
                                 readState = ReadState.LastBlock;
                                 break;
                         }
