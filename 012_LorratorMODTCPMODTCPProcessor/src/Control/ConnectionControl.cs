@@ -71,13 +71,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
 		public void Connect(bool success, string reason)
 		{
-			// Reports Connected before the state handles it, whatever the success flag says.
+			// Reports Connected, or Disconnected when the attempt failed, before the state handles it.
 			if (StateParams != null && StateParams.StatusListener != null)
 			{
 				StateParams.StatusListener.Device(new DeviceState
 				{
 					ID = StateParams.Identifier,
-					State = DeviceState.ConnectionState.Connected,
+					State = success ? DeviceState.ConnectionState.Connected : DeviceState.ConnectionState.Disconnected,
 				});
 			}
 

@@ -187,10 +187,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 ushort destIndex;
                 int index;
-                // The guard compares start and count - 1 against values.Length, not against start
-                // + count; a block that passes can still index past values or past the 123
-                // registers, and nothing is written when the check fails.
-                if ((destIndex = start) < values.Length
+                // The block must fit in the 123 registers and values must hold count values;
+                // nothing is written when the check fails.
+                if ((destIndex = start) + count <= HWRegisters.Length
                     &&
                     (index = count - 1) < values.Length)
                 {

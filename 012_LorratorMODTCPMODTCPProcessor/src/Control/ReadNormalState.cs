@@ -107,6 +107,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				}
 
 				Trace.WriteLine(msg);
+
+				// The poll cancelled above is set up again, so polling goes on.
+				Duration = 200;
+				TimeElapsedAction = TimerDelayAction;
 			}
 
 			return returnState;

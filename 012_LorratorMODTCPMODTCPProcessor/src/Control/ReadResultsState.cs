@@ -197,13 +197,16 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                             }
                             else
                             {
+                                // The cache keeps the device's timestamp, which the check above
+                                // compares; an invalid one is replaced by the current time for the
+                                // result.
+                                StateParams.DeviceInfo.CurrentDownloadCache.Add(l.TimeStamp, l.LogInfo.TestNumber);
                                 if (TimestampHelper.IsValidTimestamp(l.TimeStamp))
                                 {
                                 }
                                 else
-                                    TimestampHelper.Convert(DateTime.UtcNow);
+                                    l.TimeStamp = TimestampHelper.Convert(DateTime.UtcNow);
 
-                                StateParams.DeviceInfo.CurrentDownloadCache.Add(l.TimeStamp, l.LogInfo.TestNumber);
                                 StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(l.TimeStamp, l.LogInfo.TestNumber);                                
                                 resultList.Add(l);
 

@@ -59,9 +59,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         }
 
         /// <summary>
-        /// True only when the registers can be used for this result: valid software and, with the
-        /// battery alarm OK, a current test number exactly one past the last, a previous read time,
-        /// and that time under 1.5 test durations ago.
+        /// True only when the registers can be used for this result: valid software, with the
+        /// battery alarm OK a current test number exactly one past the last, and a previous read
+        /// time under 1.5 test durations ago.
         /// </summary>
         private bool ReadUsingRegisters()
         {
@@ -81,7 +81,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     StateParams.EventListener.ProcessInfo(new Library.DataEntities.Messages.Events.EventInfoMessage { Text = eventMessage });
                 }
             }
-            else if (StateParams.DeviceInfo.BatteryAlarm == StatusLibrary.HardwareAlarm.AlarmType.None && StateParams.DeviceInfo.LastResultDateTimeProcessed==null)
+            else if (StateParams.DeviceInfo.LastResultDateTimeProcessed==null)
             {
                 read= false;
                 if (StateParams.EventListener != null)
@@ -100,7 +100,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 var timestep = new System.TimeSpan(0,0,testTimeStep);
                 var endOfTestTime = StateParams.DeviceInfo.LastResultDateTimeProcessed.Value + timestep;
                 // With the battery alarm not OK, the time checks below run even if test numbers
-                // don't line up, so LastResultDateTimeProcessed may be null here.
+                // don't line up.
                 if (System.DateTime.UtcNow>=endOfTestTime)
                 {
                     read = false;

@@ -84,8 +84,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     // E.g. 50% of a 120 second test gives 60 seconds elapsed.
                     var testElapsedTime = (int)(((percentageComplete * testTime) / 100));
                     stateParams.DeviceInfo.StartofTestUTC = currentTime - new TimeSpan(0, 0, testElapsedTime);
-                    // End time is now plus the full duration, not the remaining time.
-                    stateParams.DeviceInfo.EndOfTestUTC = currentTime + new TimeSpan(0, 0, (int)testTime);
+                    // End time is now plus the remaining time, e.g. 60 seconds for the test above.
+                    stateParams.DeviceInfo.EndOfTestUTC = currentTime + new TimeSpan(0, 0, (int)testTime - testElapsedTime);
                     // Wakes 3 seconds before the expected end; e.g. 120 - 60 - 3 gives a 57 second
                     // wait.
                     var timeBeforeCompletion = (int)(stateParams.DeviceInfo.TestDuration - testElapsedTime - 3);

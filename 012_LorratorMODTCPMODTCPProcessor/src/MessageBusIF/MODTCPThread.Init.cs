@@ -511,9 +511,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         /// </summary>
         public void Send(MODBusRequest message)
         {
-            // The list is created in the field initialiser and never set to null in the shown
-            // code, so the serial branch below is not reached from here.
-            if (clientSocketList != null)
+            // Socket mode takes priority; the serial port is used only when no client sockets
+            // exist.
+            if (clientSocketList.Count != 0)
             {
                 foreach (TcpClientSocket ClientSocket in this.clientSocketList)
                 {
