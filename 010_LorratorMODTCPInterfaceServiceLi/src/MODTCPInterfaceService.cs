@@ -100,8 +100,8 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
         }
 
         /// <summary>
-        /// Any exception during service startup is swallowed here, so a failed start leaves the
-        /// thread ended with no report.
+        /// An exception during service startup ends the thread and is reported to the event
+        /// listener as an error.
         /// </summary>
         private void ThreadRun(object parameterObject)
         {
@@ -111,8 +111,12 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                 StartProcessors(parameters.StartingDirectory, parameters.RunType, parameters.StartupParameters, 
                                 parameters.NetworkConfiguration, parameters.EventListener);
             }
-            catch (Exception )
+            catch (Exception error)
             {
+                if (parameters.EventListener != null)
+                {
+                    parameters.EventListener.ProcessMessage(new GenericMessage { Destination = new EvtAddress(), Payload = new EventErrorMessage { Text = "Start failed: " + error.Message } });
+                }
             }
         }
 
@@ -376,14 +380,14 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
         /// </summary>
         public void Stop()
         {
+            if (runThread != null)
+            {
+                // The startup thread finishes creating and starting the bus before it is stopped.
+                runThread.Join();
+            }
             // Throws if Stop is called before StartProcessors has created the bus, or twice.
             this.messageContextSwitch.Stop();
             this.messageContextSwitch = null;
-            if (runThread != null)
-            {
-                // Waits at most 500 ms for the startup thread; it is not aborted if still running.
-                runThread.Join(500);
-            }
         }
 
         public enum RunType

@@ -116,6 +116,29 @@ namespace Lorrator.Tests
         }
 
         [Fact]
+        public void RowsAreReadUpdatedAndDeletedByTheirKeys()
+        {
+            bool? created;
+            IDatabaseInterface db = OpenOrCreate(out created);
+            List<CountRow> counts;
+            LogRow log = AddResult(db, out counts);
+
+            var readLog = new LogRow(log.ID);
+            Assert.True(readLog.ReadRow(db));
+            Assert.Equal(log.TestRef, readLog.TestRef);
+
+            counts[0].CountValue = 3100;
+            db.ExecuteCommand(counts[0].UpdateRowSQL(db));
+            var readCount = new CountRow(counts[0].CountID);
+            Assert.True(readCount.ReadRow(db));
+            Assert.Equal(3100, readCount.CountValue);
+
+            db.ExecuteCommand(counts[1].DeleteRowSQL(db));
+            CountRow left = Assert.Single(CountRow.Read(db, CountRow.FullColumnName(CountRow.ColumnIndex.Index)));
+            Assert.Equal(counts[0].CountID, left.CountID);
+        }
+
+        [Fact]
         public void LogDataContextQueriesLogTableRows()
         {
             bool? created;

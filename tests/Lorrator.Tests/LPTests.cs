@@ -1,13 +1,17 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using Lorrator.Library.DataEntities.Messages.Bus;
 using Lorrator.Library.DataEntities.Messages.BusAddresses;
 using Lorrator.Library.DataEntities.Messages.Events;
 using Lorrator.Library.DataEntities.Messages.MODBus;
+using Lorrator.Library.Interfaces.Bus;
 using Lorrator.Library.MessageBus;
 using Lorrator.LPASimulator.DataModel;
 using Lorrator.MODTCP.LPProcessor.MessageBusIF;
@@ -192,6 +196,62 @@ namespace Lorrator.Tests
                 // The request is forwarded before the files are deleted, so none can follow.
                 Assert.True(Wait.Until(() => Directory.GetFiles(folder).Length == 0, 5000));
                 Assert.Empty(modtcp.All<object>());
+            }
+            finally
+            {
+                bus.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Records each message after a pause, so that a folder scan forwarding it takes a while and
+        /// the scans of markers that appear together overlap.
+        /// </summary>
+        private class SlowPackage : IMessagePackage
+        {
+            public readonly RecordingPackage Recorded = new RecordingPackage();
+
+            public int StopPriority => 0;
+
+            public void ProcessMessage(GenericMessage message)
+            {
+                Thread.Sleep(200);
+                Recorded.ProcessMessage(message);
+            }
+
+            public void Start(IMessageContextSwitch messageContextSwitch) { }
+
+            public void Stop() { }
+        }
+
+        [Fact]
+        public void RequestFilePairsMarkedTogetherAreEachSentOnce()
+        {
+            string folder = NewFolder();
+            var bus = new MessageContextSwitch(new MessageBusRouter());
+            var modtcp = new SlowPackage();
+            bus.Add(MODTCPAddress.Identifier, modtcp);
+            bus.Add(LPAddress.Identifier, new LPMessageBusSolder(new DataServiceConfiguration { IPAddress = "127.0.0.1", Port = LPServicePort, FolderScan = folder }));
+            bus.Start();
+            try
+            {
+                // Three rounds of three requests, each marked as soon as all three are written.
+                for (ushort round = 0; round < 9; round += 3)
+                {
+                    Thread.Sleep(500);
+                    for (ushort id = 1; id <= 3; id++)
+                    {
+                        File.WriteAllText(Path.Combine(folder, "read" + id + ".xml"), XmlHelper.ToString(ReadRequest(1, (ushort)(round + id))));
+                    }
+                    for (ushort id = 1; id <= 3; id++)
+                    {
+                        File.WriteAllText(Path.Combine(folder, "read" + id + ".txt"), string.Empty);
+                    }
+                    Assert.True(Wait.Until(() => Directory.GetFiles(folder).Length == 0, 5000));
+                }
+
+                Thread.Sleep(500);
+                Assert.Equal(Enumerable.Range(1, 9).Select(t => (ushort)t), modtcp.Recorded.All<MODBusRequest>().Select(r => r.TransactionID).OrderBy(t => t));
             }
             finally
             {

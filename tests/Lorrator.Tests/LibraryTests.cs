@@ -11,6 +11,7 @@ using Lorrator.Library.DataEntities.Messages.Discovery;
 using Lorrator.Library.Discovery.Protocols;
 using Lorrator.Library.Helpers;
 using Lorrator.Library.MessageBus;
+using Lorrator.Library.Registry;
 using Lorrator.MODTCPLibrary.DataEntites.Messages.BusAddresses;
 using Lorrator.MODTCPLibrary.MessageBus;
 using Lorrator.StatusLibrary.DataEntities;
@@ -110,6 +111,34 @@ namespace Lorrator.Tests
 
             Assert.IsType<NetworkDiscoveryInvalidRequestMessage>(received);
         }
+
+        [Fact]
+        public void ResponseMessageIsSentToTheRequesterAsAResponsePacket()
+        {
+            var queue = new ThreadQueue<SocketMessage>();
+            var server = new UdpServer("test") { DataProtocolHandler = new NetworkDiscoveryProtocolHandler(), CallerIF = new ClientSocketAdapter(queue) };
+            server.Open(41504);
+            try
+            {
+                using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    byte[] request = NetworkDiscoveryProtocolHandler.RequestPacket(50123);
+                    client.Send(request, request.Length, new IPEndPoint(IPAddress.Loopback, 41504));
+                    Assert.True(Wait.Until(() => queue.Dequeue() is DataReceivedSocketMessage, 5000));
+
+                    server.Send(new NetworkDiscoveryResponseMessage { StatusPort = 50007, Database = "LPA" });
+
+                    client.Client.ReceiveTimeout = 5000;
+                    IPEndPoint from = null;
+                    byte[] expected = NetworkDiscoveryProtocolHandler.ResponsePacket(new NetworkDiscoveryResponseMessage { StatusPort = 50007, Database = "LPA" });
+                    Assert.Equal(expected, client.Receive(ref from));
+                }
+            }
+            finally
+            {
+                server.Close();
+            }
+        }
     }
 
     public class StatusProtocolTests
@@ -155,6 +184,29 @@ namespace Lorrator.Tests
             {
                 client.Close();
                 listener.StopListeningV4();
+            }
+        }
+    }
+
+    public class CurrentUserRegistryTests
+    {
+        [Fact]
+        public void SettingsGoUnderTheApplicationNameSetLast()
+        {
+            string first = "test" + Guid.NewGuid().ToString("N"), second = "test" + Guid.NewGuid().ToString("N");
+            try
+            {
+                ApplicationRegistry.Application = first;
+                CurrentUserRegistry.SetString("Language", "de");
+                ApplicationRegistry.Application = second;
+                Assert.Null(CurrentUserRegistry.GetString("Language"));
+
+                ApplicationRegistry.Application = first;
+                Assert.Equal("de", CurrentUserRegistry.GetString("Language"));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Lorrator\" + first, false);
             }
         }
     }

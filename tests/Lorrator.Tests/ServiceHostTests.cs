@@ -119,6 +119,9 @@ namespace Lorrator.Tests
             Assert.NotNull(events.WaitFor<EventInfoMessage>(e => e.Text.EndsWith("from Device " + serialNumber + "."), 15000));
             // The stored result is also written as CSV drop files in the upload folder.
             Assert.True(Wait.Until(() => Directory.GetFiles(startup.UploadPath, "*.rdy").Length > 0, 5000));
+            // A start as a service fails on its own thread while the bus runs, and says so.
+            service.Start(Service.RunType.FromService, startup, events);
+            Assert.NotNull(events.WaitFor<EventErrorMessage>(e => e.Text.EndsWith("Already Running"), 5000));
 
             var stopping = new Thread(service.Stop);
             stopping.Start();

@@ -662,6 +662,12 @@ namespace Lorrator.MODTCP.LPService.MessageBusIF
         /// </summary>
         public void Close()
         {
+            // A failed connection was closed when it failed.
+            if (this.IsFailed)
+            {
+                return;
+            }
+
             LPServiceController.Instance.ConnectionClosed(this.remote);
             
             this.socket.Close();
@@ -744,9 +750,9 @@ namespace Lorrator.MODTCP.LPService.MessageBusIF
         {
             Trace.WriteLine("Connection failed : " + reason);
             
-            // Close may run more than once for the same connection, for example on a failure and
-            // then again at shutdown; each call notifies the controller and closes the socket
-            // again.
+            // Close may be called more than once for the same connection, for example on a
+            // failure and then again at shutdown; only the first call notifies the controller and
+            // closes the socket.
             this.Close();
         }
 

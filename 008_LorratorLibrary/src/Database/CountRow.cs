@@ -129,8 +129,8 @@ namespace Lorrator.Library.Database
 			}
 			else
 			{
-				return db.Format("DELETE FROM {0} WHERE [ID]={1};",
-					tableName,
+				return db.Format("DELETE FROM {0} WHERE [CountID]={1};",
+					new VerbatimString(tableName),
 					CountID
 					);
 			}
@@ -152,7 +152,7 @@ namespace Lorrator.Library.Database
 					",[CountIndex] = {3} " +
 					",[CountValue] = {4} " +
 					",[ISO] = {5} " +
-					"WHERE [ID] = {6};\n"
+					"WHERE [CountID] = {6};\n"
 					, new VerbatimString(tableName),
 					ForeignID,
 					(byte)CountType,
@@ -178,7 +178,7 @@ namespace Lorrator.Library.Database
 				string sql = db.Format(
 					@"SELECT [ForeignID],[CountType],[CountIndex],[CountValue],[ISO] " +
 					@"FROM {0} " +
-					@"WHERE [ID]={1}",
+					@"WHERE [CountID]={1}",
 					new VerbatimString(tableName),
 					CountID);
 
@@ -290,7 +290,8 @@ namespace Lorrator.Library.Database
 
 		public static string FullColumnName(ColumnIndex column)
 		{
-			return string.Format("[{0}].[{1}]", tableName, column.ToString());
+			// ColumnIndex follows the order of allColumns, e.g. Index gives [Count_Table].[CountIndex].
+			return allColumns.Split(',')[(int)column].Trim();
 		}
 	}
 }

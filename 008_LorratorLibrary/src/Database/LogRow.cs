@@ -184,7 +184,7 @@ namespace Lorrator.Library.Database
             bool rowFound = false;
             // The key is left out of the select list, so the first column is Machine at position
             // 0; hence ReadRow is passed -1 as startIndex.
-            string statement = db.Format("SELECT [Machine],[TestNumber],[Type],[DateTime],[TestRef],[NASClass],[Volume],[RH],[Temperature],[Customer],[TestPoint],[CustomerInfo] FROM {0} WHERE [LogID]={1}", tableName, iD);
+            string statement = db.Format("SELECT [Machine],[TestNumber],[Type],[DateTime],[TestRef],[NASClass],[Volume],[RH],[Temperature],[Customer],[TestPoint],[CustomerInfo] FROM {0} WHERE [LogID]={1}", new VerbatimString(tableName), iD);
             IDataReader reader = db.ExecuteReader(statement);
             if (reader != null) {
                 if (reader.Read()) {

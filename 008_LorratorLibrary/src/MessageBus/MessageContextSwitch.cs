@@ -65,7 +65,7 @@ namespace Lorrator.Library.MessageBus
         public virtual void Stop()
         {
             // Stop packages in order of stop priority
-            List<IMessagePackage> sortedPackages = messageBusSolderDictionary.Values.ToList();
+            List<IMessagePackage> sortedPackages = messageBusSolderDictionary.Values.Where(p => p != null).ToList();
             
             sortedPackages.Sort( (x,y) => x.StopPriority.CompareTo(y.StopPriority));
 

@@ -4,11 +4,9 @@ namespace Lorrator.Library.Registry
 {
     public class CurrentUserRegistry
     {
-        private static readonly string keyText;
-
-        static CurrentUserRegistry()
+        private static string keyText
         {
-            keyText = string.Format(@"SOFTWARE\{0}", ApplicationRegistry.Application);
+            get { return string.Format(@"SOFTWARE\{0}", ApplicationRegistry.Application); }
         }
 
         public static string GetString(string setting)
@@ -22,6 +20,7 @@ namespace Lorrator.Library.Registry
                 if (key != null)
                 {
                     value = key.GetValue(setting) as string;
+                    key.Close();
                 }
             }
             return value;
@@ -35,6 +34,7 @@ namespace Lorrator.Library.Registry
                 if (key != null)
                 {
                     key.SetValue(setting, value);
+                    key.Close();
                 }
             }
         }
@@ -50,6 +50,7 @@ namespace Lorrator.Library.Registry
                 if (key != null)
                 {
                     var retrievedValue = key.GetValue(setting);
+                    key.Close();
                     if (retrievedValue is int)
                     {
                         value = ((int)retrievedValue) != 0;
@@ -68,6 +69,7 @@ namespace Lorrator.Library.Registry
                 {
                     int intValue = value ? 1 : 0;
                     key.SetValue(setting, intValue);
+                    key.Close();
                 }
             }
         }
@@ -83,6 +85,7 @@ namespace Lorrator.Library.Registry
                 if (key != null)
                 {
                     var retrievedValue = key.GetValue(setting);
+                    key.Close();
                     if (retrievedValue is int)
                     {
                         value = (int)retrievedValue;
@@ -100,6 +103,7 @@ namespace Lorrator.Library.Registry
                 if (key != null)
                 {
                     key.SetValue(setting, value);
+                    key.Close();
                 }
             }
         }

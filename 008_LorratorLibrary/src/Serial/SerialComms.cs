@@ -26,7 +26,7 @@ namespace Lorrator.Library.Serial
         private AsyncCallback writeCallback;
         private AsyncCallback readCallback;
         private Mutex sendMutex = new Mutex();
-        private ManualResetEvent canSendEvent = new ManualResetEvent(false);
+        private ManualResetEvent canSendEvent = new ManualResetEvent(true);
         private volatile bool clearSendQueueOnShutdown = false;
         public enum ConnectionState
         {
@@ -91,6 +91,7 @@ namespace Lorrator.Library.Serial
 
             // Setup startup state
             StreamState.ShuttingDown = false;
+            Exception connectException = null;
 
             try
             {
@@ -106,11 +107,10 @@ namespace Lorrator.Library.Serial
             catch (Exception error)
             {
                 Trace.WriteLine("error creating comport: " + error.Message);
+                connectException = error;
             }
 
             // Establish the connection
-            Exception connectException = null;
-
             if (this.serialPort != null)
             {
                 try
@@ -195,6 +195,10 @@ namespace Lorrator.Library.Serial
             catch (Exception connError)
             {
                 Trace.WriteLine("Error in StartProcessing : " + connError.Message);
+                if (DataCallback != null)
+                {
+                    DataCallback.ReadFailed(this, connError.Message);
+                }
             }
         }
 

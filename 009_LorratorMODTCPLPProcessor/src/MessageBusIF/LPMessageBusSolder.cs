@@ -103,6 +103,7 @@ namespace Lorrator.MODTCP.LPProcessor.MessageBusIF
         private LPMessageRouter router;
         private MessageThread thread;
 		private FileSystemWatcher folderWatcher;
+		private object scanLock = new object();
         private TcpClientSocket clientSocket;
         private ThreadQueue<SocketMessage> socketQueue;
 		private ThreadQueue<GenericMessage> actionQueue = new ThreadQueue<GenericMessage>();
@@ -204,42 +205,46 @@ namespace Lorrator.MODTCP.LPProcessor.MessageBusIF
 
 		/// <summary>
 		/// Runs on a FileSystemWatcher thread, not the message thread. Any new .txt file starts a
-		/// rescan of every .txt file in the folder.
+		/// rescan of every .txt file in the folder; scans run one at a time, so each request is
+		/// read once.
 		/// </summary>
 		private void OnCreated(object sender, FileSystemEventArgs arg)
 		{
-			string[] filenames = Directory.GetFiles(configuration.FolderScan, ScanExtension);
-			foreach (string filename in filenames)
+			lock (scanLock)
 			{
-				// The .txt file marks a request; the request itself is the .xml file with the same
-				// base name, e.g. "req1.txt" reads "<folder>\req1.xml".
-				string name = string.Format("{0}\\{1}.xml", configuration.FolderScan, Path.GetFileNameWithoutExtension(filename));
-				if (File.Exists(name))
+				string[] filenames = Directory.GetFiles(configuration.FolderScan, ScanExtension);
+				foreach (string filename in filenames)
 				{
+					// The .txt file marks a request; the request itself is the .xml file with the same
+					// base name, e.g. "req1.txt" reads "<folder>\req1.xml".
+					string name = string.Format("{0}\\{1}.xml", configuration.FolderScan, Path.GetFileNameWithoutExtension(filename));
+					if (File.Exists(name))
+					{
+						try
+						{
+							MODBusRequest request = (MODBusRequest)XmlHelper.Read(name, typeof(MODBusRequest));
+							LPController.Instance.ProcessReceived(request);
+						}
+						catch
+						{
+						}
+						// Both files are deleted even if parsing failed, so a bad request is dropped
+						// rather than retried. A marker with no .xml file is simply deleted.
+						try
+						{
+							File.Delete(name);
+						}
+						catch
+						{
+						}
+					}
 					try
 					{
-						MODBusRequest request = (MODBusRequest)XmlHelper.Read(name, typeof(MODBusRequest));
-						LPController.Instance.ProcessReceived(request);
+						File.Delete(filename);
 					}
 					catch
 					{
 					}
-					// Both files are deleted even if parsing failed, so a bad request is dropped
-					// rather than retried. A marker with no .xml file is simply deleted.
-					try
-					{
-						File.Delete(name);
-					}
-					catch
-					{
-					}
-				}
-				try
-				{
-					File.Delete(filename);
-				}
-				catch
-				{
 				}
 			}
 		}

@@ -63,8 +63,7 @@ namespace Lorrator.MODTCPLibrary.Network
       { }
 
       /// <summary>
-      /// Logs the reason and closes; closing again after a failure calls ConnectionClosed and
-      /// socket.Close a second time.
+      /// Logs the reason and closes; a connection that has already failed is not closed again.
       /// </summary>
       void FailConnection(String reason)
       {
@@ -84,6 +83,10 @@ namespace Lorrator.MODTCPLibrary.Network
       /// </summary>
       public void Close()
       {
+         if (HasFailed)
+         {
+            return;
+         }
          ConnectionClosed(Remote);
          socket.Close();
          CurrentSocketState = ClientConnectionState.Failed;

@@ -174,8 +174,8 @@ namespace Lorrator.Library.Discovery.Protocols
             }
             else if (obj is NetworkDiscoveryResponseMessage)
             {
-                // The packet built here is not sent. This call only sets message.Server.
-                ResponsePacket(obj as NetworkDiscoveryResponseMessage);
+                // Sent as a response packet, with message.Server set to this machine's name.
+                base.Send(ResponsePacket(obj as NetworkDiscoveryResponseMessage), socket, callback, socketState);
             }
             else
             {

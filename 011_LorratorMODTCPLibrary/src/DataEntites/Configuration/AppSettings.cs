@@ -147,6 +147,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
          }
          set
          {
+            networkDiscoveryPortRead = true;
             networkDiscoveryPort = value;
          }
       }
@@ -178,6 +179,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
          }
          set
          {
+            upLoadPortRead = true;
             upLoadPort = value;
          }
       }
@@ -201,6 +203,7 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
          }
          set
          {
+            upLoadPathRead = true;
             upLoadPath = value;
          }
       }

@@ -29,16 +29,18 @@ namespace Lorrator.Library.DataEntities.Messages.BusAddresses
             // their own list.
             if(derived == null)
             {
-                derived = new List<Type>();
+                List<Type> types = new List<Type>();
                 // Only types in this assembly are found, so subclasses defined elsewhere are not
                 // picked up for serialisation.
                 foreach(Type type in Assembly.GetExecutingAssembly().GetTypes())
                 {
                     if(type.IsSubclassOf(typeof(Address)))
                     {
-                        derived.Add(type);
+                        types.Add(type);
                     }
                 }
+                // Published only once it is complete.
+                derived = types;
             }
             return derived;
         }
