@@ -136,7 +136,7 @@ namespace Lorrator.LPAView.Models.SQLDatabase
             // LogID is not selected here, so Machine is column 0. That is why the static ReadRow
             // is called with startIndex -1.
             string sqlCommand = db.Format(@"SELECT [Machine],[TestNumber],[Type],[DateTime],[TestRef],[ISO4],[ISO6],[ISO14],[NAS_Class],[Volume],[RH],[Temperature],[Customer],[TestPoint],[CustomerInfo] FROM {0} WHERE [LogID]={1}",
-                LogRow.tableName,
+                new VerbatimString(LogRow.tableName),
                 Info.ID);
 
             IDataReader reader = db.ExecuteReader(sqlCommand);
