@@ -89,8 +89,9 @@ namespace Lorrator.Library.Serial
                 throw new LangException(AlreadyConnected);
             }
 
-            // Setup startup state
-            StreamState.ShuttingDown = false;
+            // Setup startup state: a new one, so a read or write still pending from the last
+            // connection stays shut down and never completes into this one
+            this.streamState = new SerialState<SerialComms>() { Stream = this, ShuttingDown = false };
             Exception connectException = null;
 
             try
@@ -115,6 +116,9 @@ namespace Lorrator.Library.Serial
             {
                 try
                 {
+                    // Mono's Close does not end a pending read, which would then read the reopened
+                    // port; with a timeout it ends before a reconnect (1 s after a close) opens it
+                    this.serialPort.ReadTimeout = 500;
                     this.serialPort.Open();
                     this.streamWrapper.ActualStream = this.serialPort.BaseStream;
                 }
@@ -424,7 +428,8 @@ namespace Lorrator.Library.Serial
     /// <summary>
     /// Reads and writes run as tasks of their own: a stream's default BeginRead/BeginWrite (Mono's
     /// serial stream has no others) run one operation at a time, so a pending read would hold back
-    /// every write.
+    /// every write. A read that times out (the port's ReadTimeout) completes with no bytes, and the
+    /// protocol handler reads on.
     /// </summary>
     internal class SerialWrapper : IProtocolHandlerRead, IProtocolHandlerWrite
     {
@@ -439,7 +444,7 @@ namespace Lorrator.Library.Serial
         public IAsyncResult BeginRead(byte[] buffer, int offset, int size, AsyncCallback callback, object state)
         {
             Stream stream = ActualStream;
-            return Begin(Task.Factory.StartNew(s => stream.Read(buffer, offset, size), state, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default), callback);
+            return Begin(Task.Factory.StartNew(s => { try { return stream.Read(buffer, offset, size); } catch (TimeoutException) { return 0; } }, state, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default), callback);
         }
 
         private static IAsyncResult Begin(Task<int> operation, AsyncCallback callback)

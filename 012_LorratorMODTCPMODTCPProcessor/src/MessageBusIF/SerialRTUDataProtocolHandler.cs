@@ -217,6 +217,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         {
             if (port != null)
             {
+                // A read started here begins a frame, also on a new connection after one cut short
+                this.readState = ReadState.Header;
                 this.blockLengthToRead = this.NextBlockSize();
                 this.currentLengthRead = 0;
                 this.totalLengthReceived = 0;
