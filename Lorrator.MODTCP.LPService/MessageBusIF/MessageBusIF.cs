@@ -733,7 +733,7 @@ namespace Lorrator.MODTCP.LPService.MessageBusIF
                     this.FailConnection(receiveFailed, reason);
                     break;
 
-                case StatusSocketMessage.SocketStatusType.RemoteClose:
+                case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                     this.FailConnection(remoteEndpointClosed);
                     break;
             }

@@ -172,7 +172,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
                             StatusCommsController.Instance.ProcessConnectionClosed();
                             break;
 
-                        case StatusSocketMessage.SocketStatusType.RemoteEndClosed:
+                        case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                             message = "Remote end point closed";
 
                             StatusCommsController.Instance.ProcessConnectionInfo(message);
@@ -191,7 +191,7 @@ namespace Lorrator.LPAStatus.StatusCommsProcessor
                     BaseSocket.ConnectionState state = statusSocketMessage.Socket.State;
                     switch (state)
                     {
-                        case BaseSocket.ConnectionState.Closed:
+                        case BaseSocket.ConnectionState.Disconnected:
                             Disconnect();
                             break;
 

@@ -301,30 +301,30 @@ namespace Lorrator.MODTCP.LPProcessor.MessageBusIF
 							note = "Connected";
 							LPController.Instance.ProcessConnectionInfo(note);
 							break;
-						case StatusSocketMessage.SocketStatusType.AddressResolutionFailure:
+						case StatusSocketMessage.SocketStatusType.AddressResolutionFailed:
 							note = "Address resolution failed : " + statusMessage.Reason;
 							LPController.Instance.ProcessConnectionWarning(note);
 							break;
-						case StatusSocketMessage.SocketStatusType.FailedToConnect:
+						case StatusSocketMessage.SocketStatusType.ConnectFailed:
 							note = "Connect failed : " + statusMessage.Reason;
 							LPController.Instance.ProcessConnectionWarning(note);
 							break;
 
-						case StatusSocketMessage.SocketStatusType.FailedToReceive:
+						case StatusSocketMessage.SocketStatusType.ReceiveFailed:
 							note = "Receive failed : " + statusMessage.Reason;
 							LPController.Instance.ProcessConnectionFailure(note);
 							// Remote connection unavailable - close and allow reconnection
 							clientSocket.Close();
 							LPController.Instance.ProcessConnectionClosed();
 							break;
-						case StatusSocketMessage.SocketStatusType.FailedToSend:
+						case StatusSocketMessage.SocketStatusType.SendFailed:
 							note = "Send failed : " + statusMessage.Reason;
 							LPController.Instance.ProcessConnectionFailure(note);
 							// Remote connection unavailable - close and allow reconnection
 							clientSocket.Close();
 							LPController.Instance.ProcessConnectionClosed();
 							break;
-						case StatusSocketMessage.SocketStatusType.RemoteClosed:
+						case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
 							note = "Remote end point closed";
 							LPController.Instance.ProcessConnectionInfo(note);
 							// Remote connection unavailable - close and allow reconnection

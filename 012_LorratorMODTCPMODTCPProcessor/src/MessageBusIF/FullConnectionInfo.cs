@@ -49,10 +49,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         }
 
         /// <summary>
-        /// Only the UNINITIALISED state counts as disconnected; a socket that is still connecting
+        /// Only the Disconnected state counts as disconnected; a socket that is still connecting
         /// is not.
         /// </summary>
-        public bool Disconnected { get { return Client.State == BaseSocket.ConnectionState.UNINITIALISED; } }
+        public bool Disconnected { get { return Client.State == BaseSocket.ConnectionState.Disconnected; } }
 
         /// <summary>
         /// Returns false and sends nothing unless the socket is already connected, so callers must
@@ -61,7 +61,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         public bool Send(MODBusRequest data)
         {
             bool result = false;
-            if (Client.State == BaseSocket.ConnectionState.CONNECTED)
+            if (Client.State == BaseSocket.ConnectionState.Connected)
             {
                 Client.Send(data);
                 result = true;
@@ -76,7 +76,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
         public bool Disconnect()
         {
             bool result = false;
-            if (Client.State == BaseSocket.ConnectionState.CONNECTED)
+            if (Client.State == BaseSocket.ConnectionState.Connected)
             {
                 Client.Close();
                 result = true;

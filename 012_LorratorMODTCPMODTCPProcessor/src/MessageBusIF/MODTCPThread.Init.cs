@@ -339,11 +339,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                                 console = String.Format("Connected to {0}/{1} ({2})", device.Connection.Address, device.Connection.DeviceID, device.Connection.Protocol);
                                 Control.MODTCPController.Instance.ProcessConnected(device.UserData, true, console);
                                 break;
-                            case StatusSocketMessage.SocketStatusType.ConnectFailedResolution:
+                            case StatusSocketMessage.SocketStatusType.AddressResolutionFailed:
                                 console = "Address resolution failed : " + socketStatus.Reason;
                                 Control.MODTCPController.Instance.ProcessConnectionWarning(console);
                                 break;
-                            case StatusSocketMessage.SocketStatusType.ExceptionSocket:
+                            case StatusSocketMessage.SocketStatusType.ConnectFailed:
                                 {
                                     // Each failure closes the socket before telling the
                                     // controller, so the controller's reconnect starts from a
@@ -352,18 +352,18 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                                     Control.MODTCPController.Instance.ProcessConnectionClosed(device.UserData, socketStatus.Reason);
                                 }
                                 break;
-                            case StatusSocketMessage.SocketStatusType.FailedReceive:
+                            case StatusSocketMessage.SocketStatusType.ReceiveFailed:
                                 console = "Receive failed : " + socketStatus.Reason;
                                 Control.MODTCPController.Instance.ProcessConnectionFailure(console);
                                 socket.Close();
                                 Control.MODTCPController.Instance.ProcessConnectionClosed(device.UserData, socketStatus.Reason);
                                 break;
-                            case StatusSocketMessage.SocketStatusType.FailedSend:
+                            case StatusSocketMessage.SocketStatusType.SendFailed:
                                 console = "Send failed : " + socketStatus.Reason;
                                 socket.Close();
                                 Control.MODTCPController.Instance.ProcessConnectionClosed(device.UserData, socketStatus.Reason);
                                 break;
-                            case StatusSocketMessage.SocketStatusType.SocketClosed:
+                            case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                                 console = "Remote end point closed";
                                 socket.Close();
                                 Control.MODTCPController.Instance.ProcessConnectionClosed(device.UserData, socketStatus.Reason);

@@ -169,9 +169,9 @@ namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
             {
                 try
                 {
-                    // Only a READY server is closed. Errors from either close are swallowed so the
+                    // Only a Connected server is closed. Errors from either close are swallowed so the
                     // controller Stop below always runs.
-                    if (this.udpServer.State == BaseSocket.ConnectionState.READY)
+                    if (this.udpServer.State == BaseSocket.ConnectionState.Connected)
                         this.udpServer.Close();
                 }
                 catch
@@ -204,11 +204,11 @@ namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
 
         private void TryConnecting()
         {
-            // Runs only while the server socket is CLOSED and the retry period has elapsed. A
+            // Runs only while the server socket is Disconnected and the retry period has elapsed. A
             // fresh TimePeriod is taken to count as elapsed, so the first call from ThreadStart
             // can open at once. Any exception in the block arms a 10 second back-off before the
             // next attempt.
-            if (this.connectionTimeout != null && this.udpServer != null && this.udpServer.State == BaseSocket.ConnectionState.CLOSED && this.connectionTimeout.HasElapsed)
+            if (this.connectionTimeout != null && this.udpServer != null && this.udpServer.State == BaseSocket.ConnectionState.Disconnected && this.connectionTimeout.HasElapsed)
             {
                 try
                 {
@@ -299,33 +299,33 @@ namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
 
                     switch (status.Type)
                     {
-                        case StatusSocketMessage.SocketStatusType.Connect:
+                        case StatusSocketMessage.SocketStatusType.Connected:
                             description = "Connected";
                             NetworkDiscoveryController.Instance.ProcessConnectionInfo(description);
                             break;
-                        case StatusSocketMessage.SocketStatusType.ConnectAddressResolutionFailure:
+                        case StatusSocketMessage.SocketStatusType.AddressResolutionFailed:
                             description = "Address resolution failed : " + status.Reason;
                             NetworkDiscoveryController.Instance.ProcessConnectionWarning(description);
                             break;
-                        case StatusSocketMessage.SocketStatusType.ConnectFailure:
+                        case StatusSocketMessage.SocketStatusType.ConnectFailed:
                             description = "Connect failed : " + status.Reason;
                             NetworkDiscoveryController.Instance.ProcessConnectionWarning(description);
                             break;
-                        case StatusSocketMessage.SocketStatusType.ReceiveFailure:
+                        case StatusSocketMessage.SocketStatusType.ReceiveFailed:
                             description = "Receive failed : " + status.Reason;
                             NetworkDiscoveryController.Instance.ProcessConnectionFailure(description);
-                            // Closing the server here leaves it CLOSED, and the timer path then
+                            // Closing the server here leaves it Disconnected, and the timer path then
                             // reopens it after the wait set further down.
                             this.udpServer.Close();
                             NetworkDiscoveryController.Instance.ProcessConnectionClosed();
                             break;
-                        case StatusSocketMessage.SocketStatusType.SendFailure:
+                        case StatusSocketMessage.SocketStatusType.SendFailed:
                             description = "Send failed : " + status.Reason;
                             NetworkDiscoveryController.Instance.ProcessConnectionFailure(description);
                             this.udpServer.Close();
                             NetworkDiscoveryController.Instance.ProcessConnectionClosed();
                             break;
-                        case StatusSocketMessage.SocketStatusType.RemoteEndPointClose:
+                        case StatusSocketMessage.SocketStatusType.RemoteEndPointClosed:
                             description = "Remote end point closed";
                             NetworkDiscoveryController.Instance.ProcessConnectionInfo(description);
                             this.udpServer.Close();
@@ -334,20 +334,20 @@ namespace Lorrator.NetworkDiscoveryProcessor.MessageBusIF
                     }
 
                     // The state is read after UpdateSocketState, so the Close calls in the switch
-                    // above are already reflected. A CLOSED socket arms a 5 second wait before
+                    // above are already reflected. A Disconnected socket arms a 5 second wait before
                     // TryConnecting will reopen it.
                     BaseSocket.ConnectionState connectionState = status.Socket.State;
 
                     switch (connectionState)
                     {
-                        case BaseSocket.ConnectionState.CLOSED:
+                        case BaseSocket.ConnectionState.Disconnected:
                             // This is shorter than the 10 second back-off used when opening fails,
                             // so a socket lost at runtime is retried sooner than one that could
                             // not be opened.
                             this.connectionTimeout.InitialiseFromSeconds(5);
                             NetworkDiscoveryController.Instance.Disconnected();
                             break;
-                        case BaseSocket.ConnectionState.READY:
+                        case BaseSocket.ConnectionState.Connected:
                             NetworkDiscoveryController.Instance.Connected();
                             break;
                         default:

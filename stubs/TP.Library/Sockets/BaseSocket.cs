@@ -38,7 +38,7 @@ namespace TP.Library.Sockets
         }
 
         /// <summary>
-        /// The state of a socket. Several names stand for the same state.
+        /// The state of a socket.
         /// </summary>
         public enum ConnectionState
         {
@@ -46,21 +46,6 @@ namespace TP.Library.Sockets
             /// Not connected or open; Connect or Open may be called. The initial state.
             /// </summary>
             Disconnected = 0,
-
-            /// <summary>
-            /// Same as <see cref="Disconnected"/>.
-            /// </summary>
-            CLOSED = Disconnected,
-
-            /// <summary>
-            /// Same as <see cref="Disconnected"/>.
-            /// </summary>
-            Closed = Disconnected,
-
-            /// <summary>
-            /// Same as <see cref="Disconnected"/>.
-            /// </summary>
-            UNINITIALISED = Disconnected,
 
             /// <summary>
             /// A connect has been started and its result not yet applied.
@@ -71,16 +56,6 @@ namespace TP.Library.Sockets
             /// Connected (or open, for a datagram socket); data can be sent.
             /// </summary>
             Connected = 2,
-
-            /// <summary>
-            /// Same as <see cref="Connected"/>.
-            /// </summary>
-            CONNECTED = Connected,
-
-            /// <summary>
-            /// Same as <see cref="Connected"/>.
-            /// </summary>
-            READY = Connected,
         }
 
         /// <summary>

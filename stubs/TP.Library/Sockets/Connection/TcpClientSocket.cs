@@ -96,7 +96,7 @@ namespace TP.Library.Sockets.Connection
 
         /// <summary>
         /// Closes any connection and leaves the socket ready to connect again
-        /// (<see cref="BaseSocket.ConnectionState.UNINITIALISED"/>).
+        /// (<see cref="BaseSocket.ConnectionState.Disconnected"/>).
         /// </summary>
         public void Disconnect()
         {

@@ -72,7 +72,7 @@ namespace TP.Library.Sockets.Connectionless
 
         /// <summary>
         /// Binds 0.0.0.0:<paramref name="port"/> with broadcast and address reuse enabled, starts
-        /// receiving and reports ConnectComplete. The state becomes Connected (READY).
+        /// receiving and reports ConnectComplete. The state becomes Connected.
         /// </summary>
         /// <param name="port">The local UDP port.</param>
         /// <exception cref="LangException">The socket is already open.</exception>

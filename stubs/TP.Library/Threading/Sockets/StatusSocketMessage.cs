@@ -29,7 +29,7 @@ namespace TP.Library.Threading.Sockets
         }
 
         /// <summary>
-        /// What happened to a socket. Several names stand for the same event.
+        /// What happened to a socket.
         /// </summary>
         public enum SocketStatusType
         {
@@ -39,29 +39,9 @@ namespace TP.Library.Threading.Sockets
             Connected = 0,
 
             /// <summary>
-            /// Same as <see cref="Connected"/>.
-            /// </summary>
-            Connect = Connected,
-
-            /// <summary>
             /// The host name could not be resolved.
             /// </summary>
             AddressResolutionFailed = 1,
-
-            /// <summary>
-            /// Same as <see cref="AddressResolutionFailed"/>.
-            /// </summary>
-            AddressResolutionFailure = AddressResolutionFailed,
-
-            /// <summary>
-            /// Same as <see cref="AddressResolutionFailed"/>.
-            /// </summary>
-            ConnectFailedResolution = AddressResolutionFailed,
-
-            /// <summary>
-            /// Same as <see cref="AddressResolutionFailed"/>.
-            /// </summary>
-            ConnectAddressResolutionFailure = AddressResolutionFailed,
 
             /// <summary>
             /// The connection could not be made.
@@ -69,39 +49,9 @@ namespace TP.Library.Threading.Sockets
             ConnectFailed = 2,
 
             /// <summary>
-            /// Same as <see cref="ConnectFailed"/>.
-            /// </summary>
-            FailedToConnect = ConnectFailed,
-
-            /// <summary>
-            /// Same as <see cref="ConnectFailed"/>.
-            /// </summary>
-            ConnectFailure = ConnectFailed,
-
-            /// <summary>
-            /// Same as <see cref="ConnectFailed"/>.
-            /// </summary>
-            ExceptionSocket = ConnectFailed,
-
-            /// <summary>
             /// Receiving failed.
             /// </summary>
             ReceiveFailed = 3,
-
-            /// <summary>
-            /// Same as <see cref="ReceiveFailed"/>.
-            /// </summary>
-            FailedToReceive = ReceiveFailed,
-
-            /// <summary>
-            /// Same as <see cref="ReceiveFailed"/>.
-            /// </summary>
-            FailedReceive = ReceiveFailed,
-
-            /// <summary>
-            /// Same as <see cref="ReceiveFailed"/>.
-            /// </summary>
-            ReceiveFailure = ReceiveFailed,
 
             /// <summary>
             /// Sending failed.
@@ -109,49 +59,9 @@ namespace TP.Library.Threading.Sockets
             SendFailed = 4,
 
             /// <summary>
-            /// Same as <see cref="SendFailed"/>.
-            /// </summary>
-            FailedToSend = SendFailed,
-
-            /// <summary>
-            /// Same as <see cref="SendFailed"/>.
-            /// </summary>
-            FailedSend = SendFailed,
-
-            /// <summary>
-            /// Same as <see cref="SendFailed"/>.
-            /// </summary>
-            SendFailure = SendFailed,
-
-            /// <summary>
             /// The other end closed the connection.
             /// </summary>
             RemoteEndPointClosed = 5,
-
-            /// <summary>
-            /// Same as <see cref="RemoteEndPointClosed"/>.
-            /// </summary>
-            RemoteEndPointClose = RemoteEndPointClosed,
-
-            /// <summary>
-            /// Same as <see cref="RemoteEndPointClosed"/>.
-            /// </summary>
-            RemoteClose = RemoteEndPointClosed,
-
-            /// <summary>
-            /// Same as <see cref="RemoteEndPointClosed"/>.
-            /// </summary>
-            RemoteClosed = RemoteEndPointClosed,
-
-            /// <summary>
-            /// Same as <see cref="RemoteEndPointClosed"/>.
-            /// </summary>
-            RemoteEndClosed = RemoteEndPointClosed,
-
-            /// <summary>
-            /// Same as <see cref="RemoteEndPointClosed"/>.
-            /// </summary>
-            SocketClosed = RemoteEndPointClosed,
         }
 
         /// <summary>
