@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using StringEx = TP.Library.Database.NString;
 using TP.Library.Database;
 using Lorrator.Library.Database;
 
@@ -58,18 +57,18 @@ namespace Lorrator.Library.Database
         #region Private storage
         
         private Guid iD;
-        private NString machine = new StringEx();
+        private NString machine = new NString();
         private int? testNumber;
         private int? type;
         private DateTime? testDateTime;
-        private NString testRef = new StringEx();
-        private NString nASClass = new StringEx();
+        private NString testRef = new NString();
+        private NString nASClass = new NString();
         private int? volume;
         private double? rH;
         private double? temperature;
-        private NString customer = new StringEx();
-        private NString testpoint = new StringEx();
-        private NString customerInfo = new StringEx();
+        private NString customer = new NString();
+        private NString testpoint = new NString();
+        private NString customerInfo = new NString();
         #endregion
 
         #region Constructors
