@@ -118,12 +118,11 @@ namespace Lorrator.Library.Database
         /// </summary>
         public override string AddRowSQL(IDatabaseInterface db)
         {
-            string addRowString = db.FormatDateTime2(
+            return db.FormatDateTime2(
                 "INSERT INTO {0} ({1}) VALUES ({2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}, {12}, {13}, {14});\n",
                 new VerbatimString(tableName),
                 new VerbatimString(allColumnsWithoutTableName),
                 ID, Machine, TestNumber, Type, TestDateTime, TestRef, NASClass, Volume, RH, Temperature, Customer, TestPoint, CustomerInfo);
-            return addRowString;
         }
 
         public override string DeleteRowSQL(IDatabaseInterface db)
@@ -245,13 +244,11 @@ namespace Lorrator.Library.Database
                 sb.AppendFormat(" ORDER BY {0}", orderBy);
             }
 
-            string selectTest = sb.ToString();
-
-            IDataReader reader = db.ExecuteReader(selectTest);
+            IDataReader reader = db.ExecuteReader(sb.ToString());
             if (reader != null) {
                 results = new List<LogRow>();
                 while (reader.Read()) {
-                    var row = new LogRow((Guid)reader.GetGuid(0 + 0));
+                    var row = new LogRow(reader.GetGuid(0 + 0));
                     ReadRow(row, reader, 0);
                     results.Add(row);
                 }
@@ -294,8 +291,7 @@ namespace Lorrator.Library.Database
         /// </summary>
         public static string DeleteAllSQL()
         {
-            string commandString = string.Format("DELETE FROM {0};", tableName);
-            return commandString;
+            return string.Format("DELETE FROM {0};", tableName);
         }
 
         public static void DeleteAll(IDatabaseInterface db)
