@@ -52,7 +52,7 @@ namespace Lorrator.Library.Discovery.Protocols
                             case NetworkDiscoveryResponseMessage.PacketStart:   // "I'm an LPA Server Host":
                                 // The index already points past the zero byte, so the remaining
                                 // bytes are the XML body.
-                                int remLength = (int)(buffer.Length - index);
+                                int remLength = buffer.Length - index;
                                 byte[] xmlData = new byte[remLength];
 
                                 Array.Copy(buffer, index, xmlData, 0, remLength);
