@@ -11,7 +11,7 @@ namespace Lorrator.Library.Network
         public IPAddress Address { get; set; }
         public IPAddress SubnetMask { get; set; }
         public IPAddress BroadcastAddress { get; set; }
-        public IPAddress SubnetMaskAddress { get; set; }
+        public IPAddress SubnetAddress { get; set; }
         public bool WIFI { get; set; }
     }
 }

@@ -45,7 +45,7 @@ namespace Lorrator.Library.Network
                                     Address = address.Address,
                                     BroadcastAddress = BroadCastAddress(address.Address, address.IPv4Mask),
                                     SubnetMask = address.IPv4Mask,
-                                    SubnetMaskAddress = SubnetAddress(address.Address, address.IPv4Mask),
+                                    SubnetAddress = SubnetAddress(address.Address, address.IPv4Mask),
                                     WIFI = NIC.NetworkInterfaceType == NetworkInterfaceType.Wireless80211,
                                 };
 
@@ -109,7 +109,7 @@ namespace Lorrator.Library.Network
 
                 foreach (IPv4NIC nic in nicList)
                 {
-                    byte[] subnetBytes = nic.SubnetMaskAddress.GetAddressBytes();
+                    byte[] subnetBytes = nic.SubnetAddress.GetAddressBytes();
                     byte[] maskBytes = nic.SubnetMask.GetAddressBytes();
 
                     bool match = true;
