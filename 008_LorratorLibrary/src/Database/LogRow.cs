@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using StringEx = TP.Library.Database.NString;
 using TP.Library.Database;
 using Lorrator.Library.Database;
 
@@ -58,18 +57,18 @@ namespace Lorrator.Library.Database
         #region Private storage
         
         private Guid iD;
-        private NString machine = new StringEx();
+        private NString machine = new NString();
         private int? testNumber;
         private int? type;
         private DateTime? testDateTime;
-        private NString testRef = new StringEx();
-        private NString nASClass = new StringEx();
+        private NString testRef = new NString();
+        private NString nASClass = new NString();
         private int? volume;
         private double? rH;
         private double? temperature;
-        private NString customer = new StringEx();
-        private NString testpoint = new StringEx();
-        private NString customerInfo = new StringEx();
+        private NString customer = new NString();
+        private NString testpoint = new NString();
+        private NString customerInfo = new NString();
         #endregion
 
         #region Constructors
@@ -119,12 +118,11 @@ namespace Lorrator.Library.Database
         /// </summary>
         public override string AddRowSQL(IDatabaseInterface db)
         {
-            string addRowString = db.FormatDateTime2(
+            return db.FormatDateTime2(
                 "INSERT INTO {0} ({1}) VALUES ({2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}, {12}, {13}, {14});\n",
                 new VerbatimString(tableName),
                 new VerbatimString(allColumnsWithoutTableName),
                 ID, Machine, TestNumber, Type, TestDateTime, TestRef, NASClass, Volume, RH, Temperature, Customer, TestPoint, CustomerInfo);
-            return addRowString;
         }
 
         public override string DeleteRowSQL(IDatabaseInterface db)
@@ -246,13 +244,11 @@ namespace Lorrator.Library.Database
                 sb.AppendFormat(" ORDER BY {0}", orderBy);
             }
 
-            string selectTest = sb.ToString();
-
-            IDataReader reader = db.ExecuteReader(selectTest);
+            IDataReader reader = db.ExecuteReader(sb.ToString());
             if (reader != null) {
                 results = new List<LogRow>();
                 while (reader.Read()) {
-                    var row = new LogRow((Guid)reader.GetGuid(0 + 0));
+                    var row = new LogRow(reader.GetGuid(0 + 0));
                     ReadRow(row, reader, 0);
                     results.Add(row);
                 }
@@ -295,8 +291,7 @@ namespace Lorrator.Library.Database
         /// </summary>
         public static string DeleteAllSQL()
         {
-            string commandString = string.Format("DELETE FROM {0};", tableName);
-            return commandString;
+            return string.Format("DELETE FROM {0};", tableName);
         }
 
         public static void DeleteAll(IDatabaseInterface db)
