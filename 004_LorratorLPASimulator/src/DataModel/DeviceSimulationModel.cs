@@ -19,7 +19,7 @@ namespace Lorrator.LPASimulator.DataModel
         /// Low five bits hold the test state; the alarm flags lie outside them and survive
         /// test-state changes.
         /// </summary>
-        private const StatusFlags TestStateFlagsMask = (StatusFlags)0x1F;
+        private const StatusFlags TestStateFlagsMask = StatusFlags.ResultMask;
 
         private int millisecondsIntoTest;
         private int totalMillisecondsPerTest;
