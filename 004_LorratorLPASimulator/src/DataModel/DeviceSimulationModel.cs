@@ -262,8 +262,8 @@ namespace Lorrator.LPASimulator.DataModel
             lock (statusFlagsMutex)
             {
                 var current = StatusFlags;
-                current = (StatusFlags)(current & ~TestStateFlagsMask);
-                current = (StatusFlags)(current | flags);
+                current = current & ~TestStateFlagsMask;
+                current = current | flags;
                 StatusFlags = current;
             }
         }
@@ -275,16 +275,16 @@ namespace Lorrator.LPASimulator.DataModel
                 var current = StatusFlags;
                 // Alarm keeps both bits set, Warning only the low bit, and anything else clears
                 // both.
-                current = (StatusFlags)(current & ~StatusFlags.AlarmLowCount & ~StatusFlags.AlarmHighCount);
+                current = current & ~StatusFlags.AlarmLowCount & ~StatusFlags.AlarmHighCount;
                 switch (alarm)
                 {
                     case HardwareAlarm.AlarmType.Low:
-                        current = (StatusFlags)(current | StatusFlags.AlarmLowCount);
+                        current = current | StatusFlags.AlarmLowCount;
                         // Count alarms drive humidity, which shows up at the next SetRH.
                         currentRH = RHWarning;
                         break;
                     case HardwareAlarm.AlarmType.High:
-                        current = (StatusFlags)(current | StatusFlags.AlarmHighCount | StatusFlags.AlarmLowCount);
+                        current = current | StatusFlags.AlarmHighCount | StatusFlags.AlarmLowCount;
                         currentRH = RHAlarm;
                         break;
                     default:
@@ -300,14 +300,14 @@ namespace Lorrator.LPASimulator.DataModel
             lock (statusFlagsMutex)
             {
                 var current = StatusFlags;
-                current = (StatusFlags)(current & ~StatusFlags.AlarmLowWater & ~StatusFlags.AlarmHighWater);
+                current = current & ~StatusFlags.AlarmLowWater & ~StatusFlags.AlarmHighWater;
                 switch (alarm)
                 {
                     case HardwareAlarm.AlarmType.Low:
-                        current = (StatusFlags)(current | StatusFlags.AlarmLowWater);
+                        current = current | StatusFlags.AlarmLowWater;
                         break;
                     case HardwareAlarm.AlarmType.High:
-                        current = (StatusFlags)(current | StatusFlags.AlarmHighWater | StatusFlags.AlarmLowWater);
+                        current = current | StatusFlags.AlarmHighWater | StatusFlags.AlarmLowWater;
                         break;
                 }
                 StatusFlags = current;
@@ -319,16 +319,16 @@ namespace Lorrator.LPASimulator.DataModel
             lock (statusFlagsMutex)
             {
                 var current = StatusFlags;
-                current = (StatusFlags)(current & ~StatusFlags.AlarmLowTemperature & ~StatusFlags.AlarmHighTemperature);
+                current = current & ~StatusFlags.AlarmLowTemperature & ~StatusFlags.AlarmHighTemperature;
                 double value;
                 switch (alarm)
                 {
                     case HardwareAlarm.AlarmType.Low:
-                        current = (StatusFlags)(current | StatusFlags.AlarmLowTemperature);
+                        current = current | StatusFlags.AlarmLowTemperature;
                         value = TemperatureWarning;
                         break;
                     case HardwareAlarm.AlarmType.High:
-                        current = (StatusFlags)(current | StatusFlags.AlarmHighTemperature | StatusFlags.AlarmLowTemperature);
+                        current = current | StatusFlags.AlarmHighTemperature | StatusFlags.AlarmLowTemperature;
                         value = TemperatureAlarm;
                         break;
                     default:
