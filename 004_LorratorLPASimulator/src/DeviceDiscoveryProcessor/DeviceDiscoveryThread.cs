@@ -21,7 +21,7 @@ namespace Lorrator.LPASimulator.DeviceDiscoveryProcessor
     {
         private const int TimerID = 1;
         private const int SocketQueueID = 2;
-        private const int Timeout = 1000;
+        private const int TimerIntervalInMilliseconds = 1000;
 
         private DeviceDiscoveryConfiguration configuration;
         private MessageThread thread;
@@ -42,7 +42,7 @@ namespace Lorrator.LPASimulator.DeviceDiscoveryProcessor
             thread = new MessageThread("Device Discovery Interface");
             thread.StartDelegate = ThreadStart;
             thread.StopDelegate = ThreadStop;
-            thread.AddTimer(Timeout, TimerID, ProcessTimer, 100);
+            thread.AddTimer(TimerIntervalInMilliseconds, TimerID, ProcessTimer, 100);
             thread.AddEventCallback(socketQueue.DataAvailableEvent, SocketQueueID, ThreadSocketMessage, 100);
             thread.Start();
         }
