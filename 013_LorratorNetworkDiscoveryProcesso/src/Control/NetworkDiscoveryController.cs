@@ -150,15 +150,15 @@ namespace Lorrator.NetworkDiscoveryProcessor.Control
                 IPAddress targetAddress = null;
 
 
-                IPv4NIC jackie = NICHelper.IsAddressOnSubNet(NICHelper.IPv4List, payload.RemoteEndPoint.Address);
+                IPv4NIC nic = NICHelper.IsAddressOnSubNet(NICHelper.IPv4List, payload.RemoteEndPoint.Address);
 
-                if (jackie != null)
+                if (nic != null)
                 {
                     // Broadcast sends to that subnet's broadcast address rather than back to the
                     // requester alone.
                     if (configuration.Broadcast)
                     {
-                        targetAddress = jackie.BroadcastAddress;
+                        targetAddress = nic.BroadcastAddress;
                     }
                     else
                     {
@@ -171,7 +171,7 @@ namespace Lorrator.NetworkDiscoveryProcessor.Control
                         new NetworkDiscoveryResponseMessage
                         {
                             StatusPort = configuration.StatusPort,
-                            ServerAddress = jackie.Address.ToString(),
+                            ServerAddress = nic.Address.ToString(),
                             Database = configuration.Database,
                             DatabaseServer = configuration.DatabaseServer
                         };
