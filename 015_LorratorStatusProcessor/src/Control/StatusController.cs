@@ -120,9 +120,7 @@ namespace Lorrator.StatusProcessor.Control
         /// </summary>
         private ControllerDeviceInformation Find(DeviceID identifier)
         {
-            ControllerDeviceInformation info = this.deviceList.FirstOrDefault(x => x.DeviceInformation.FullInfo.ID == identifier.ID);
-
-            return info;
+            return this.deviceList.FirstOrDefault(x => x.DeviceInformation.FullInfo.ID == identifier.ID);
         }
 
         internal void ProcessDeviceAddress(DeviceAddress payload)
@@ -195,10 +193,8 @@ namespace Lorrator.StatusProcessor.Control
                 device.FullInfo.RH = payload.RH;
                 device.FullInfo.BatteryFailure = payload.BatteryFailure;
 
-                var taggedResult = (payload as DeviceStatus).LastResultTime;
-
                 // Any reported last result time resets progress to zero.
-                if (taggedResult.HasValue)
+                if (payload.LastResultTime.HasValue)
                 {
                     device.FullInfo.PercentageComplete = 0;
                 }
@@ -217,9 +213,9 @@ namespace Lorrator.StatusProcessor.Control
             {
                 // Walks from the end and inserts each at the front, so the payload order is kept
                 // with the newest list capped at MaxResults by dropping the oldest.
-                for (int i = (payload as StatusCollection).Results.Count - 1; i >= 0; i--)
+                for (int i = payload.Results.Count - 1; i >= 0; i--)
                 {
-                    StatusResult r = (payload as StatusCollection).Results[i];
+                    StatusResult r = payload.Results[i];
 
                     if (info.DeviceInformation.PreviousResults.Count >= StatusCollection.MaxResults)
                     {
@@ -240,7 +236,7 @@ namespace Lorrator.StatusProcessor.Control
 
             if (info != null)
             {
-                info.DeviceInformation.FullInfo.PercentageComplete = (payload as DeviceTesting).PercentageComplete;
+                info.DeviceInformation.FullInfo.PercentageComplete = payload.PercentageComplete;
                 TransmitSingleStatus(info);
             }
         }
