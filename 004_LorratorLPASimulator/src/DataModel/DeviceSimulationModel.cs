@@ -100,7 +100,7 @@ namespace Lorrator.LPASimulator.DataModel
                 // so 500.
                 totalMillisecondsPerTest = value * 1000;
                 millisecondsForResultsReady = totalMillisecondsPerTest / 10;
-                if (millisecondsForResultsReady > TemperatureRange) millisecondsForResultsReady = TemperatureRange;
+                if (millisecondsForResultsReady > 500) millisecondsForResultsReady = 500;
             }
         }
 
