@@ -262,8 +262,7 @@ namespace Lorrator.StatusProcessor.MessageBusIF
                     {
                         // Each device is deep-copied once and the copies are shared by all
                         // clients, so later controller edits do not change what is being sent.
-                        var device = CloneHelper.DeepCopy(s) as DeviceInformation;
-                        copyList.Add(device);
+                        copyList.Add(CloneHelper.DeepCopy(s) as DeviceInformation);
                     }
                 }
 
@@ -307,8 +306,7 @@ namespace Lorrator.StatusProcessor.MessageBusIF
 
                 foreach (StatusResult s in resultCollection.Results)
                 {
-                    var result = CloneHelper.DeepCopy(s) as StatusResult;
-                    copyCollection.Results.Add(result);
+                    copyCollection.Results.Add(CloneHelper.DeepCopy(s) as StatusResult);
                 }
 
                 List<ServerClientConnection> useClients;
