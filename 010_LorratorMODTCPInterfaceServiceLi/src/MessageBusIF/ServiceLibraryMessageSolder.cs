@@ -28,9 +28,9 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary.MessageBusIF
         }
 
 
-        public void Start(IMessageContextSwitch messagePackage)
+        public void Start(IMessageContextSwitch messageContextSwitch)
         {
-            this.thread.Start(messagePackage);
+            this.thread.Start(messageContextSwitch);
         }
 
         public void Stop()

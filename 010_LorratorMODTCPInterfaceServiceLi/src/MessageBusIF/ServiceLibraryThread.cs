@@ -17,7 +17,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary.MessageBusIF
     {
         private const int ThreadQueueIdentifier = 0;
 
-        private IMessageContextSwitch messagePackage;
+        private IMessageContextSwitch messageContextSwitch;
 
         private ServiceLibraryMessageRouter router;
 
@@ -33,9 +33,9 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary.MessageBusIF
             this.router = new ServiceLibraryMessageRouter();
         }
 
-        internal void Start(IMessageContextSwitch messagePackage)
+        internal void Start(IMessageContextSwitch messageContextSwitch)
         {
-            this.messagePackage = messagePackage;
+            this.messageContextSwitch = messageContextSwitch;
 
             this.thread = new MessageThread("MOD TCP service");
 
