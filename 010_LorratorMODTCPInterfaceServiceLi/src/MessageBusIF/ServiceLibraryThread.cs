@@ -80,8 +80,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary.MessageBusIF
                 {
                     // Dynamic dispatch picks the Visit overload matching the payload's runtime
                     // type, falling back to the object overload.
-                    dynamic dynamicPayload = message.Payload;
-                    router.Visit(dynamicPayload);
+                    router.Visit((dynamic)message.Payload);
                 }
                 catch (Exception e)
                 {
