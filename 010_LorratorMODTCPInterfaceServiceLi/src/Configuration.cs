@@ -91,7 +91,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                     // protocol.
                     if (startupParameters.HardwareInterfacePort == null)
                     {
-                        port = 502;
+                        port = StartupParameters.DefaultPort;
                     }
                     else
                     {
@@ -134,7 +134,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                                                                           Port = (ushort) startupParameters.UploadPort,
                                                                           Broadcast = true,
                                                                           NIC = startupParameters.NIC
-                                                                      };;
+                                                                      };
 
                 // The upload path is optional; with no path there is upload discovery but no
                 // upload processor.
