@@ -123,8 +123,6 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
         public void StartProcessors(string startingDirectory, RunType runType, StartupParameters startupParameters, 
                                     NetworkConfiguration networkConfig, IMessagePackage eventListener)
         {
-            string configFilename = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
             // The configuration is built before the running check, so a second call still runs
             // Create, including directory creation, before throwing.
             MODTCPServiceConfiguration serviceConfig = Lorrator.MODTCPInterfaceServiceLibrary.Configuration.Create(startupParameters, networkConfig);
