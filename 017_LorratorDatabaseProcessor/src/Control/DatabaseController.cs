@@ -29,7 +29,7 @@ namespace Lorrator.DatabaseProcessor.Control
         private const uint ConnectTimeout = 15;
 
         /// <summary>
-        /// The result type, as the CSV drop files write it (016 UploadResults).
+        /// The result type, as the CSV drop files write it (UploadResults).
         /// </summary>
         private const int ResultType = 5;
 
