@@ -13,7 +13,7 @@ using System.Net;
 namespace Lorrator.UploadDiscoveryProcessor.Control
 {
     /// <summary>
-    /// Answers discovery requests on the upload port as the network discovery controller (013) does,
+    /// Answers discovery requests on the upload port as the network discovery controller does,
     /// telling the client where to upload.
     /// </summary>
     class UploadDiscoveryController

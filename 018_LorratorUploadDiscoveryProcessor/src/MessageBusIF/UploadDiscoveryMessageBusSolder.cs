@@ -73,8 +73,8 @@ namespace Lorrator.UploadDiscoveryProcessor.MessageBusIF
 
     /// <summary>
     /// Owns a single MessageThread. It serves the bus action queue and the socket event queue, and
-    /// opens the UDP server, the same request/reply as network discovery (008's discovery protocol),
-    /// with retry on its timer.
+    /// opens the UDP server, the same request/reply as network discovery (the library's discovery
+    /// protocol), with retry on its timer.
     /// </summary>
     internal class UploadDiscoveryThread : ICommsTalker
     {
