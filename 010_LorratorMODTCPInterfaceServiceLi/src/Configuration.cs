@@ -23,7 +23,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
         /// </summary>
         internal static MODTCPServiceConfiguration Create(StartupParameters startupParameters, NetworkConfiguration networkConfig)
         {
-            MODTCPServiceConfiguration ServiceConfiguration = new MODTCPServiceConfiguration
+            MODTCPServiceConfiguration serviceConfig = new MODTCPServiceConfiguration
                                                                {   
                                                                    MODTCPConfiguration = new MODTCPLibrary.DataEntites.Configuration.MODTCPConfiguration
                                                                                         {   
@@ -68,10 +68,10 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
 
             // The list is always created here so later steps can add to it; it becomes null only
             // when discovery is requested.
-            ServiceConfiguration.MODTCPConfiguration.DeviceList = new List<NetworkDeviceInfo>();
+            serviceConfig.MODTCPConfiguration.DeviceList = new List<NetworkDeviceInfo>();
             if ((networkConfig != null) && (networkConfig.DeviceList != null))
             {
-                ServiceConfiguration.MODTCPConfiguration.DeviceList.AddRange(networkConfig.DeviceList);
+                serviceConfig.MODTCPConfiguration.DeviceList.AddRange(networkConfig.DeviceList);
             }
 
             // An empty or null IPAddress leaves the device list exactly as read from the device
@@ -82,7 +82,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                 // hardware discovery is wired up at start.
                 if (startupParameters.IPAddress == "Discover")
                 {
-                    ServiceConfiguration.MODTCPConfiguration.DeviceList = null;
+                    serviceConfig.MODTCPConfiguration.DeviceList = null;
                 }
                 else
                 {
@@ -104,13 +104,13 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                     // protocol for display. The instrument is Modbus unit 1, as the serial one is
                     // (0 would be a broadcast, which no instrument answers).
                     deviceInfo.Connection = new ConnectionInfo { Address = startupParameters.IPAddress, Protocol = protocolType, DeviceID = 1 };
-                    ServiceConfiguration.MODTCPConfiguration.DeviceList.Add(deviceInfo);
+                    serviceConfig.MODTCPConfiguration.DeviceList.Add(deviceInfo);
                 }
             }
 
             // A NetworkDiscoveryPort of 0 leaves this section in place, but the service then skips
             // the network discovery processor.
-            ServiceConfiguration.NetworkDiscoveryConfiguration = new NetworkDiscoveryConfiguration
+            serviceConfig.NetworkDiscoveryConfiguration = new NetworkDiscoveryConfiguration
                                                                    {   
                                                                        Port = startupParameters.NetworkDiscoveryPort,
                                                                        Broadcast = true,
@@ -120,7 +120,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                                                                        DatabaseServer = startupParameters.DatabaseServer
                                                                    };
 
-            ServiceConfiguration.StatusConfiguration = new StatusConfiguration
+            serviceConfig.StatusConfiguration = new StatusConfiguration
                                                        {
                                                            Port = startupParameters.StatusPort
                                                        };
@@ -129,7 +129,7 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
             // discovery nor upload is created.
             if (startupParameters.UploadPort != null)
             {
-                ServiceConfiguration.UploadDiscoveryConfiguration = new UploadDiscoveryConfiguration
+                serviceConfig.UploadDiscoveryConfiguration = new UploadDiscoveryConfiguration
                                                                       {   
                                                                           Port = (ushort) startupParameters.UploadPort,
                                                                           Broadcast = true,
@@ -162,10 +162,10 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
                             // The upload port is the discovery port plus 3, so discovery port 6000
                             // gives upload port 6003; a port near 65535 wraps around in the ushort
                             // cast.
-                            ServiceConfiguration.UploadConfiguration = new UploadConfiguration 
+                            serviceConfig.UploadConfiguration = new UploadConfiguration 
                                                                        {   
                                                                            Path = path,
-                                                                           Port = (ushort) (ServiceConfiguration.UploadDiscoveryConfiguration.Port + 3)
+                                                                           Port = (ushort) (serviceConfig.UploadDiscoveryConfiguration.Port + 3)
                                                                        };
                         }
                     }
@@ -177,12 +177,12 @@ namespace Lorrator.MODTCPInterfaceServiceLibrary
 
             // The database processor's CSV drop files go to the upload folder when there is one (the
             // fixed C: path does not exist under Mono).
-            if (ServiceConfiguration.UploadConfiguration != null)
+            if (serviceConfig.UploadConfiguration != null)
             {
-                ServiceConfiguration.DatabaseConfiguration.Path = ServiceConfiguration.UploadConfiguration.Path;
+                serviceConfig.DatabaseConfiguration.Path = serviceConfig.UploadConfiguration.Path;
             }
 
-            return ServiceConfiguration;
+            return serviceConfig;
         }
     }
 }
