@@ -162,7 +162,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                                         Temperature = StateParams.DeviceInfo.Temperaturex100,
                                         LEDLevel = StateParams.DeviceInfo.LEDLevel,
                                         RH = StateParams.DeviceInfo.RHx100,
-                                        TestTime = (int)StateParams.DeviceInfo.TestDuration,
+                                        TestTime = StateParams.DeviceInfo.TestDuration,
                                         State = int.MinValue,
                                         TestMode = 0,
                                     },

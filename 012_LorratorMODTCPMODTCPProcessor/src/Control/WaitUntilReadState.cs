@@ -85,10 +85,10 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     var testElapsedTime = (int)(((percentageComplete * testTime) / 100));
                     stateParams.DeviceInfo.StartofTestUTC = currentTime - new TimeSpan(0, 0, testElapsedTime);
                     // End time is now plus the remaining time, e.g. 60 seconds for the test above.
-                    stateParams.DeviceInfo.EndOfTestUTC = currentTime + new TimeSpan(0, 0, (int)testTime - testElapsedTime);
+                    stateParams.DeviceInfo.EndOfTestUTC = currentTime + new TimeSpan(0, 0, testTime - testElapsedTime);
                     // Wakes 3 seconds before the expected end; e.g. 120 - 60 - 3 gives a 57 second
                     // wait.
-                    var timeBeforeCompletion = (int)(stateParams.DeviceInfo.TestDuration - testElapsedTime - 3);
+                    var timeBeforeCompletion = stateParams.DeviceInfo.TestDuration - testElapsedTime - 3;
                     if (timeBeforeCompletion>=2)
                     {
                         nextState = new WaitUntilReadState(downloadType, currentTime + new TimeSpan(0, 0, timeBeforeCompletion));

@@ -50,7 +50,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
                         }
 
                         fullPDU[0] = request.UnitID;
-                        fullPDU[1] = (byte)function.Value;
+                        fullPDU[1] = function.Value;
                         fullPDU[2] = (byte)(request.Start >> 8);
                         fullPDU[3] = (byte)(request.Start & 0xFF);
                         fullPDU[4] = (byte)(request.Quantity >> 8);

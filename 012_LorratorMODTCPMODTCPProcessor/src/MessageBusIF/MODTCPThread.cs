@@ -105,16 +105,16 @@ namespace Lorrator.MODTCP.MODTCPProcessor.MessageBusIF
             thread.StopDelegate = ThreadStop;
             // Callback ids must match the private constants above so each event routes to the
             // right handler.
-            thread.AddEventCallback(actionQueue.DataAvailableEvent, (Int32)ThreadQueueID, ThreadProcessMessage, MODTCPThread.TimeoutPeriod);
-            thread.AddTimer(TimeoutPeriod, (Int32)TimerID, ProcessTimer, MODTCPThread.TimeoutPeriod);
+            thread.AddEventCallback(actionQueue.DataAvailableEvent, ThreadQueueID, ThreadProcessMessage, MODTCPThread.TimeoutPeriod);
+            thread.AddTimer(TimeoutPeriod, TimerID, ProcessTimer, MODTCPThread.TimeoutPeriod);
 
             // Create Socket messaging
             socketQueue = new ThreadQueue<SocketMessage>("MOD TCP hardware Interface");
-            thread.AddEventCallback(socketQueue.DataAvailableEvent, (Int32)SocketQueueID, ThreadSocketMessage, MODTCPThread.TimeoutPeriod);
+            thread.AddEventCallback(socketQueue.DataAvailableEvent, SocketQueueID, ThreadSocketMessage, MODTCPThread.TimeoutPeriod);
 
             // Create Serial messaging
             serialQueue = new ThreadQueue<SerialMessage>("MOD RTU hardware Interface");
-            thread.AddEventCallback(serialQueue.DataAvailableEvent, (Int32)SerialQueueID, ThreadSerialMessage, MODTCPThread.TimeoutPeriod);
+            thread.AddEventCallback(serialQueue.DataAvailableEvent, SerialQueueID, ThreadSerialMessage, MODTCPThread.TimeoutPeriod);
 
             // Start thread
             thread.Start();
