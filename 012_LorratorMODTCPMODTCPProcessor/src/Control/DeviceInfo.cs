@@ -185,13 +185,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         {
             if (values != null)
             {
-                ushort destIndex;
-                int index;
                 // The block must fit in the 123 registers and values must hold count values;
                 // nothing is written when the check fails.
-                if ((destIndex = start) + count <= HWRegisters.Length
+                if (start + count <= HWRegisters.Length
                     &&
-                    (index = count - 1) < values.Length)
+                    count - 1 < values.Length)
                 {
                     for (int i = start; i < (start + count); i++)
                     {
@@ -446,15 +444,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             var res = this.HWRegisters[(int)RegisterOffset.TestDuration].ReadRegister();
             if (res != null)
             {
-                ushort durationReg = (ushort)res;
-                this.deviceModel.TestDuration = durationReg;
+                this.deviceModel.TestDuration = (ushort)res;
             }
         }
 
         void UpdateSerialNumberFromDevice()
         {
-            uint? topWord =  SerialNumberFromDevice();
-            deviceModel.SerialNumber = topWord;
+            deviceModel.SerialNumber = SerialNumberFromDevice();
         }
         private uint? SerialNumberFromDevice()
         {

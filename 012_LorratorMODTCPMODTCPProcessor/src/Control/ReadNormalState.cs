@@ -187,9 +187,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 						// seconds either way, e.g. 5 s ahead.
 						if (diff > 4 || diff < -4)
 						{
-							WriteMessages.UpdateTime action = new WriteMessages.UpdateTime();
-
-							StateParams.DeviceInfo.AddWriteAction(action);
+							StateParams.DeviceInfo.AddWriteAction(new WriteMessages.UpdateTime());
 						}
 					}
 

@@ -136,17 +136,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                     {
                         if (StateParams.DeviceInfo.LatestDownloadedTimeStamp == null)
                             goOn = false;
-                        else
-                        {
-                            uint ts = (uint)StateParams.DeviceInfo.LatestDownloadedTimeStamp;
-                        }
 
                         if (StateParams.DeviceInfo.LatestDownloadedTestNumber == null)
                             goOn = false;
-                        else
-                        {
-                            int tn = (int)StateParams.DeviceInfo.LatestDownloadedTestNumber;
-                        }
                     }
                 }
 
