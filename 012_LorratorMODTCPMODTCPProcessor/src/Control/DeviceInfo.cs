@@ -394,7 +394,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 // Software counts as valid only from firmware version 3016 upwards; an unread
                 // register also counts as invalid, and this gates the test timestamp.
-                if (((int?)firmwareVersion) >= 3016)
+                if (firmwareVersion >= MinimumVersion)
                 {
                     ValidSoftware = true;
                     return;

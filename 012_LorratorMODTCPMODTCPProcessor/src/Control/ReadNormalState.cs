@@ -24,8 +24,8 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 				Read = true,
 				Type = Function.HoldingRegisters,
 				UnitID = StateParams.DeviceInfo.DeviceID,
-				Start = 0,
-				Quantity = 123,
+				Start = StartRegister,
+				Quantity = ReadCount,
 			};
 		}
 
@@ -145,7 +145,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
 						// Stored at register 0 with quantity 123, the same range the read request
 						// asks for.
-						StateParams.DeviceInfo.UpdateRegisters(0, 123, registers);
+						StateParams.DeviceInfo.UpdateRegisters(StartRegister, ReadCount, registers);
 
 						StateParams.DeviceInfo.Normal();
 

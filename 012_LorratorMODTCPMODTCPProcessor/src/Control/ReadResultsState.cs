@@ -282,7 +282,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 Read = false,
                 Type = HardwareLayout.Function.HoldingRegisters,
                 UnitID = StateParams.DeviceInfo.DeviceID,
-                Start = 21,
+                Start = (ushort)HardwareLayout.RegisterOffset.Command,
                 Quantity = 1,
                 Values = new List<ushort> { (ushort)command }
             };
