@@ -193,10 +193,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                                 // compares; an invalid one is replaced by the current time for the
                                 // result.
                                 StateParams.DeviceInfo.CurrentDownloadCache.Add(l.TimeStamp, l.LogInfo.TestNumber);
-                                if (TimestampHelper.IsValidTimestamp(l.TimeStamp))
-                                {
-                                }
-                                else
+                                if (!TimestampHelper.IsValidTimestamp(l.TimeStamp))
                                     l.TimeStamp = TimestampHelper.Convert(DateTime.UtcNow);
 
                                 StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(l.TimeStamp, l.LogInfo.TestNumber);                                
