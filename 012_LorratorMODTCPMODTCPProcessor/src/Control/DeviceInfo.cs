@@ -586,7 +586,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 StatusFlags flags = (StatusFlags)res.Value;
 
-                this.deviceModel.ResultVaild = (flags & StatusFlags.ResultValid) == StatusFlags.ResultValid;
+                this.deviceModel.ResultValid = (flags & StatusFlags.ResultValid) == StatusFlags.ResultValid;
                 this.deviceModel.ResultNew = (flags & StatusFlags.ResultNew) == StatusFlags.ResultNew;
                 this.deviceModel.ResultLog = (flags & StatusFlags.ResultLog) == StatusFlags.ResultLog;
 
@@ -635,7 +635,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 // When the flags register is unread, the result flags are cleared, but the alarms
                 // keep their last values.
-                this.deviceModel.ResultVaild = false;
+                this.deviceModel.ResultValid = false;
                 this.deviceModel.ResultNew = false;
                 this.deviceModel.ResultLog = false;
             }
@@ -741,7 +741,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         public string TestReference { get; set; }
 
 
-        public bool ResultVaild { get; set; }
+        public bool ResultValid { get; set; }
 
         public bool ResultNew { get; set; }
 
