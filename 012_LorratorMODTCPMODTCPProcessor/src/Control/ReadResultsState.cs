@@ -111,7 +111,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 request.Start = (ushort)((request.Start == 125) ? 250 : 125);
 
                 var ushorts = payload.Values.ToArray();
-                int temp = 0;
+                int position = 0;
                 // Records are parsed only when the response carries a structure size.
                 bool goOn = payload.DownloadStructureSize.HasValue;
                 int count = 0;
@@ -144,13 +144,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
 
                 while (goOn)
                 {
-                    // temp is passed by ref as the read offset into ushorts. A null record, or a
+                    // position is passed by ref as the read offset into ushorts. A null record, or a
                     // record with no LogInfo, ends this page.
-                    var l = Lorrator.UploadLibrary.LogInfoUploadHelper.Convert(ushorts, ref temp, (int)payload.DownloadStructureSize);
+                    var logRecord = Lorrator.UploadLibrary.LogInfoUploadHelper.Convert(ushorts, ref position, (int)payload.DownloadStructureSize);
 
-                    if (l == null)
+                    if (logRecord == null)
                         goOn = false;
-                    else if (l.LogInfo == null)
+                    else if (logRecord.LogInfo == null)
                         goOn = false;
                     else
                     {
@@ -158,23 +158,23 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                         // flag.
                         if (latestCounts == null)
                         {
-                            latestCounts = l.LogInfo.Count; // Keep the counts in case full download doesn't find anything to update status.
+                            latestCounts = logRecord.LogInfo.Count; // Keep the counts in case full download doesn't find anything to update status.
                             //Only when the database in unavailable then the timestamp should be invalid, this is where we check for it which involves an assumption that
                             //messages are being processed in the correct order.
-                            batteryFailure = !TimestampHelper.IsValidTimestamp(l.TimeStamp);
+                            batteryFailure = !TimestampHelper.IsValidTimestamp(logRecord.TimeStamp);
                         }
-                        l.Identifier = logicalSerialNumber;
+                        logRecord.Identifier = logicalSerialNumber;
 
                         // In a full download every record goes into the cache, but only records
                         // with valid timestamps become results.
                         if (downloadType == DownloadType.All)
                         {
                             // There is no "Previous Cache"
-                            StateParams.DeviceInfo.CurrentDownloadCache.Add(l.TimeStamp, l.LogInfo.TestNumber);
-                            if (TimestampHelper.IsValidTimestamp(l.TimeStamp))
+                            StateParams.DeviceInfo.CurrentDownloadCache.Add(logRecord.TimeStamp, logRecord.LogInfo.TestNumber);
+                            if (TimestampHelper.IsValidTimestamp(logRecord.TimeStamp))
                             {
-                                StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(l.TimeStamp, l.LogInfo.TestNumber);
-                                resultList.Add(l);
+                                StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(logRecord.TimeStamp, logRecord.LogInfo.TestNumber);
+                                resultList.Add(logRecord);
                                 count++;
                             }
                         }
@@ -182,7 +182,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                         {
                             // A Latest download stops at the first record already present in the
                             // previous download's cache.
-                            if (StateParams.DeviceInfo.PreviousCache.Downloaded(l.TimeStamp, l.LogInfo.TestNumber))
+                            if (StateParams.DeviceInfo.PreviousCache.Downloaded(logRecord.TimeStamp, logRecord.LogInfo.TestNumber))
                             {
                                 goOn = false;
                                 identical = true;
@@ -192,12 +192,12 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                                 // The cache keeps the device's timestamp, which the check above
                                 // compares; an invalid one is replaced by the current time for the
                                 // result.
-                                StateParams.DeviceInfo.CurrentDownloadCache.Add(l.TimeStamp, l.LogInfo.TestNumber);
-                                if (!TimestampHelper.IsValidTimestamp(l.TimeStamp))
-                                    l.TimeStamp = TimestampHelper.Convert(DateTime.UtcNow);
+                                StateParams.DeviceInfo.CurrentDownloadCache.Add(logRecord.TimeStamp, logRecord.LogInfo.TestNumber);
+                                if (!TimestampHelper.IsValidTimestamp(logRecord.TimeStamp))
+                                    logRecord.TimeStamp = TimestampHelper.Convert(DateTime.UtcNow);
 
-                                StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(l.TimeStamp, l.LogInfo.TestNumber);                                
-                                resultList.Add(l);
+                                StateParams.DeviceInfo.UpdateLatestDownloadedTimeStampAndTestNumber(logRecord.TimeStamp, logRecord.LogInfo.TestNumber);                                
+                                resultList.Add(logRecord);
 
                                 count++;
                             }
