@@ -417,18 +417,18 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 return;
             }
 
-            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.TestDateTime + 1].ReadRegister());
+            uint timestamp = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.TestDateTime + 1].ReadRegister());
 
 
-            deviceModel.TestTimeStamp = upperUint;
+            deviceModel.TestTimeStamp = timestamp;
 
             // The timestamp also sets the battery alarm: zero means High, a value that
             // TimestampHelper rejects means Low, and otherwise there is no alarm.
-            if (upperUint == 0)
+            if (timestamp == 0)
             {
                 deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.High;
             }
-            else if (TimestampHelper.IsValidTimestamp(upperUint))
+            else if (TimestampHelper.IsValidTimestamp(timestamp))
             {
                 deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.None;
             }
@@ -454,13 +454,13 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         }
         private uint? SerialNumberFromDevice()
         {
-            uint? topWord = null;
+            uint? serialNumber = null;
             ushort? firstHalf = this.HWRegisters[(int)RegisterOffset.SerialNumber].ReadRegister();
             if (firstHalf != null)
             {
-                topWord = (uint)(firstHalf << 16) | HWRegisters[(int)RegisterOffset.SerialNumber + 1].ReadRegister();
+                serialNumber = (uint)(firstHalf << 16) | HWRegisters[(int)RegisterOffset.SerialNumber + 1].ReadRegister();
             }
-            return topWord;
+            return serialNumber;
         }
         void UpdateTestReferenceFromDevice()
         {
@@ -515,15 +515,15 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 return;
             }
             
-            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.CurrentDateTime + 1].ReadRegister());
+            uint timestamp = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.CurrentDateTime + 1].ReadRegister());
 
-            if (upperUint != 0)
+            if (timestamp != 0)
             {
                 // TestDateTime is non-null only on the poll where the stamp changes; a repeated or
                 // zero stamp sets it back to null, so callers see each new date only once.
-                if (upperUint != TestDateTimeStamp)
+                if (timestamp != TestDateTimeStamp)
                 {
-                    TestDateTimeStamp = upperUint;
+                    TestDateTimeStamp = timestamp;
                     TestDateTime = TimestampHelper.Convert(TestDateTimeStamp);
                 }
                 else
