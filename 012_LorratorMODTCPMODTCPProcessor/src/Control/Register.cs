@@ -17,31 +17,31 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         /// int.MinValue is encoded as 0x8000. Other values keep only their low 16 bits, so -1
         /// becomes 0xFFFF.
         /// </summary>
-        public void Bind(int var)
+        public void Bind(int value)
         {
-            if (var == int.MinValue)
+            if (value == int.MinValue)
             {
                 WriteRegister(0x8000);
                 return;
             }
 
-            WriteRegister((ushort)var);
+            WriteRegister((ushort)value);
         }
 
         /// <summary>
         /// A ushort 0 is stored as 0x8000. Returns whether the local value changed.
         /// </summary>
-        public bool Bind(ushort var)
+        public bool Bind(ushort value)
         {
             bool changed;
 
-            if (var == 0)
+            if (value == 0)
             {
                 changed = WriteRegister(0x8000);
             }
             else
             {
-                changed = WriteRegister(var);
+                changed = WriteRegister(value);
             }
 
             return changed;
@@ -53,28 +53,28 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         /// </summary>
         public int? AsInteger()
         {
-            int? out_put;
-            var r = this.ReadRegister();
+            int? result;
+            var value = this.ReadRegister();
 
-            if (r != null)
+            if (value != null)
             {
-                var temp = (int?)r;
+                var temp = (int?)value;
 
                 if (temp == 0x8000)
-                    out_put = int.MinValue;
+                    result = int.MinValue;
                 else
                 {
-                    out_put = (int)r;
-                    temp = (int)out_put & 0x8000;
+                    result = (int)value;
+                    temp = (int)result & 0x8000;
 
                     if (temp != 0)
-                        out_put = (int)out_put | unchecked((int)0xFFFF0000);
+                        result = (int)result | unchecked((int)0xFFFF0000);
                 }
             }
             else
-                out_put = null;
+                result = null;
            
-            return out_put;
+            return result;
         }
 
         /// <summary>
