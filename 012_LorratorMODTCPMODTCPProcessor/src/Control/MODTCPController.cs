@@ -255,16 +255,16 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         /// </summary>
         private ConnectionControl HardwareExists(IDeviceInfo connectionInfo)
         {
-            ConnectionControl cco = null;
+            ConnectionControl found = null;
             foreach (ConnectionControl cc in allConnections)
             {
                 if (DeviceHelper.Equal(cc.StateParams.ConnectionInfo, connectionInfo))
                 {
-                    cco = cc;
+                    found = cc;
                     break;
                 }
             }
-            return cco;
+            return found;
         }
 
         /// <summary>
@@ -281,9 +281,9 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 while (allPendingConnectionRequests.Count > 0)
                 {
                     // Requests are taken from the front, so they replay in the order they arrived.
-                    MODBusConnectRequest mm = allPendingConnectionRequests.First();
+                    MODBusConnectRequest request = allPendingConnectionRequests.First();
                     allPendingConnectionRequests.RemoveAt(0);
-                    ProcessConnectRequest(mm);
+                    ProcessConnectRequest(request);
                 }
             }
         }
