@@ -353,9 +353,9 @@ namespace Lorrator.MODTCPLibrary.DataEntites.Configuration
             {
                // Cleared before reading, so a failed read is not tried again.
                readTextFile = false;
-               string contents = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Database.txt";
+               string fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Database.txt";
 
-               string[] lines = File.ReadAllLines(contents);
+               string[] lines = File.ReadAllLines(fileName);
                string server = null;
                string database = null;
                StringBuilder builder = null;
