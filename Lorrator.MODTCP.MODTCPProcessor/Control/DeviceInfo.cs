@@ -185,13 +185,11 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         {
             if (values != null)
             {
-                ushort destIndex;
-                int index;
                 // The block must fit in the 123 registers and values must hold count values;
                 // nothing is written when the check fails.
-                if ((destIndex = start) + count <= HWRegisters.Length
+                if (start + count <= HWRegisters.Length
                     &&
-                    (index = count - 1) < values.Length)
+                    count - 1 < values.Length)
                 {
                     for (int i = start; i < (start + count); i++)
                     {
@@ -396,7 +394,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 // Software counts as valid only from firmware version 3016 upwards; an unread
                 // register also counts as invalid, and this gates the test timestamp.
-                if (((int?)firmwareVersion) >= 3016)
+                if (firmwareVersion >= MinimumVersion)
                 {
                     ValidSoftware = true;
                     return;
@@ -419,18 +417,18 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 return;
             }
 
-            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.TestDateTime + 1].ReadRegister());
+            uint timestamp = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.TestDateTime + 1].ReadRegister());
 
 
-            deviceModel.TestTimeStamp = upperUint;
+            deviceModel.TestTimeStamp = timestamp;
 
             // The timestamp also sets the battery alarm: zero means High, a value that
             // TimestampHelper rejects means Low, and otherwise there is no alarm.
-            if (upperUint == 0)
+            if (timestamp == 0)
             {
                 deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.High;
             }
-            else if (TimestampHelper.IsValidTimestamp(upperUint))
+            else if (TimestampHelper.IsValidTimestamp(timestamp))
             {
                 deviceModel.BatteryAlarm = HardwareAlarm.AlarmType.None;
             }
@@ -446,25 +444,23 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             var res = this.HWRegisters[(int)RegisterOffset.TestDuration].ReadRegister();
             if (res != null)
             {
-                ushort durationReg = (ushort)res;
-                this.deviceModel.TestDuration = durationReg;
+                this.deviceModel.TestDuration = (ushort)res;
             }
         }
 
         void UpdateSerialNumberFromDevice()
         {
-            uint? topWord =  SerialNumberFromDevice();
-            deviceModel.SerialNumber = topWord;
+            deviceModel.SerialNumber = SerialNumberFromDevice();
         }
         private uint? SerialNumberFromDevice()
         {
-            uint? topWord = null;
+            uint? serialNumber = null;
             ushort? firstHalf = this.HWRegisters[(int)RegisterOffset.SerialNumber].ReadRegister();
             if (firstHalf != null)
             {
-                topWord = (uint)(firstHalf << 16) | HWRegisters[(int)RegisterOffset.SerialNumber + 1].ReadRegister();
+                serialNumber = (uint)(firstHalf << 16) | HWRegisters[(int)RegisterOffset.SerialNumber + 1].ReadRegister();
             }
-            return topWord;
+            return serialNumber;
         }
         void UpdateTestReferenceFromDevice()
         {
@@ -519,15 +515,15 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
                 return;
             }
             
-            uint upperUint = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.CurrentDateTime + 1].ReadRegister());
+            uint timestamp = (uint)((topWord << 16) | HWRegisters[(int)RegisterOffset.CurrentDateTime + 1].ReadRegister());
 
-            if (upperUint != 0)
+            if (timestamp != 0)
             {
                 // TestDateTime is non-null only on the poll where the stamp changes; a repeated or
                 // zero stamp sets it back to null, so callers see each new date only once.
-                if (upperUint != TestDateTimeStamp)
+                if (timestamp != TestDateTimeStamp)
                 {
-                    TestDateTimeStamp = upperUint;
+                    TestDateTimeStamp = timestamp;
                     TestDateTime = TimestampHelper.Convert(TestDateTimeStamp);
                 }
                 else
@@ -590,7 +586,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 StatusFlags flags = (StatusFlags)res.Value;
 
-                this.deviceModel.ResultVaild = (flags & StatusFlags.ResultValid) == StatusFlags.ResultValid;
+                this.deviceModel.ResultValid = (flags & StatusFlags.ResultValid) == StatusFlags.ResultValid;
                 this.deviceModel.ResultNew = (flags & StatusFlags.ResultNew) == StatusFlags.ResultNew;
                 this.deviceModel.ResultLog = (flags & StatusFlags.ResultLog) == StatusFlags.ResultLog;
 
@@ -639,7 +635,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
             {
                 // When the flags register is unread, the result flags are cleared, but the alarms
                 // keep their last values.
-                this.deviceModel.ResultVaild = false;
+                this.deviceModel.ResultValid = false;
                 this.deviceModel.ResultNew = false;
                 this.deviceModel.ResultLog = false;
             }
@@ -745,7 +741,7 @@ namespace Lorrator.MODTCP.MODTCPProcessor.Control
         public string TestReference { get; set; }
 
 
-        public bool ResultVaild { get; set; }
+        public bool ResultValid { get; set; }
 
         public bool ResultNew { get; set; }
 
