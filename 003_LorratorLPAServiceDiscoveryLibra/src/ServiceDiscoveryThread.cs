@@ -146,7 +146,7 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor
                 {
                     // The socket listens on ListenPort, and the same port goes into each request
                     // packet so replies can come back to it.
-                    udpServer.Open((int)configuration.ListenPort);
+                    udpServer.Open(configuration.ListenPort);
                 }
                 catch (Exception)
                 {

@@ -219,7 +219,7 @@ namespace Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor.Controll
                     // Periodic resending stops only when a status talker was told about the
                     // server.
                     broadcastDetect = false;
-                    StatusTalker.DiscoveredServer(payload as NetworkDiscoveryResponseMessage);
+                    StatusTalker.DiscoveredServer(payload);
                 }
             }
         }
