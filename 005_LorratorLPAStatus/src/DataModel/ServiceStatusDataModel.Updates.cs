@@ -30,8 +30,7 @@ namespace Lorrator.LPAStatus.DataModel
                 ViewModel()?.UpdateDevice(status);
             } else
             {
-                dev = status;
-                allDevices[status.FullInfo.ID] = dev;
+                allDevices[status.FullInfo.ID] = status;
                 ViewModel()?.AddDevice(status);
             }
         }

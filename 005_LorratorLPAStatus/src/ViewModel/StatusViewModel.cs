@@ -209,8 +209,7 @@ namespace Lorrator.LPAStatus.ViewModel
         {
             get
             {
-                String text = StatusViewModel_Language.ServerLabelText.Text + ": ";
-                return text;
+                return StatusViewModel_Language.ServerLabelText.Text + ": ";
             }
         }
 
