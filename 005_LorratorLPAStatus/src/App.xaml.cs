@@ -139,11 +139,11 @@ namespace Lorrator.LPAStatus
 
             if(o is StatusViewModelLocator)
             {
-                object q = (o as StatusViewModelLocator).StatusViewModel;
+                object statusViewModel = (o as StatusViewModelLocator).StatusViewModel;
 
-                if(q is IConnectionListener)
+                if(statusViewModel is IConnectionListener)
                 {
-                    connectionListener = q as IConnectionListener;
+                    connectionListener = statusViewModel as IConnectionListener;
                 }
             }
 
