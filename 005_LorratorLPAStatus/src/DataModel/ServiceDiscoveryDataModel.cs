@@ -1,3 +1,4 @@
+using Lorrator.Library.DataEntities.Messages.Discovery;
 using Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor;
 using Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor.Controller;
 using Lorrator.LPAStatus.Properties;
@@ -25,7 +26,7 @@ namespace Lorrator.LPAStatus.DataModel
             {
                 Broadcast = Settings.Default.Broadcast,
                 ListenPort = 50006,
-                TransmitPort = 50005,
+                TransmitPort = NetworkDiscoveryRequestMessage.DefaultDiscoveryListenerPort,
                 NIC = Settings.Default.NIC
             };
             // The thread is built here but not started by this constructor.
