@@ -23,9 +23,9 @@ namespace Lorrator.LPAUI.Converters
                 ResultHelper.ResultFormat resultFormat = ResultHelper.ResultFormat.ISO4406_1999;
                 // A parameter without a dot is taken as a format only and the row defaults to
                 // Total; with more than one dot both defaults are kept.
-                string[] rowTypeAndFomat = param.Split('.');
+                string[] rowTypeAndFormat = param.Split('.');
                 int formatIndex = -1;
-                switch (rowTypeAndFomat.Length)
+                switch (rowTypeAndFormat.Length)
                 {
                     case 1:
                         formatIndex = 0;
@@ -34,14 +34,14 @@ namespace Lorrator.LPAUI.Converters
                     case 2:
                         // Enum.Parse is case-sensitive here and throws on an unknown row name, so
                         // a mistyped XAML parameter fails at binding time.
-                        countRowType = (CountInfo.CountRowType)Enum.Parse(typeof(CountInfo.CountRowType), rowTypeAndFomat[0]);
+                        countRowType = (CountInfo.CountRowType)Enum.Parse(typeof(CountInfo.CountRowType), rowTypeAndFormat[0]);
                         formatIndex = 1;
                         break;
                 }
 
                 if(formatIndex >= 0)
                 {
-                    resultFormat = (ResultHelper.ResultFormat)Enum.Parse(typeof(ResultHelper.ResultFormat), rowTypeAndFomat[formatIndex]);
+                    resultFormat = (ResultHelper.ResultFormat)Enum.Parse(typeof(ResultHelper.ResultFormat), rowTypeAndFormat[formatIndex]);
                 }
 
                 CountInfo countInfo;
