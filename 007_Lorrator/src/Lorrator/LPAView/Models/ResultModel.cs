@@ -158,7 +158,7 @@ namespace Lorrator.LPAView.Models
             OpenDatabaseResult result = OpenDatabaseResult.OK;
 
             AccessDB accessDB = new AccessDB();
-            accessDB.Inititalise(database);
+            accessDB.Initialise(database);
 
             try
             {

@@ -9,7 +9,7 @@ using TP.Library.Database;
 namespace Lorrator.LPAView.Models.AccessDatabase
 {
     /// <summary>
-    /// Access implementation of ILPADatabase. Inititalise must run first, because every other
+    /// Access implementation of ILPADatabase. Initialise must run first, because every other
     /// member uses databaseInterface.
     /// </summary>
     class AccessDB : ILPADatabase
@@ -21,7 +21,7 @@ namespace Lorrator.LPAView.Models.AccessDatabase
             get { return databaseInterface; }
         }
 
-        internal void Inititalise(string fullpath)
+        internal void Initialise(string fullpath)
         {
             var dbname = new ServerDatabaseName
             {
