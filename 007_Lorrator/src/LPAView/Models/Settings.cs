@@ -21,7 +21,7 @@ namespace LPAView.Models
 
         private static string settingsFolder;
 
-        private static bool attemptedIntialisation = false;
+        private static bool attemptedInitialisation = false;
       
         private Settings()
         {
@@ -36,9 +36,9 @@ namespace LPAView.Models
         public static bool Initialise()
         {
             // Only the first call builds the folder path. Later calls return the first outcome.
-            if (!attemptedIntialisation)
+            if (!attemptedInitialisation)
             {
-                attemptedIntialisation = true;
+                attemptedInitialisation = true;
 
                 // The trailing backslash lets a file name be appended directly.
                 settingsFolder = string.Format(@"{0}\LPAView\", Environment.GetFolderPath(Environment.SpecialFolder.Personal));
