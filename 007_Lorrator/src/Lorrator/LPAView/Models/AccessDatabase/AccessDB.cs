@@ -205,8 +205,7 @@ namespace Lorrator.LPAView.Models.AccessDatabase
                     {
                         if (!iDataReader.IsDBNull(index))
                         {
-                            int value = iDataReader.GetInt32(index);
-                            statusresult.Count[tableIndex] = value;
+                            statusresult.Count[tableIndex] = iDataReader.GetInt32(index);
                         }
 
                         tableIndex++;
