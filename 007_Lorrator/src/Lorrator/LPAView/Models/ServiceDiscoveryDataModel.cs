@@ -1,3 +1,4 @@
+using Lorrator.Library.DataEntities.Messages.Discovery;
 using Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor;
 using Lorrator.LPAServiceDiscoveryLibrary.ServiceDiscoveryProcessor.Controller;
 using Lorrator.LPAView.Properties;
@@ -14,7 +15,7 @@ namespace Lorrator.LPAView.Models
             {
                 Broadcast = Settings.Default.Broadcast,
                 ListenPort = 50007,
-                TransmitPort = 50005,
+                TransmitPort = NetworkDiscoveryRequestMessage.DefaultDiscoveryListenerPort,
                 NIC = Settings.Default.NIC
             };
 
