@@ -9,7 +9,7 @@ Serves, on Debian's python3-pymodbus 3.0, one of:
                      refuses it)
 TCP servers listen on 127.0.0.1.
 
-It holds the 123-register image of 008 HardwareLayout (registers 0..122, the same for function
+It holds the 123-register image of HardwareLayout (Lorrator.Library) (registers 0..122, the same for function
 codes 03 and 04), runs a continuous test cycle and keeps a log of the completed tests:
   2 firmware, 4-5 serial number, 8-9 test number of the last result, 10-17 reference (2 characters
   a register, high byte first), 18 test duration (s), 21 command (reads 0), 24-25 clock (UTC seconds,

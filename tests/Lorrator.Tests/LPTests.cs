@@ -27,7 +27,7 @@ using static Lorrator.Library.Hardware.HardwareLayout;
 namespace Lorrator.Tests
 {
     /// <summary>
-    /// The LP service (001) keeping the LP units that connect to it on TCP.
+    /// The LP service keeping the LP units that connect to it on TCP.
     /// </summary>
     public class LPServiceTests
     {
@@ -83,8 +83,8 @@ namespace Lorrator.Tests
     }
 
     /// <summary>
-    /// The LP processor (009) on a bus with the MODTCP processor (012) polling a device of the
-    /// simulator (004): requests from an LP service over TCP or from files in the scanned folder.
+    /// The LP processor on a bus with the MODTCP processor polling a device of the
+    /// simulator: requests from an LP service over TCP or from files in the scanned folder.
     /// </summary>
     [Collection("Simulator on TCP 10001")]
     public class LPProcessorTests : IClassFixture<SimulatorFixture>

@@ -21,7 +21,7 @@ using Xunit;
 namespace Lorrator.Tests
 {
     /// <summary>
-    /// The client side of discovery as 003 does it: a UdpServer with the discovery handler on the reply
+    /// The client side of discovery as the service discovery library does it: a UdpServer with the discovery handler on the reply
     /// port, broadcasting the request on the subnet of the test namespace's NIC (LORRATOR_TEST_NIC, set
     /// by tests/run). Outside that namespace the NIC is not found and nothing is sent.
     /// </summary>
@@ -49,7 +49,7 @@ namespace Lorrator.Tests
         }
 
         /// <summary>
-        /// Sends the request every half second, as 003 repeats it, until a reply arrives or the time is up.
+        /// Sends the request every half second, as the service discovery library repeats it, until a reply arrives or the time is up.
         /// </summary>
         public NetworkDiscoveryResponseMessage Discover(ushort port, int timeoutMs = 5000)
         {
@@ -87,7 +87,7 @@ namespace Lorrator.Tests
         {
             var bus = new MessageContextSwitch(new MessageBusRouter());
             bus.Add(EvtAddress.Identifier, new RecordingPackage());
-            // As 010 configures it: Broadcast is always on.
+            // As the service configures it: Broadcast is always on.
             bus.Add(NetworkDiscoveryAddress.Identifier, new NetworkDiscoveryMessageBusSolder(new NetworkDiscoveryConfiguration
             {
                 Port = port, Broadcast = true, NIC = Environment.GetEnvironmentVariable("LORRATOR_TEST_NIC"),

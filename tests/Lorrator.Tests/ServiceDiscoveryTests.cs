@@ -12,8 +12,8 @@ using Xunit;
 namespace Lorrator.Tests
 {
     /// <summary>
-    /// 003's discovery client, as the WPF apps start it, against a running network discovery
-    /// processor (013) on the test namespace's NIC (LORRATOR_TEST_NIC, set by tests/run).
+    /// The service discovery library's client, as the WPF apps start it, against a running network discovery
+    /// processor on the test namespace's NIC (LORRATOR_TEST_NIC, set by tests/run).
     /// </summary>
     [Collection("Network discovery processor")]
     public class ServiceDiscoveryTests : IDiscoveryStartingListener, IStatusTalker, IConnectionListener

@@ -121,7 +121,7 @@ namespace Lorrator.Tests
                     Assert.Equal("10.0.0.5", added.FullInfo.Address);
                     Assert.Equal(600, added.FullInfo.TestDuration);
 
-                    // The status after a download, as 012 sends it for an idle device.
+                    // The status after a download, as the MODTCP processor sends it for an idle device.
                     status.Device(new DeviceStatus
                     {
                         ID = "ST-1", LastResultTime = DateTime.UtcNow, Counts = new[] { 131, 3, 1, 0, 0, 0, 0, 0 },

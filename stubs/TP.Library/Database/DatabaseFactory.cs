@@ -1,5 +1,5 @@
 // Replacement for the maker's TP.Library (not obtainable): opens a database through its supplier,
-// written from its callers (008 LPADatabaseFactory, 007 AccessDB).
+// written from its callers (Lorrator.Library LPADatabaseFactory, Lorrator.LPAView AccessDB).
 namespace TP.Library.Database
 {
     public static class DatabaseFactory

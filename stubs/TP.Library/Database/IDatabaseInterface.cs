@@ -1,5 +1,5 @@
 // Replacement for the maker's TP.Library (not obtainable): the database access interface, written
-// from its callers (008 Database/*, 007 AccessDB, the Database processor).
+// from its callers (Lorrator.Library Database/*, Lorrator.LPAView AccessDB, the Database processor).
 using System.Collections.Generic;
 using System.Data;
 

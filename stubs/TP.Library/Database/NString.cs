@@ -1,5 +1,5 @@
 // Replacement for the maker's TP.Library (not obtainable): a nullable Unicode string for SQL text,
-// written from its callers (008 LogRow, CountRow; 007 LogRow).
+// written from its callers (Lorrator.Library LogRow, CountRow; Lorrator.LPAView LogRow).
 namespace TP.Library.Database
 {
     /// <summary>

@@ -1,5 +1,5 @@
 // Replacement for the maker's TP.Library (not obtainable): names a database on a server, written
-// from its callers (008 LPADatabaseFactory, 007 AccessDB).
+// from its callers (Lorrator.Library LPADatabaseFactory, Lorrator.LPAView AccessDB).
 namespace TP.Library.Database
 {
     /// <summary>

@@ -1,5 +1,5 @@
 // Replacement for the maker's TP.Library (not obtainable): SQL text inserted unquoted, written from
-// its callers (008 LogRow, CountRow; 007 LogRow).
+// its callers (Lorrator.Library LogRow, CountRow; Lorrator.LPAView LogRow).
 namespace TP.Library.Database
 {
     /// <summary>
